@@ -1,0 +1,69 @@
+using GpxTool.Shell.ViewModels;
+
+namespace GpxTool.Tests.Shell;
+
+public class QuestionsTests
+{
+    [Fact]
+    public void AskingReplacesTheLastQuestionAndAnswerWithdrawsBeforeRunning()
+    {
+        var log = new List<string>();
+        var questions = new Questions(log.Add);
+        var ran = new List<string>();
+        questions.Ask("first?", ("Yes", () => ran.Add("first")));
+        string? textWhileRunning = "unset";
+        questions.Ask("second?", ("No", () => ran.Add("no")), ("Yes", () => { textWhileRunning = questions.Text; ran.Add("second"); }));
+
+        Assert.Equal("second?", questions.Text);
+        questions.Answer(1);
+
+        Assert.Equal(["second"], ran);
+        Assert.Null(textWhileRunning);
+        Assert.Null(questions.Text);
+        Assert.Empty(questions.Answers);
+    }
+
+    [Fact]
+    public void AFailingAnswerIsLoggedAndAWithdrawalOnlyTouchesPromptedQuestions()
+    {
+        var log = new List<string>();
+        var questions = new Questions(log.Add);
+        questions.Ask("go?", ("Go", () => throw new InvalidOperationException("broke")));
+        questions.Answer(0);
+        Assert.Equal("! broke", log.Single());
+
+        questions.Offer("an offer", ("Take", () => { }));
+        questions.Withdraw();
+        Assert.Equal("an offer", questions.Text);
+
+        questions.Ask("asked?", ("Ok", () => { }));
+        questions.Withdraw();
+        Assert.Null(questions.Text);
+        Assert.Equal(2, log.Count);
+    }
+
+    [Fact]
+    public void OfferWhenFreeWaitsForThePromptedQuestionToClose()
+    {
+        var questions = new Questions(_ => { });
+        questions.Ask("busy?", ("Ok", () => { }));
+        questions.OfferWhenFree("later", work => work(), () => false, ("Take", () => { }));
+        Assert.Equal("busy?", questions.Text);
+
+        questions.Answer(0);
+
+        Assert.Equal("later", questions.Text);
+        Assert.True(questions.IsOffer);
+        Assert.False(questions.Asking);
+    }
+
+    [Fact]
+    public void OfferWhenFreeDropsAnOfferWhoseSubjectClosed()
+    {
+        var questions = new Questions(_ => { });
+        questions.Ask("busy?", ("Ok", () => { }));
+        questions.OfferWhenFree("later", work => work(), () => true, ("Take", () => { }));
+        questions.Answer(0);
+        Assert.Null(questions.Text);
+    }
+}
