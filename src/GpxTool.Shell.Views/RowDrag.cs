@@ -74,7 +74,7 @@ public static class RowDrag
             fromDevice = TreeRow(at, devices);
             // A library file's path, or else the worktable row's, is what a
             // drop onto a worktable row receives as another variant.
-            from = pressed is { File.Kind: Providers.Library.LibraryFileKind.File, Path: { } path }
+            from = pressed is { File.Kind: Providers.Library.LibraryFileKind.Track, Path: { } path }
                 ? path : OpenRow(at)?.Path;
             start = e.GetPosition(window);
         }, RoutingStrategies.Tunnel, handledEventsToo: true);

@@ -52,8 +52,8 @@ public sealed class LibraryNode : ObservableObject
     public string Glyph => File?.Kind switch
     {
         null => "\uE8B7",
-        LibraryFileKind.Settings or LibraryFileKind.Index => "\uE7BA",
-        LibraryFileKind.Member => "\uE81E",
+        LibraryFileKind.Unreadable => "\uE7BA",
+        LibraryFileKind.Map => "\uE81E",
         _ => GpxTool.Gpx.ForeignFormats.Of(File!.Path)?.Extension switch
         {
             "kml" or "kmz" => "\uE774",

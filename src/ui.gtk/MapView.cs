@@ -691,7 +691,7 @@ public partial class MapView : UserControl
     {
         if (_shell.Solo is not { } solo || _pressedAt is not { } at || (_routing?.Landing ?? false)) return;
         var decision = _soloPointer.Held();
-        if (decision.Act != SoloAct.Move || (_commands?.Solo.RefusesToMove(solo, decision.Index) ?? false)) return;
+        if (decision.Act != SoloAct.DragPoint || (_commands?.Solo.RefusesToMove(solo, decision.Index) ?? false)) return;
         _pressedAt = null;
         _hold.TakenAt = at;
         _hold.Pointer?.Capture(Map);
@@ -758,7 +758,7 @@ public partial class MapView : UserControl
                     _soloPointer.Drew(SoloDrawn.Route);
                     return;
                 }
-                _soloPointer.Drew(_commands?.Solo.InsertAtCaret(lat, lon) ?? false ? SoloDrawn.Point : SoloDrawn.None);
+                _soloPointer.Drew(_commands?.Solo.InsertAtCaret(lat, lon) ?? false ? SoloDrawn.Point : SoloDrawn.Nothing);
                 return;
         }
     }
@@ -1275,6 +1275,22 @@ public partial class MapView : UserControl
         _log(count != 0 || Selectable.Any()
             ? $"selected {count} {(count == 1 ? "point" : "points")}{(tracks > 1 ? $" across {tracks} tracks" : "")}."
             : "selected nothing - every shown track is locked; the lock in the workspace gutter opens one.");
+    }
+
+    /// <summary>The cursor for what a press at the pointer would do; the pointer is kept for the next look, when the modifier or the drawing changes under it.</summary>
+    void ShowCursor(Point at)
+    {
+        _lastPointer = at;
+        var solo = _shell.Solo;
+        var hit = Resolve(at);
+        var onSolo = hit is { segment: false } point && solo != null && point.track == solo;
+        CursorKind = MapCursorRule.For(solo != null, hit is { segment: false }, hit != null,
+            hit is { } onTrack && onTrack.track == solo, _rightPressedAt != null,
+            onWaypoint: solo == null && WaypointAt(at) != null,
+            pinned: onSolo && SoloCommands.PinnedEnd(solo!, hit!.Value.index),
+            onCaret: onSolo && hit!.Value.index == _shell.Caret,
+            modifier: _modifier.Held);
+        Map.Cursor = MapCursors.For(CursorKind);
     }
 
     void ModifierChanged()

@@ -120,7 +120,7 @@ public sealed class SelectionCommands(CommandKit kit, SoloCommands solo, Action 
             }
         TrackPoint first0 = open.Track[first];
         TrackPoint second = open.Track[first + 1];
-        _solo.InsertBetween(open, first, (first0.Latitude + second.Latitude) / 2, (first0.Longitude + second.Longitude) / 2, restoreBrush: true);
+        _solo.InsertBetween(open, first, (first0.Latitude + second.Latitude) / 2, (first0.Longitude + second.Longitude) / 2, askAboutHistory: true);
     }
 
     /// <summary>Turn the active selection about, end for end.</summary>

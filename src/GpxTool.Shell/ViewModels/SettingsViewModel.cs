@@ -23,6 +23,7 @@ namespace GpxTool.Shell.ViewModels;
 public sealed class SettingsViewModel
 {
     private readonly IStrings _strings;
+    public SettingsViewModel(IStrings strings) { _strings = strings; MapSources = []; DemSources = []; }
     public string? Accent { get; set; }
     public decimal? ZoomSpeed { get; set; }
     public bool CollapseStacks { get; set; }

@@ -301,9 +301,9 @@ public sealed class SoloCommands : CommandPart
 }
 
 // --- ruling on the glass ------------------------
-public enum SoloHitKind { Empty, Other, Caret, Note, Foot, Stack, Point, Drag }
-public enum SoloAct { None, MoveCaret, DragPoint, StackOnly, Insert, Measure }
-public enum SoloDrawn { Nothing, Point, CaretPoint, DragPoint }
+public enum SoloHitKind { Empty, Point, Line }
+public enum SoloAct { None, DragPoint, DragLine, Freehand, Draw, Caret, OnLine }
+public enum SoloDrawn { Nothing, Point, Route }
 
 public readonly record struct SoloHit(SoloHitKind Kind, int Index = -1, int[]? Here = null)
 {

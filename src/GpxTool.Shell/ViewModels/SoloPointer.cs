@@ -24,7 +24,7 @@ namespace GpxTool.Shell.ViewModels
             if (clicks % 2 == 0)
             {
                 _acting = true;
-                var done = _pressed.Kind != SoloHitKind.Nothing
+                var done = _pressed.Kind != SoloHitKind.Empty
                     ? new SoloDecision(SoloAct.None, -1, owed)
                     : default;
                 return done;
@@ -43,7 +43,7 @@ namespace GpxTool.Shell.ViewModels
             if ((_acting && _pressed.Kind == SoloHitKind.Point) || OnCaret())
             {
                 Holding = false;
-                return new SoloDecision(SoloAct.Move, _acting ? _pressed.Index : _caret, SoloDrawn.Nothing);
+                return new SoloDecision(SoloAct.DragPoint, _acting ? _pressed.Index : _caret, SoloDrawn.Nothing);
             }
             if (_acting && _pressed.Kind == SoloHitKind.Line)
             {
@@ -58,7 +58,7 @@ namespace GpxTool.Shell.ViewModels
         {
             if (!Holding || _pressed.Kind != SoloHitKind.Point) return default;
             Holding = false;
-            return new SoloDecision(SoloAct.Move, _pressed.Index, SoloDrawn.Nothing);
+            return new SoloDecision(SoloAct.DragPoint, _pressed.Index, SoloDrawn.Nothing);
         }
 
         // Drops the stored press and its acting state.

@@ -86,7 +86,7 @@ namespace GpxTool.Shell.ViewModels
 			try
 			{
 				var name = $"{Path.GetFileNameWithoutExtension(row.Path)} ({row.When.Replace(':', 'h')})";
-				var written = TrackFile.WriteBytes(row.Path, name, bytes);
+				var written = Gpx.TrackFile.WriteBytes(row.Path, name, bytes);
 				_rescan();
 				_log($"exported {Path.GetFileName(written)}");
 				return written;

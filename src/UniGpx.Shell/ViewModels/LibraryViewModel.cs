@@ -446,7 +446,7 @@ public sealed class LibraryViewModel
             if (folders.TryGetValue(relative, out var existing)) return existing;
             var spine = store.SpineOf(relative);
             var node = spine is null
-                ? new LibraryNode(Path.GetFileName(relative), Path.Combine(store.Root, relative)) { Device = device }
+                ? new LibraryNode(Path.GetFileName(relative), Path.Combine(store.Root, relative), null) { Device = device }
                 : new LibraryNode(spine.Name, spine.Path, spine) { Device = device };
             folders[relative] = node;
             var parent = Path.GetDirectoryName(relative) ?? "";
@@ -483,7 +483,7 @@ public sealed class LibraryViewModel
     /// </summary>
     public static List<string> PickedFiles(IEnumerable<LibraryNode> picked) =>
         picked.SelectMany(n => n.IsFolder
-                ? n.Children.Where(c => c.File?.Kind == LibraryFileKind.Route)
-                : (IEnumerable<LibraryNode>)(n.File?.Kind == LibraryFileKind.Route ? [n] : []))
+                ? n.Children.Where(c => c.File?.Kind == LibraryFileKind.Track)
+                : (IEnumerable<LibraryNode>)(n.File?.Kind == LibraryFileKind.Track ? [n] : []))
             .Select(n => n.Path!).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 }

@@ -28,7 +28,7 @@ namespace GpxTool.Shell;
 public partial class MainWindow : Window
 {
     private readonly ShellViewModel _shell;
-    private ShellState _state;
+    private ShellState _state = new();
     private EditingSession _editing;
     private LibraryViewModel _library;
     private ReadOutViewModel _readOut;
@@ -474,9 +474,9 @@ public partial class MainWindow : Window
                 Height = _state.Height;
             }
             Log($"settings: {_shell.Options.SettingsPath ?? AppSettings.DefaultPath}");
-            _shell.Keys = KeyBindings.Load(_shell.Options.KeysPath);
-            Log($"keyboard map: {_shell.Options.KeysPath ?? KeyBindings.DefaultPath} " +
-                $"({KeyBindings.Commands.Count} commands, {_shell.Keys.Bound.Count()} bound)");
+            _shell.Keys = Settings.KeyBindings.Load(_shell.Options.KeysPath);
+            Log($"keyboard map: {_shell.Options.KeysPath ?? Settings.KeyBindings.DefaultPath} " +
+                $"({Settings.KeyBindings.Commands.Count} commands, {_shell.Keys.Bound.Count()} bound)");
         }
         catch (Exception e)
         {
@@ -635,7 +635,7 @@ public partial class MainWindow : Window
             case LibraryFileKind.Waypoints:
                 _waypoints.OpenFile(node.File.Path, true);
                 break;
-            case LibraryFileKind.Layer:
+            case LibraryFileKind.Map:
                 _parts.Basemaps.AddLocal(node.File.Path);
                 break;
             default:

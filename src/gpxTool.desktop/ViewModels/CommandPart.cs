@@ -280,7 +280,7 @@ public abstract class CommandPart
             return;
         }
 
-        var free = TrackFile.Free(folder, name);
+        var free = Gpx.TrackFile.Free(folder, name);
         Ask.Invoke(
             Strings.Format("Question.FamilyNameTaken", name, free),
             (Strings.Format("Answer.MakeIt", free), () => then(Path.Combine(folder, free), free)),

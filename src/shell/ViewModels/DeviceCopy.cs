@@ -45,7 +45,7 @@ public static class DeviceCopy
             }
             var both = taken.Count == 1 ? strings.Format("Question.AlreadyThere", Path.GetFileNameWithoutExtension(taken[0].To)) : strings.Format("Question.AlreadyThereMany", taken.Count);
             var choose = new List<(string, Action)>();
-            choose.AddRange(offered.Select(clash => clash switch
+            choose.AddRange(offered.Select<Clash, (string, Action)>(clash => clash switch
             {
                 Clash.Skip => (strings["Answer.SkipThem"], () => { var keep = new List<CopyPair>(); keep.AddRange(going.Except(taken)); write(keep, null); }),
                 Clash.KeepBoth => (strings["Answer.KeepBoth"], () => write(going, Clash.KeepBoth)),

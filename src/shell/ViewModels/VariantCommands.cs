@@ -423,7 +423,7 @@ public sealed class VariantCommands : CommandPart
 
       var found = new List<(string Path, OpenTrack?, JunctionEnd[])>();
       foreach (var candidate in store.Files.Where(f =>
-                 f is { Kind: LibraryFileKind.Gpx, IsVariant: false }
+                 f is { Kind: LibraryFileKind.Track, IsVariant: false }
                  && f.Tracks is [_]
                  && Paths.Same(Path.GetDirectoryName(f.Path)!, folder)
                  && !Paths.Same(f.Path, spine.Path)

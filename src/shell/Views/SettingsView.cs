@@ -176,7 +176,7 @@ public sealed class SettingsView : UserControl
             // Each language is shown by its own native name; the empty entry is the system's.
             ItemTemplate = new FuncDataTemplate<string>((value, _) => new TextBlock { Text = value == ""
                 ? _strings["Settings.LanguageSystem"]
-                : (() => { var info = CultureInfo.GetCultureInfo(value); return info.TextInfo.ToTitleCase(info.NativeName); })() }) };
+                : new Func<string>(() => { var info = CultureInfo.GetCultureInfo(value); return info.TextInfo.ToTitleCase(info.NativeName); })() }) };
         language.SelectionChanged += (_, _) => _model.Language = language.SelectedItem as string ?? "";
 
         var stackRadius = new NumericUpDown
@@ -252,7 +252,7 @@ public sealed class SettingsView : UserControl
             ? current : "";
 
         var address = new TextBox { Name = "SettingsRoutingAddress", Text = typed,
-            PlaceholderText = "http://nas:17777/brouter" };
+            Watermark = "http://nas:17777/brouter" };
 
         var server = new ComboBox { Name = "SettingsRoutingServer", ItemsSource = servers,
             SelectedIndex = _model.RoutingServer.Length == 0 ? 2
@@ -308,7 +308,7 @@ public sealed class SettingsView : UserControl
     /// <summary>Where the device's files arrive, typed or chosen as a folder.</summary>
     private Control Devices()
     {
-        var inbox = new TextBox { Name = "SettingsInbox", Text = _model.DeviceInbox, PlaceholderText = "inbox", Width = 360 };
+        var inbox = new TextBox { Name = "SettingsInbox", Text = _model.DeviceInbox, Watermark = "inbox", Width = 360 };
         inbox.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) _model.DeviceInbox = inbox.Text ?? ""; };
         var choose = new Button { Name = "SettingsInboxChoose", Content = _strings["Settings.InboxChoose"] };
         choose.Click += async (_, _) =>

@@ -215,6 +215,21 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
     }
 
     /// <summary>
+    /// A compound was taken apart: its tracks open from their own files in place of its rows, since
+    /// an edit is made there now, and the library shows the folder they went to.
+    /// </summary>
+    public void Separated(OpenDocument file, CompoundFile.Separated separated)
+    {
+        if (Shell.Open.Where(o => o.File == file).ToList() is { Count: > 0 } rows)
+            Close(rows);
+        Rescanned();
+        foreach (var track in separated.Tracks)
+            Open(track);
+        if (separated.Waypoints is { } waypoints)
+            Waypoints.OpenFile(waypoints, false);
+    }
+
+    /// <summary>
     /// Saves the selected range of the picked track as a new file named after it with "_part", without
     /// cutting anything out of it - beside it, or in its family's home when it belongs to one.
     /// </summary>
@@ -333,7 +348,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         string? written = null;
         OpenTrack? row = null;
         VariantMark? tailMark = null, headMark = null;
-        tailMark = TailMark(JunctionEnd.Stop);
+        tailMark = TailMark(JunctionEnd.End);
         headMark = TailMark(JunctionEnd.Start);
         // The variants the split decides one way or the other have the half that stays marked over again.
         var rebased = moving.Concat(straddling).Distinct()
@@ -424,7 +439,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         }
         Ask(
             Strings["Question.JoinWhichWay"],
-            [.. new[] { (first, second), (second, first) }.
+            [.. new[] { (first, second), (first: second, second: first) }.
                 Select(way => ((string Label, Action Do))
                     (Strings.Format("Answer.JoinOnto", way.first.Name, way.second.Name), () => JoinInto(way.first, way.second))),
             (Strings["Answer.CancelTheEdit"], () => { })]);
@@ -590,7 +605,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         foreach (var track in reversing)
         {
             if (track.Track.Variant is { } mark)
-                before[track] = [.. mark.Junctions.Select(j => j with { End = j.End == JunctionEnd.Start ? JunctionEnd.Stop : JunctionEnd.Start })];
+                before[track] = [.. mark.Junctions.Select(j => j with { End = j.End == JunctionEnd.Start ? JunctionEnd.End : JunctionEnd.Start })];
         }
         foreach (var spine in reversing.Where(o => o.IsSpine))
         {

@@ -7,6 +7,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 using GpxTool.Core;
+using GpxTool.Gpx;
 
 using GpxTool.Providers.Library;
 

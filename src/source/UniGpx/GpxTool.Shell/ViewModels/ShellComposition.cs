@@ -14,7 +14,7 @@ public sealed class ShellComposition : IDisposable
     {
         Action<string> log = channels.Log;
         Questions = new Questions(log);
-        Crashes = new Crashes.CrashOffer(shell, Questions, log, channels.OnUi,
+        Crashes = new CrashOffer(shell, Questions, log, channels.OnUi,
                                          channels.OpenFile, Product.Downloads,
                                          Product.CrashEndpoint);
         var ask = new AskChannel(Questions.Ask);
@@ -43,7 +43,7 @@ public sealed class ShellComposition : IDisposable
         ReadOut = new ReadOutViewModel(shell, Editing, log, channels.HistoryShowing);
         Workspace = new WorkspaceViewModel(shell, log, channels.ZoomTo, channels.Redraw);
         Waypoints = new WaypointsViewModel(shell, Editing, log, channels.Redraw);
-        Profile = new Profiles.ProfileViewModel(shell, channels.CentreOn);
+        Profile = new ProfileViewModel(shell, channels.CentreOn);
         Library = new LibraryViewModel(shell, Editing, log, ask, channels.PickFolder,
             channels.Redraw);
         Versions = new VersionsViewModel(Library.Rescan, Editing, log);
@@ -75,7 +75,7 @@ public sealed class ShellComposition : IDisposable
     }
 
     public Questions Questions { get; }
-    public Crashes.CrashOffer Crashes { get; }
+    public CrashOffer Crashes { get; }
     public Ground Ground { get; }
     public Basemaps Basemaps { get; }
 
@@ -88,7 +88,7 @@ public sealed class ShellComposition : IDisposable
     public ReadOutViewModel ReadOut { get; }
     public WorkspaceViewModel Workspace { get; }
     public WaypointsViewModel Waypoints { get; }
-    public Profiles.ProfileViewModel Profile { get; }
+    public ProfileViewModel Profile { get; }
     public LibraryViewModel Library { get; }
     public VersionsViewModel Versions { get; }
     public LibraryFiles Files { get; }

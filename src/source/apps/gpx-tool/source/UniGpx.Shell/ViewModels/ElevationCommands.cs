@@ -86,7 +86,7 @@ public sealed class ElevationCommands : CommandPart
     /// offline setting, or no URL declared. It is read per click rather than held, so a change in
     /// the settings between two clicks reaches the next download.
     /// </summary>
-    private Func<string, CancellationToken, Task<Stream>>? Fetcher =>
+    private Func<string, CancellationToken, Task<Stream?>>? Fetcher =>
         Shell.Settings.OnlineElevation ? Shell.Options.DemTiles : null;
 
     /// <summary>

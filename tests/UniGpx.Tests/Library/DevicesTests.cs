@@ -1,0 +1,47 @@
+using GpxTool.Providers.Library;
+
+namespace GpxTool.Tests.Library;
+
+public sealed class DevicesTests : IDisposable
+{
+    private readonly string _drives = Directory.CreateTempSubdirectory("unigpx-drives-").FullName;
+
+    public void Dispose() => Directory.Delete(_drives, recursive: true);
+
+    [Fact]
+    public void ADriveLaidOutLikeAGpsIsADeviceAndAPlainOneIsNot()
+    {
+        var plain = Directory.CreateDirectory(Path.Combine(_drives, "STICK", "Garmin")).Parent!.FullName;
+        var bare = Directory.CreateDirectory(Path.Combine(_drives, "OLD", "Garmin", "GPX")).Parent!.Parent!.FullName;
+        var described = Directory.CreateDirectory(Path.Combine(_drives, "ETREX", "Garmin")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(described, "Garmin", "GarminDevice.xml"), """
+            <Device xmlns="http://www.garmin.com/xmlschemas/GarminDevice/v2">
+              <Model><Description>eTrex 30</Description></Model>
+              <MassStorageMode>
+                <DataType><File>
+                  <Location><Path>Garmin/GPX</Path><FileExtension>GPX</FileExtension></Location>
+                  <TransferDirection>InputOutput</TransferDirection>
+                </File></DataType>
+                <DataType><File>
+                  <Location><Path>Garmin/Activities</Path><FileExtension>FIT</FileExtension></Location>
+                  <TransferDirection>OutputFromUnit</TransferDirection>
+                </File></DataType>
+                <DataType><File>
+                  <Location><Path>Garmin/CustomMaps</Path><FileExtension>KMZ</FileExtension></Location>
+                  <TransferDirection>InputToUnit</TransferDirection>
+                </File></DataType>
+              </MassStorageMode>
+            </Device>
+            """);
+
+        var found = Devices.On([plain, bare, described]);
+
+        Assert.Equal([bare, described], found.Select(d => d.Drive));
+        var old = found[0];
+        Assert.Equal(("OLD", Path.Combine(bare, "Garmin"), Path.Combine(bare, "Garmin", "GPX")), (old.Name, old.DataRoot, old.SendRoot));
+        var etrex = found[1];
+        Assert.Equal(("eTrex 30", Path.Combine(described, "Garmin", "GPX")), (etrex.Name, etrex.SendRoot));
+        Assert.Equal(["CustomMaps"], etrex.Device.LeaveOut);
+        Assert.Equal(["gpx", "fit", "kmz"], etrex.Device.OwnFormats);
+    }
+}
