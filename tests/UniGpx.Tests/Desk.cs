@@ -1,0 +1,87 @@
+using System.Globalization;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using GpxTool.Shell;
+using GpxTool.Shell.ViewModels;
+
+[assembly: AvaloniaTestApplication(typeof(GpxTool.Tests.Desk))]
+
+namespace GpxTool.Tests;
+
+/// <summary>
+/// A settings file, the library folder it names, and the window over them, started the way the
+/// user starts the program with <c>--settings</c>: the job tests drive the window's own parts.
+/// </summary>
+public sealed class Desk : IDisposable
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public Desk(string settings = "")
+    {
+        Folder = Directory.CreateTempSubdirectory("unigpx-").FullName;
+        Directory.CreateDirectory(Library);
+        File.WriteAllText(SettingsPath, $"[shell]\nlibrary = {Library}\n{settings}");
+    }
+
+    public string Folder { get; }
+    public string Library => Path.Combine(Folder, "library");
+    public string SettingsPath => Path.Combine(Folder, "settings.ini");
+
+    public MainWindow Window { get; private set; } = null!;
+    public ShellViewModel Shell => (ShellViewModel)Window.DataContext!;
+    public ShellComposition Parts => (ShellComposition)typeof(MainWindow)
+        .GetField("_parts", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window)!;
+
+    /// <summary>What the Console tab shows.</summary>
+    public IReadOnlyList<string> Log => Window.ConsoleView.Lines;
+
+    /// <summary>Writes a GPX track under the library, its points given as (latitude, longitude, elevation).</summary>
+    public string Track(string relative, params (double Lat, double Lon, double Ele)[] points)
+    {
+        var path = Path.Combine(Library, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var rows = string.Concat(points.Select((p, i) => string.Format(CultureInfo.InvariantCulture,
+            "<trkpt lat=\"{0}\" lon=\"{1}\"><ele>{2}</ele><time>2024-06-01T08:{3:00}:{4:00}Z</time></trkpt>", p.Lat, p.Lon, p.Ele, i / 60, i % 60)));
+        File.WriteAllText(path, "<?xml version=\"1.0\"?><gpx version=\"1.1\" creator=\"test\" xmlns=\"http://www.topografix.com/GPX/1/1\">" +
+            $"<trk><name>{Path.GetFileNameWithoutExtension(path)}</name><trkseg>{rows}</trkseg></trk></gpx>");
+        return path;
+    }
+
+    /// <summary>A straight run of <paramref name="count"/> points heading north-east from a spot, climbing a metre a point.</summary>
+    public static (double Lat, double Lon, double Ele)[] Line(int count, double lat = 47, double lon = 11) =>
+        Enumerable.Range(0, count).Select(i => (lat + i * 0.001, lon + i * 0.001, 500.0 + i)).ToArray();
+
+    /// <summary>Starts the window on these settings, with the command line's other arguments, and waits for it to settle.</summary>
+    public async Task<MainWindow> Start(params string[] args)
+    {
+        var (options, _) = ShellOptions.Parse(["--settings", SettingsPath, .. args]);
+        Window = new MainWindow(options! with { WatchLibrary = false, Drives = () => [] });
+        Window.Show();
+        await Window.Ready;
+        Settle();
+        return Window;
+    }
+
+    /// <summary>Runs what the window queued on its thread.</summary>
+    public static void Settle() => Dispatcher.UIThread.RunJobs();
+
+    /// <summary>Answers the open question with the answer of that caption's key.</summary>
+    public void Answer(string key)
+    {
+        var questions = Parts.Questions;
+        var caption = Shell.Strings[key];
+        var index = questions.Answers.Select(a => a.Caption).ToList().IndexOf(caption);
+        Assert.True(index >= 0, $"no answer '{caption}' to '{questions.Text}'");
+        questions.Answer(index);
+        Settle();
+    }
+
+    public void Dispose()
+    {
+        Window?.Close();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
