@@ -30,6 +30,9 @@ public sealed class Desk : IDisposable
     public string Library => Path.Combine(Folder, "library");
     public string SettingsPath => Path.Combine(Folder, "settings.ini");
 
+    /// <summary>What the start adds to the command line's options, as <c>Program</c> and <c>App</c> add theirs (the crash report, the console's file, the drives).</summary>
+    public Func<ShellOptions, ShellOptions> With { get; init; } = options => options;
+
     public MainWindow Window { get; private set; } = null!;
     public ShellViewModel Shell => (ShellViewModel)Window.DataContext!;
     public ShellComposition Parts => (ShellComposition)typeof(MainWindow)
@@ -58,7 +61,7 @@ public sealed class Desk : IDisposable
     public async Task<MainWindow> Start(params string[] args)
     {
         var (options, _) = ShellOptions.Parse(["--settings", SettingsPath, .. args]);
-        Window = new MainWindow(options! with { WatchLibrary = false, Drives = () => [] });
+        Window = new MainWindow(With(options! with { WatchLibrary = false, Drives = () => [] }));
         Window.Show();
         await Window.Ready;
         Settle();

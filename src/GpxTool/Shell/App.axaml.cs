@@ -25,7 +25,6 @@ public class App : Application
                 Drives = Devices.LocalDrives,
                 TileAgent = Product.TileAgent,
                 DemTiles = Product.DemTile,
-                Crashes = Product.Flavour is null ? null : Options.Crashes
             });
         }
 
