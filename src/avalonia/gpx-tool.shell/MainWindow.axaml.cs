@@ -320,6 +320,8 @@ public partial class MainWindow : Window
                 //  Save runs through its command, whose `When` decides whether a target can take it.
                 case Key.S when e.KeyModifiers.HasFlag(KeyModifiers.Control): Run("file.save"); e.Handled = true; break;
                 case Key.Escape when _shell.Solo != null: _commands.Solo.LeaveSolo(); e.Handled = true; break;
+                //  F2 runs the one rename both lists share; the accent decides which list it renames in.
+                case Key.F2: _commands.Workspace.Single(c => c.Id == "file.rename").Run(); e.Handled = true; break;
             }
         };
         MapView.SettingsButton.Click += (_, _) => OpenSettings();
