@@ -342,6 +342,8 @@ public sealed class VariantCommands : CommandPart
             {
               // Marked as a variant at once; it is attached later.
               variant.Track.Variant = new VariantMark([]);
+              // The copy only becomes a variant once the mark is written: the save writes it.
+              variant.File.Dirty = true;
               variant.Name = base_;
               imported.Add(variant);
             }
