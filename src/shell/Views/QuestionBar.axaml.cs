@@ -43,7 +43,8 @@ public partial class QuestionBar : UserControl
         {
             buttons[i].IsVisible = i < q.Answers.Count;
             if (i < q.Answers.Count)
-                buttons[i].Content = q.Answers[i].Item1;
+                //  Doubled, as a button reads a lone underscore as its access key: "Hike_split" lost its "_".
+                buttons[i].Content = q.Answers[i].Item1.Replace("_", "__");
         }
     }
 }
