@@ -81,7 +81,7 @@ public sealed record AppSettings
     public IReadOnlyList<double> SlopeBreakpoints { get; init; } = [3, 6, 10, 15, 25];
 
     /// <summary>The rise a climb must make before it counts, so the noise of a flat track adds nothing.</summary>
-    public double ClimbThresholdMetres { get; init; } = 5;
+    public double ClimbThresholdMetres { get; init; } = 10;
 
     /// <summary>Whether tracks may have variants at all.</summary>
     public bool Variants { get; init; } = true;
