@@ -244,7 +244,8 @@ public partial class MainWindow : Window
             _selection.InLibrary(picked);
             if (picked.Count > 0) DeviceTree.SelectedItems?.Clear();
         };
-        Library.DoubleTapped += (_, _) => OpenFromLibrary(Library.SelectedItem as LibraryNode);
+        //  Handled events too: a family's row unfolds on a double tap, and opens its family as well.
+        Library.AddHandler(Gestures.DoubleTappedEvent, (_, _) => OpenFromLibrary(Library.SelectedItem as LibraryNode), handledEventsToo: true);
         Workspace.SelectionChanged += (_, _) => _selection.InWorkspace(Workspace.SelectedItems?.OfType<OpenTrack>().ToList() ?? new List<OpenTrack>());
         WaypointFiles.SelectionChanged += (_, _) =>
         {

@@ -72,6 +72,13 @@ public sealed class ShellComposition : IDisposable
                 Selection.Show();
             }
         };
+        // The same for a track closed while the selection concerns it, picked in its row or not.
+        shell.Open.CollectionChanged += (_, _) =>
+        {
+            if (shell.Concerns.All(shell.Open.Contains)) return;
+            shell.Concerns = [.. shell.Concerns.Where(shell.Open.Contains)];
+            Selection.Show();
+        };
     }
 
     public Questions Questions { get; }
