@@ -54,11 +54,15 @@ public sealed class Desk : IDisposable
     public static (double Lat, double Lon, double Ele)[] Line(int count, double lat = 47, double lon = 11) =>
         Enumerable.Range(0, count).Select(i => (lat + i * 0.001, lon + i * 0.001, 500.0 + i)).ToArray();
 
+    /// <summary>What the test hands the window beyond the command line, as the program hands its own
+    /// (a DEM tile fetch, a tile agent): stand-ins for the hosts no machine here reaches.</summary>
+    public Func<ShellOptions, ShellOptions> Handing { get; set; } = options => options;
+
     /// <summary>Starts the window on these settings, with the command line's other arguments, and waits for it to settle.</summary>
     public async Task<MainWindow> Start(params string[] args)
     {
         var (options, _) = ShellOptions.Parse(["--settings", SettingsPath, .. args]);
-        Window = new MainWindow(options! with { WatchLibrary = false, Drives = () => [] });
+        Window = new MainWindow(Handing(options! with { WatchLibrary = false, Drives = () => [] }));
         Window.Show();
         await Window.Ready;
         Settle();

@@ -71,6 +71,9 @@ public sealed class DemSource : IDisposable
     /// <summary>The file's name, the way the log and the preview's sources name it.</summary>
     public string Name { get; }
 
+    /// <summary>The grid's step in degrees, either way: a coarse view asks for every so many.</summary>
+    public double Cell => _cell;
+
     /// <summary>The height at a place, bilinear between the four samples round it; <c>null</c>
     /// outside the grid or where all four are void. A void corner leaves the others to share
     /// its weight, so a hole's rim still answers.</summary>

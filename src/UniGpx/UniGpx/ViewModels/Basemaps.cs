@@ -201,7 +201,9 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
             {
                 foreach (var dem in sources)
                 {
-                    if (dem.Native(box.West, box.South, box.East, box.North, 1) is not { } window)
+                    // No finer than the tile's pixels: a low zoom over a 1" DEM would cut hundreds of megabytes a tile.
+                    var step = Math.Max(1, (int)((box.East - box.West) / dem.Cell / width));
+                    if (dem.Native(box.West, box.South, box.East, box.North, step) is not { } window)
                     {
                         continue;
                     }
