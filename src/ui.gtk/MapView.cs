@@ -183,7 +183,7 @@ public partial class MapView : UserControl
     {
         try
         {
-            var coverage = entry.Online ? new Coverage(-180, -85, 180, 85) : MapSources.CoverageOf(entry.Id);
+            var coverage = entry.Online ? new Coverage(-180, -85, 180, 85) : entry.Id == "slope" ? _basemaps.SlopeCoverage() : MapSources.CoverageOf(entry.Id);
             var (west, south) = SphericalMercator.FromLonLat(coverage.West, coverage.South);
             var (east, north) = SphericalMercator.FromLonLat(coverage.East, coverage.North);
             Map.Map.Navigator.ZoomToBox(new MRect(west, south, east, north));

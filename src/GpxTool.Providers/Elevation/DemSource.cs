@@ -74,6 +74,9 @@ public sealed class DemSource : IDisposable
     /// <summary>The grid's step in degrees, either way: a coarse view asks for every so many.</summary>
     public double Cell => _cell;
 
+    /// <summary>What the grid covers, in degrees: where "centre on" takes the slope shading.</summary>
+    public Map.Coverage Coverage => new(_west, _north - (_rows - 1) * _cell, _west + (_columns - 1) * _cell, _north);
+
     /// <summary>The height at a place, bilinear between the four samples round it; <c>null</c>
     /// outside the grid or where all four are void. A void corner leaves the others to share
     /// its weight, so a hole's rim still answers.</summary>

@@ -60,6 +60,10 @@ public class MapTests
         Press(desk, "Atlas", "Layer.Centre");
         var (x, y) = SphericalMercator.FromLonLat(11.05, 47.05);
         Assert.True(navigator.Viewport.ToExtent().Contains(new Mapsui.MPoint(x, y)));
+        Press(desk, "Slope", "Layer.Centre");
+        Assert.Equal(SphericalMercator.FromLonLat(11.5, 47.5).x, navigator.Viewport.CenterX, 3);
+        var corner = SphericalMercator.FromLonLat(11.9, 47.9);
+        Assert.True(navigator.Viewport.ToExtent().Contains(new Mapsui.MPoint(corner.x, corner.y)));
 
         // The track's target in the workspace brings it back into view.
         navigator.CenterOn(0, 0);

@@ -219,6 +219,13 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         return tile;
     }
 
+    /// <summary>What the slope shading covers, its DEMs together: "centre on" has no atlas to read it from.</summary>
+    public Coverage SlopeCoverage()
+    {
+        var all = this._ground.Sources.Select(d => d.Coverage).ToList();
+        return new(all.Min(c => c.West), all.Min(c => c.South), all.Max(c => c.East), all.Max(c => c.North));
+    }
+
     #endregion
     #region Online tiles (issue #80)
 
