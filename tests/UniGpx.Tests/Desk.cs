@@ -30,8 +30,8 @@ public sealed class Desk : IDisposable
     public string Library => Path.Combine(Folder, "library");
     public string SettingsPath => Path.Combine(Folder, "settings.ini");
 
-    /// <summary>What the start adds to the command line's options, as <c>Program</c> and <c>App</c> add theirs (the crash report, the console's file, the drives).</summary>
-    public Func<ShellOptions, ShellOptions> With { get; init; } = options => options;
+    /// <summary>What the start adds to the command line's options, as <c>Program</c> and <c>App</c> add theirs (the crash report, the console's file, the drives, a DEM tile fetch, a tile agent).</summary>
+    public Func<ShellOptions, ShellOptions> With { get; set; } = options => options;
 
     public MainWindow Window { get; private set; } = null!;
     public ShellViewModel Shell => (ShellViewModel)Window.DataContext!;

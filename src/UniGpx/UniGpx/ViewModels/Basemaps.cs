@@ -201,7 +201,9 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
             {
                 foreach (var dem in sources)
                 {
-                    if (dem.Native(box.West, box.South, box.East, box.North, 1) is not { } window)
+                    // No finer than the tile's pixels: a low zoom over a 1" DEM would cut hundreds of megabytes a tile.
+                    var step = Math.Max(1, (int)((box.East - box.West) / dem.Cell / width));
+                    if (dem.Native(box.West, box.South, box.East, box.North, step) is not { } window)
                     {
                         continue;
                     }
@@ -215,6 +217,13 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         this._log($"slope shading: {string.Join(", ", sources.Select(s => s.Name))} " +
             $"at {string.Join(" / ", breakpoints)} %");
         return tile;
+    }
+
+    /// <summary>What the slope shading covers, its DEMs together: "centre on" has no atlas to read it from.</summary>
+    public Coverage SlopeCoverage()
+    {
+        var all = this._ground.Sources.Select(d => d.Coverage).ToList();
+        return new(all.Min(c => c.West), all.Min(c => c.South), all.Max(c => c.East), all.Max(c => c.North));
     }
 
     #endregion
