@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
 using GpxTool.Shell;
 using GpxTool.Shell.ViewModels;
@@ -76,6 +77,27 @@ public sealed class Desk : IDisposable
         var index = questions.Answers.Select(a => a.Caption).ToList().IndexOf(caption);
         Assert.True(index >= 0, $"no answer '{caption}' to '{questions.Text}'");
         questions.Answer(index);
+        Settle();
+    }
+
+    /// <summary>Where a place shows on the map, in the window's own pixels - what a pointer gesture is aimed at.</summary>
+    public Point OnMap(double lat, double lon)
+    {
+        var map = Window.MapView.Map;
+        var (x, y) = Mapsui.Projections.SphericalMercator.FromLonLat(lon, lat);
+        var screen = map.Map.Navigator.Viewport.WorldToScreen(x, y);
+        return map.TranslatePoint(new Point(screen.X, screen.Y), Window)!.Value;
+    }
+
+    /// <inheritdoc cref="OnMap(double, double)"/>
+    public Point OnMap(OpenTrack track, int index) => OnMap(track.Track[index].Latitude, track.Track[index].Longitude);
+
+    /// <summary>A press, a move through each of <paramref name="via"/> and a release, with one button and the keys held; one place is a click.</summary>
+    public void Gesture(MouseButton button, RawInputModifiers keys, Point from, params Point[] via)
+    {
+        Window.MouseDown(from, button, keys);
+        foreach (var at in via) Window.MouseMove(at, keys | (button == MouseButton.Right ? RawInputModifiers.RightMouseButton : RawInputModifiers.LeftMouseButton));
+        Window.MouseUp(via.Length > 0 ? via[^1] : from, button, keys);
         Settle();
     }
 
