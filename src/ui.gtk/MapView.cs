@@ -1163,7 +1163,8 @@ public partial class MapView : UserControl
     {
         var (nearest, index, distance) = Nearest(at);
         if (nearest == null) return null;
-        var resolution = Map.Map.Navigator.Viewport.Resolution;
+        // Mercator metres a pixel, as ground metres there: the distance is measured on the ground.
+        var resolution = Map.Map.Navigator.Viewport.Resolution * Math.Cos(nearest.Track[index].Latitude * Math.PI / 180);
         var routed = _shell.Solo != null && nearest.Track[index].Routed;
         if (distance <= resolution * PointPixels && !routed) return (nearest, index, false);
         if (NearestSegment(at) is { } segment) return (segment.track, segment.index, true);

@@ -60,7 +60,10 @@ public class EditPointsTests
         Assert.Equal(15, walk.Track.Count);
         Assert.Equal(Desk.Line(20)[2].Lat, walk.Track[7].Latitude, 9);
 
-        walk.Selection = Selection.Between(10, 11);
+        // a click on a line, off its points by more than a point's reach, picks the segment
+        var (ten, eleven) = (desk.OnMap(walk, 10), desk.OnMap(walk, 11));
+        desk.Gesture(MouseButton.Left, None, ten + (eleven - ten) * (13 / Avalonia.Point.Distance(ten, eleven)));
+        Assert.Equal(Selection.Between(10, 11), walk.Selection);
         Menu(desk, "selection.insert");
         Assert.Equal((walk.Track[10].Latitude + walk.Track[12].Latitude) / 2, walk.Track[11].Latitude, 9);
         walk.Selection = Selection.At(13);
