@@ -6,7 +6,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using GpxTool.Core;
 using GpxTool.Shell.ViewModels;
-using Mapsui.Projections;
 using RoutingStandIn;
 
 namespace GpxTool.Tests.Jobs;
@@ -69,24 +68,17 @@ public class RoutingTests
     /// <summary>A left click on the map at a place, as the pointer gives it, and the route it starts landed.</summary>
     private static async Task Click(Desk desk, double lat, double lon)
     {
-        var at = OnWindow(desk, lat, lon);
+        var at = desk.OnMap(lat, lon);
         desk.Window.MouseDown(at, MouseButton.Left);
         desk.Window.MouseUp(at, MouseButton.Left);
         await Idle(desk.Parts.Routing);
     }
 
-    private static Point OnWindow(Desk desk, double lat, double lon)
-    {
-        var map = desk.Window.MapView.Map;
-        var (x, y) = SphericalMercator.FromLonLat(lon, lat);
-        var screen = map.Map.Navigator.Viewport.WorldToScreen(x, y);
-        return map.TranslatePoint(new Point(screen.X, screen.Y), desk.Window)!.Value;
-    }
 
     /// <summary>A left drag across the map, laid as a stroke.</summary>
     private static async Task Drag(Desk desk, (double Lat, double Lon) from, (double Lat, double Lon) to)
     {
-        var (a, b) = (OnWindow(desk, from.Lat, from.Lon), OnWindow(desk, to.Lat, to.Lon));
+        var (a, b) = (desk.OnMap(from.Lat, from.Lon), desk.OnMap(to.Lat, to.Lon));
         desk.Window.MouseDown(a, MouseButton.Left);
         for (var i = 1; i <= 20; i++)
             desk.Window.MouseMove(a + (b - a) * (i / 20.0));

@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.VisualTree;
 using GpxTool.Gpx;
 using GpxTool.Shell.ViewModels;
-using Mapsui.Projections;
 using Waypoint = GpxTool.Core.Waypoint;
 using WaypointCollection = GpxTool.Core.WaypointCollection;
 
@@ -60,14 +59,14 @@ public class WaypointsTests
 
         // Dragged on the map, it stands where it was let go.
         Click(desk, Gutter(desk, huts, "target"));
-        var from = OnWindow(desk, 47.01, 11.01);
+        var from = desk.OnMap(47.01, 11.01);
         var to = from + new Point(40, 30);
         desk.Window.MouseDown(from, MouseButton.Left);
         desk.Window.MouseMove(from + new Point(20, 15));
         desk.Window.MouseMove(to);
         desk.Window.MouseUp(to, MouseButton.Left);
         Desk.Settle();
-        var landed = OnWindow(desk, huts.Collection[1].Latitude, huts.Collection[1].Longitude) - to;
+        var landed = desk.OnMap(huts.Collection[1].Latitude, huts.Collection[1].Longitude) - to;
         Assert.True(Math.Abs(landed.X) + Math.Abs(landed.Y) < 2, $"landed {landed} off");
 
         // Delete takes the selected waypoint; Ctrl+S writes both files.
@@ -95,7 +94,7 @@ public class WaypointsTests
         ((TreeViewItem)desk.Window.WorkspaceView.WaypointFiles.ContainerFromItem(huts)!).IsExpanded = true;
         desk.Window.UpdateLayout();
         Click(desk, Gutter(desk, huts, "target"));
-        var (hut, lake) = (OnWindow(desk, 47.008, 11.008), OnWindow(desk, 47.012, 11.012));
+        var (hut, lake) = (desk.OnMap(47.008, 11.008), desk.OnMap(47.012, 11.012));
 
         // A hidden waypoint is neither drawn nor picked on the map; a shown one is.
         Click(desk, Gutter(desk, huts.Waypoints[1], "visible"));
@@ -162,12 +161,4 @@ public class WaypointsTests
         Desk.Settle();
     }
 
-    /// <summary>Where a place shows on the map, in the window's pixels.</summary>
-    private static Point OnWindow(Desk desk, double lat, double lon)
-    {
-        var map = desk.Window.MapView.Map;
-        var (x, y) = SphericalMercator.FromLonLat(lon, lat);
-        var screen = map.Map.Navigator.Viewport.WorldToScreen(x, y);
-        return map.TranslatePoint(new Point(screen.X, screen.Y), desk.Window)!.Value;
-    }
 }
