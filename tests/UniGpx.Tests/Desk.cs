@@ -35,6 +35,14 @@ public sealed class Desk : IDisposable
     public ShellComposition Parts => (ShellComposition)typeof(MainWindow)
         .GetField("_parts", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window)!;
 
+    /// <summary>Whether the library watches its folder, as it does for the user; off unless a test follows the disk.</summary>
+    public bool Watch { get; init; }
+
+    /// <summary>The library tree's row of that name, at any depth.</summary>
+    public LibraryNode Node(string name) => Flat(Shell.Tree).Single(n => n.Name == name);
+
+    private static IEnumerable<LibraryNode> Flat(IEnumerable<LibraryNode> nodes) => nodes.SelectMany(n => Flat(n.Children).Prepend(n));
+
     /// <summary>What the Console tab shows.</summary>
     public IReadOnlyList<string> Log => Window.ConsoleView.Lines;
 
@@ -58,7 +66,7 @@ public sealed class Desk : IDisposable
     public async Task<MainWindow> Start(params string[] args)
     {
         var (options, _) = ShellOptions.Parse(["--settings", SettingsPath, .. args]);
-        Window = new MainWindow(options! with { WatchLibrary = false, Drives = () => [] });
+        Window = new MainWindow(options! with { WatchLibrary = Watch, Drives = () => [] });
         Window.Show();
         await Window.Ready;
         Settle();
@@ -67,6 +75,17 @@ public sealed class Desk : IDisposable
 
     /// <summary>Runs what the window queued on its thread.</summary>
     public static void Settle() => Dispatcher.UIThread.RunJobs();
+
+    /// <summary>Runs the window's queue until <paramref name="done"/> holds - what a watcher's thread posts comes late - and says whether it did within ten seconds.</summary>
+    public static async Task<bool> Until(Func<bool> done)
+    {
+        for (var waited = 0; waited < 10_000 && !done(); waited += 50)
+        {
+            await Task.Delay(50);
+            Settle();
+        }
+        return done();
+    }
 
     /// <summary>Answers the open question with the answer of that caption's key.</summary>
     public void Answer(string key)

@@ -57,8 +57,9 @@ namespace GpxTool.Shell.Views
 		/// </summary>
 		private static void Fold(TreeViewItem row)
 		{
-			foreach(var child in row.GetVisualDescendants().OfType<TreeViewItem>()) child.IsExpanded = false;
-			row.IsExpanded = false;
+			// Current values: a local one would outrank the row's binding, and Locate could never unfold it again.
+			foreach(var child in row.GetVisualDescendants().OfType<TreeViewItem>()) child.SetCurrentValue(TreeViewItem.IsExpandedProperty, false);
+			row.SetCurrentValue(TreeViewItem.IsExpandedProperty, false);
 		}
 
 		/// <summary>
