@@ -34,8 +34,11 @@ public sealed class LibraryStore : IDisposable
         _settle = new Timer(_ =>
         {
             // A folder gone or locked mid-reading keeps the last reading; the next change reads again.
+            var before = _now;
             try { Rescan(); }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return; }
+            // What the program did itself it has read already: a rebuild then would only undo the tree's state (a name being typed).
+            if (before.Files.SequenceEqual(_now.Files, ReferenceEqualityComparer.Instance) && before.Folders.SequenceEqual(_now.Folders)) return;
             Changed?.Invoke();
         });
         _watcher = new FileSystemWatcher(Root) { IncludeSubdirectories = true };

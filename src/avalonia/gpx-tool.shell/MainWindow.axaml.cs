@@ -319,6 +319,8 @@ public partial class MainWindow : Window
                 case Key.Y when e.KeyModifiers.HasFlag(KeyModifiers.Control): Run("history.redo"); e.Handled = true; break;
                 //  Save runs through its command, whose `When` decides whether a target can take it.
                 case Key.S when e.KeyModifiers.HasFlag(KeyModifiers.Control): Run("file.save"); e.Handled = true; break;
+                //  One rename for both lists: the row itself decides by the accent which list it is for.
+                case Key.F2 when e.Source is not TextBox: _commands.Library.Single(c => c.Id == "file.rename").Run(); e.Handled = true; break;
                 case Key.Escape when _shell.Solo != null: _commands.Solo.LeaveSolo(); e.Handled = true; break;
             }
         };
