@@ -286,7 +286,7 @@ public sealed class LibraryFiles
             if (node.IsFolder) Directory.Move(node.Path, target);
             else File.Move(node.Path, target);
             Followed(node.Path, target);
-            if (!node.IsFolder) history()?.RecordRename(node.Path, target);
+            Recorded(node.Path, target);
             log($"renamed {node.Name} to {name}.");
             refresh();
             return true;
@@ -311,6 +311,7 @@ public sealed class LibraryFiles
             File.Move(spine2, renamed);
             Followed(spine2, renamed);
             history()?.RecordRename(spine.Path, renamed);
+            Recorded(family, target);
             log($"renamed the family {spine.Name} to {name}.");
             refresh();
             return true;
@@ -322,6 +323,14 @@ public sealed class LibraryFiles
             log($"! renaming the family {spine.Name}: {ex.Message}");
             return false;
         }
+    }
+
+    /// <summary>Records a move in the history: the file's, or that of every track inside a folder that moved, so their timelines follow them.</summary>
+    private void Recorded(string was, string now)
+    {
+        if (!Directory.Exists(now)) { history()?.RecordRename(was, now); return; }
+        foreach (string file in Directory.EnumerateFiles(now, "*.gpx", SearchOption.AllDirectories))
+            history()?.RecordRename(Path.Combine(was, Path.GetRelativePath(now, file)), file);
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
+using GpxTool.Providers.History;
 
 namespace GpxTool.Tests.Jobs;
 
@@ -118,5 +119,23 @@ public class LibraryFilesTests
             Environment.SetEnvironmentVariable("PATH", path);
             Environment.SetEnvironmentVariable("EXPLORER_LOG", null);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task ARenamedFolderOrFamilyKeepsTheHistoryOfEveryTrackInIt()
+    {
+        using var desk = new Desk();
+        desk.Track("Alps/Pass.gpx", Desk.Line(5));
+        desk.Track("Ridge/Ridge.gpx", Desk.Line(5));
+        desk.Track("Ridge/Ridge_b.gpx", Desk.Line(5));
+        TrackHistory.OpenOrCreate(desk.Library).Dispose();
+        await desk.Start();
+
+        Assert.True(desk.Parts.Files.Rename(desk.Node("Alps"), "Alpen"));
+        Assert.True(desk.Parts.Files.Rename(desk.Node("Ridge"), "Crest"));
+
+        // Each timeline runs back through the move to the version recorded as the track arrived.
+        foreach (var track in new[] { "Alpen/Pass.gpx", "Crest/Crest.gpx", "Crest/Ridge_b.gpx" })
+            Assert.Equal(2, desk.Parts.Editing.History!.Versions(In(desk, track)).Count);
     }
 }
