@@ -42,7 +42,7 @@ public sealed class EditHistory
     /// Makes an edit of the given tracks and keeps it: their points and marks as they were
     /// before it and as it left them.
     /// </summary>
-    public void Do(string action, IReadOnlyList<Track> tracks, Action edit, object? tag = null)
+    public void Do(string action, IReadOnlyList<Track> tracks, Action edit, object? tag)
     {
         var before = Snapshot(tracks);
         edit();
@@ -51,7 +51,7 @@ public sealed class EditHistory
     }
 
     /// <summary>Makes an edit that brings its own undo, and keeps it; a redo runs the edit again.</summary>
-    public void Do(string action, Action undo, Action redo, object? tag = null)
+    public void Do(string action, Action undo, Action redo, object? tag)
     {
         redo();
         Push(new Step(action, undo, redo, tag, null, false));

@@ -4,7 +4,7 @@ namespace GpxTool.Core;
 public static class Geo
 {
     /// <summary>The earth's mean radius, in metres.</summary>
-    private const double EarthRadius = 6_371_008.8;
+    internal const double EarthRadius = 6_371_008.8;
 
     /// <summary>
     /// The great-circle distance between two points, in metres - along the ground, heights left

@@ -24,11 +24,7 @@ public sealed class GpxDocument
 
     static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
 
-    private GpxDocument(XDocument xml, bool formatted)
-    {
-        Xml = xml;
-        IsFormatted = formatted;
-    }
+    private GpxDocument(XDocument xml) => Xml = xml;
 
     /// <summary>
     /// The document, always in GPX 1.1 whatever it was read from: what the mappers read
@@ -51,7 +47,7 @@ public sealed class GpxDocument
     {
         if (ForeignFormats.Of(path) is not null)
         {
-            return new GpxDocument(ForeignFormats.Read(path), formatted: false);
+            return new GpxDocument(ForeignFormats.Read(path));
         }
 
         var bytes = File.ReadAllBytes(path);
@@ -79,7 +75,7 @@ public sealed class GpxDocument
             }
         }
 
-        var document = new GpxDocument(xml, formatted: false);
+        var document = new GpxDocument(xml);
         document.IsFormatted = bytes.AsSpan().SequenceEqual(document.ToBytes());
         return document;
     }
@@ -87,7 +83,7 @@ public sealed class GpxDocument
     /// <summary>
     /// A new document holding nothing yet, for the files the program writes itself.
     /// </summary>
-    internal static GpxDocument Empty() => new(Fresh(), formatted: false);
+    internal static GpxDocument Empty() => new(Fresh());
 
     /// <summary>
     /// An empty GPX 1.1 document, the root every document written by the program starts from.

@@ -17,10 +17,8 @@ public sealed record MRect(double MinX, double MinY, double MaxX, double MaxY)
     public bool Contains(MPoint point) => point.X >= MinX && point.X <= MaxX && point.Y >= MinY && point.Y <= MaxY;
 }
 
-/// <summary>What a refresh is for: a change that goes on (a slider being dragged) or one that is done.
-/// The stand-in repaints alike for both.</summary>
+/// <summary>What a refresh is for: a change that goes on (a slider being dragged).</summary>
 public enum ChangeType
 {
     Continuous,
-    Discrete,
 }

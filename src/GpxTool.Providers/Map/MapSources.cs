@@ -97,7 +97,7 @@ public static class MapSources
     }
 
     /// <summary>The latitude of an XYZ tile row's top edge.</summary>
-    private static double Latitude(double row, double tiles) => Math.Atan(Math.Sinh(Math.PI * (1 - 2 * row / tiles))) * 180 / Math.PI;
+    internal static double Latitude(double row, double tiles) => Math.Atan(Math.Sinh(Math.PI * (1 - 2 * row / tiles))) * 180 / Math.PI;
 
     /// <summary>An open atlas. The layer asks from several threads at once and a connection serves
     /// one, so the reads take turns.</summary>

@@ -9,14 +9,11 @@ namespace GpxTool.Providers.Map;
 /// </summary>
 public static class Slope
 {
-    /// <summary>The mean earth radius, the sphere the distances elsewhere are measured on.</summary>
-    private const double EarthRadius = 6_371_008.8;
-
     /// <summary>How long a degree of longitude and one of latitude are, in metres, at a latitude:
     /// the DEM's cells are degrees, the gradient wants metres.</summary>
     public static (double Longitude, double Latitude) MetresPerDegree(double latitude)
     {
-        var degree = EarthRadius * Math.PI / 180;
+        var degree = Core.Geo.EarthRadius * Math.PI / 180;
         return (degree * Math.Cos(latitude * Math.PI / 180), degree);
     }
 

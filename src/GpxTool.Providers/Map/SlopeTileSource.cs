@@ -36,8 +36,8 @@ public sealed class SlopeTileSource(
     public byte[]? Tile(int zoom, int column, int row)
     {
         double tiles = 1 << zoom;
-        var box = (West: column / tiles * 360 - 180, South: Latitude(row + 1, tiles),
-            East: (column + 1) / tiles * 360 - 180, North: Latitude(row, tiles));
+        var box = (West: column / tiles * 360 - 180, South: MapSources.Latitude(row + 1, tiles),
+            East: (column + 1) / tiles * 360 - 180, North: MapSources.Latitude(row, tiles));
         if (slopes(box, Size, Size) is not { } gradients) return null;
 
         var pixels = new SKColor[Size * Size];
@@ -50,7 +50,4 @@ public sealed class SlopeTileSource(
         using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         return png.ToArray();
     }
-
-    /// <summary>The latitude of a tile row's top edge in the XYZ scheme.</summary>
-    private static double Latitude(int row, double tiles) => Math.Atan(Math.Sinh(Math.PI * (1 - 2 * row / tiles))) * 180 / Math.PI;
 }

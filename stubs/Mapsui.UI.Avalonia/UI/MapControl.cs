@@ -31,7 +31,7 @@ public class MapControl : Control
     public static void RegisterLayerRenderer<TLayer>(Action<SKCanvas, Viewport, TLayer> render) where TLayer : BaseLayer
         => Renderers[typeof(TLayer)] = (canvas, viewport, layer) => render(canvas, viewport, (TLayer)layer);
 
-    /// <summary>Repaints after the layers changed, during a change or at its end alike.</summary>
+    /// <summary>Repaints after the layers changed.</summary>
     public void Refresh(ChangeType changeType) => InvalidateVisual();
 
     public void RefreshGraphics() => InvalidateVisual();

@@ -14,13 +14,13 @@ public class EditTests
         var history = new EditHistory();
         TrackPoint[] clipboard = [];
 
-        history.Do("Cut", [track], () => clipboard = track.Cut(Selection.Between(1, 2)));
+        history.Do("Cut", [track], () => clipboard = track.Cut(Selection.Between(1, 2)), null);
         Assert.Equal("0,3,4,5", Shape(track));
-        history.Do("Paste", [track], () => track.Paste(3, clipboard));
+        history.Do("Paste", [track], () => track.Paste(3, clipboard), null);
         Assert.Equal("0,3,4,1,2,5", Shape(track));
-        history.Do("Reverse", [track], () => track.Reverse(Selection.Between(1, 3)));
+        history.Do("Reverse", [track], () => track.Reverse(Selection.Between(1, 3)), null);
         Assert.Equal("0,1,4,3,2,5", Shape(track));
-        history.Do("Trim", [track], () => track.Trim(Selection.Of([new Run(1, 2), new Run(4, 5)])));
+        history.Do("Trim", [track], () => track.Trim(Selection.Of([new Run(1, 2), new Run(4, 5)])), null);
         Assert.Equal("1,4,2,5", Shape(track));
 
         history.Undo();
@@ -36,7 +36,7 @@ public class EditTests
         Assert.False(history.CanUndo);
 
         // A new edit leaves nothing to redo.
-        history.Do("Delete", [track], () => track.Delete(Selection.Of([new Run(0, 0), new Run(5, 5)])));
+        history.Do("Delete", [track], () => track.Delete(Selection.Of([new Run(0, 0), new Run(5, 5)])), null);
         Assert.Equal("1,2,3,4", Shape(track));
         Assert.False(history.CanRedo);
     }
@@ -57,7 +57,7 @@ public class EditTests
             head.SetElevation(2, 900);
             head.Variant = mark;
             tail.ReplaceAll([]);
-        });
+        }, null);
         Assert.Equal(5, head.Count);
         Assert.Equal((1d, 900d), (head[1].Latitude, head[2].Elevation!.Value));
         Assert.Equal((0d, 100d), (held.Latitude, held.Elevation!.Value));

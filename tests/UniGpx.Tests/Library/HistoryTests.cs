@@ -54,11 +54,11 @@ public sealed class HistoryTests : IDisposable
 
         Assert.Equal([here], history.RecordArrivals());
         Assert.Empty(history.RecordArrivals());
-        Assert.Null(history.Record(here, "Saved", important: false));
-        Assert.Null(history.Record(outside, "Saved", important: false));
+        Assert.Null(history.Record(here, "Saved"));
+        Assert.Null(history.Record(outside, "Saved"));
 
         File.WriteAllText(here, "two");
-        var saved = history.Record(here, "Moved 3 points", important: false)!;
+        var saved = history.Record(here, "Moved 3 points")!;
         Assert.Equal("Moved 3 points", saved.Description);
         Assert.True(history.Name(saved.Id, "Before the pass"));
         Assert.False(history.Name(new string('0', 40), "nothing"));
@@ -106,7 +106,7 @@ public sealed class HistoryTests : IDisposable
         using var history = TrackHistory.OpenOrCreate(_root);
         history.RecordArrivals();
         File.WriteAllText(first, "v2");
-        history.Record(first, "Edited", important: false);
+        history.Record(first, "Edited");
 
         var moved = Path.Combine(_root, "Pyrenees", "second.gpx");
         Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
