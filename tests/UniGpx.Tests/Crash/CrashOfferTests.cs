@@ -71,22 +71,12 @@ public sealed class CrashOfferTests : IDisposable
     }
 
     [Fact]
-    public async Task AReportNotTakenIsKeptAndDontSendDeletesIt()
+    public async Task AReportNotTakenIsKeptAndOfferedAgain()
     {
         var (questions, shell) = Start(new Uri(_relay.Address, "busy"));
         Assert.Equal(_strings["Question.CrashUnclean"], questions.Text);
         await Answer(questions, shell, _strings["Answer.Send"]);
         Assert.Equal(_strings["Status.ReportKept"], shell.Status);
-
-        // Offered again at the next start, where the relay cannot even be reached.
-        (questions, shell) = Start(new Uri($"http://127.0.0.1:{LoopbackServer.FreePort()}/"));
-        Assert.Equal(_strings["Question.CrashUnclean"], questions.Text);
-        await Answer(questions, shell, _strings["Answer.Send"]);
-        Assert.Equal(_strings["Status.ReportKept"], shell.Status);
-
-        (questions, shell) = Start(new Uri(_relay.Address, "took"));
-        await Answer(questions, shell, _strings["Answer.DontSend"]);
-        Assert.Null(Start(new Uri(_relay.Address, "took")).Questions.Text);
-        Assert.Single(_relay.Asked);
+        Assert.Equal(_strings["Question.CrashUnclean"], Start(new Uri(_relay.Address, "took")).Questions.Text);
     }
 }

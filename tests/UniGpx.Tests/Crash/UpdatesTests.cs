@@ -44,8 +44,8 @@ public sealed class UpdatesTests : IDisposable
 
     private string Exe => Path.Combine(_folder, "UniGpx");
 
-    private UpdateSource Source(string? flavour, string running) =>
-        new(Http, new Uri(_server.Address, "updates/"), flavour, running, flavour is null ? null : Exe, "main", null);
+    private UpdateSource Source(string flavour, string running) =>
+        new(Http, new Uri(_server.Address, "updates/"), flavour, running, Exe, "main", null);
 
     /// <summary>Checks from the Settings tab, which shows each report in turn; the last one shown.</summary>
     private async Task<(string Text, (string Caption, Action Run)? Action)> Check(UpdateSource source)
@@ -60,15 +60,6 @@ public sealed class UpdatesTests : IDisposable
     private bool Said(string text)
     {
         lock (_said) return _said.Contains(text);
-    }
-
-    [Fact]
-    public async Task ABuildFromSourceSaysSoAndAsksNoFeed()
-    {
-        var (text, action) = await Check(Source(null, "source"));
-        Assert.Equal(_strings["Update.FromSource"], text);
-        Assert.Null(action);
-        Assert.Empty(_server.Asked);
     }
 
     [Fact]

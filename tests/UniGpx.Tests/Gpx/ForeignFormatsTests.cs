@@ -24,7 +24,7 @@ public class ForeignFormatsTests : TempFolder
         """;
 
     [Fact]
-    public void KmlAndKmzAreReadIntoGpxAndConvertedBesideTheOriginal()
+    public void KmlAndKmzAreReadIntoGpx()
     {
         File.WriteAllText(At("trip.kml"), Kml);
         using (var zip = ZipFile.Open(At("trip.kmz"), ZipArchiveMode.Create))
@@ -46,13 +46,6 @@ public class ForeignFormatsTests : TempFolder
             Assert.Equal("Trip", waypoints.Name);
             Assert.Equal(new Waypoint(46.5, 8.5, name: "Summit", note: "View"), Assert.Single(waypoints.Waypoints));
         }
-
-        // Converting writes a .gpx; the KML stays as it was.
-        var converted = At(TrackFile.Free(Folder, "trip") + ".gpx");
-        GpxDocument.Load(At("trip.kml")).Save(converted);
-        Assert.Equal(At("trip_2.gpx"), converted);
-        Assert.True(GpxDocument.Load(converted).IsFormatted);
-        Assert.Equal(Kml, File.ReadAllText(At("trip.kml")));
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -16,10 +14,7 @@ public class RoutingTests
     [AvaloniaFact]
     public async Task ClicksMovesAndRemovalsAreRoutedAndNoAnswerLaysTheStraightLineSayingWhy()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Crash.LoopbackServer.FreePort();
         var server = new RouteServer(port);
         using var desk = new Desk($"[routing]\nserver = http://127.0.0.1:{port}/brouter\n");
         await desk.Start(desk.Track("Walk.gpx", Desk.Line(5)));

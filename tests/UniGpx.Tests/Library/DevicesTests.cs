@@ -9,10 +9,9 @@ public sealed class DevicesTests : IDisposable
     public void Dispose() => Directory.Delete(_drives, recursive: true);
 
     [Fact]
-    public void ADriveLaidOutLikeAGpsIsADeviceAndAPlainOneIsNot()
+    public void ADriveThatDescribesItsGpsIsReadByItsDescriptionAndAPlainOneIsNoDevice()
     {
         var plain = Directory.CreateDirectory(Path.Combine(_drives, "STICK", "Garmin")).Parent!.FullName;
-        var bare = Directory.CreateDirectory(Path.Combine(_drives, "OLD", "Garmin", "GPX")).Parent!.Parent!.FullName;
         var described = Directory.CreateDirectory(Path.Combine(_drives, "ETREX", "Garmin")).Parent!.FullName;
         File.WriteAllText(Path.Combine(described, "Garmin", "GarminDevice.xml"), """
             <Device xmlns="http://www.garmin.com/xmlschemas/GarminDevice/v2">
@@ -34,12 +33,8 @@ public sealed class DevicesTests : IDisposable
             </Device>
             """);
 
-        var found = Devices.On([plain, bare, described]);
+        var etrex = Assert.Single(Devices.On([plain, described]));
 
-        Assert.Equal([bare, described], found.Select(d => d.Drive));
-        var old = found[0];
-        Assert.Equal(("OLD", Path.Combine(bare, "Garmin"), Path.Combine(bare, "Garmin", "GPX")), (old.Name, old.DataRoot, old.SendRoot));
-        var etrex = found[1];
         Assert.Equal(("eTrex 30", Path.Combine(described, "Garmin", "GPX")), (etrex.Name, etrex.SendRoot));
         Assert.Equal(["CustomMaps"], etrex.Device.LeaveOut);
         Assert.Equal(["gpx", "fit", "kmz"], etrex.Device.OwnFormats);

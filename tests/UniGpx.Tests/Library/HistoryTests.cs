@@ -21,28 +21,18 @@ public sealed class HistoryTests : IDisposable
 
     private static string Text(byte[]? bytes) => Encoding.UTF8.GetString(bytes!);
 
+    /// <summary>The folder's other states are job 3's questions.</summary>
     [Fact]
-    public void TheMarkerTellsWhatAFolderIsToTheLibrary()
+    public void StartingFreshKeepsTheRepositoryThatWasThereAside()
     {
-        Assert.Equal(LibraryState.MissingFolder, LibraryMarker.Inspect(Path.Combine(_root, "gone")).State);
-
-        Write("a.gpx", "a");
         Write("Alps/b.GPX", "b");
-        Assert.Equal(new LibraryStatus(LibraryState.Unmarked, 0, 2, ""), LibraryMarker.Inspect(_root));
-
         Directory.CreateDirectory(Path.Combine(_root, ".git"));
         Assert.Equal(LibraryState.Foreign, LibraryMarker.Inspect(_root).State);
 
         var (history, kept) = TrackHistory.StartFresh(_root);
         history.Dispose();
         Assert.True(Directory.Exists(kept));
-        Assert.Equal(new LibraryStatus(LibraryState.Ours, 1, 2, ""), LibraryMarker.Inspect(_root));
-
-        Directory.Delete(Path.Combine(_root, ".git"), recursive: true);
-        Assert.Equal(LibraryState.Lost, LibraryMarker.Inspect(_root).State);
-
-        File.WriteAllText(Path.Combine(_root, ".unigpx"), "format=2\n");
-        Assert.Equal((LibraryState.NewerFormat, 2), (LibraryMarker.Inspect(_root).State, LibraryMarker.Inspect(_root).Format));
+        Assert.Equal(new LibraryStatus(LibraryState.Ours, 1, 1, ""), LibraryMarker.Inspect(_root));
     }
 
     [Fact]

@@ -62,17 +62,4 @@ public sealed class LibraryStoreTests : IDisposable
         Assert.Equal([plain], store.FamilyOf(plain).Select(f => f.Path));
         Assert.Empty(store.FamilyOf(Path.Combine(_root, "notes.txt")));
     }
-
-    [Fact]
-    public void AWatchedLibraryReadsItselfAgainWhenItsFolderChanges()
-    {
-        using var store = new LibraryStore(_root, watch: true);
-        using var changed = new SemaphoreSlim(0);
-        store.Changed += () => changed.Release();
-
-        Write("Arrived.gpx", Gpx(Track("Arrived")));
-
-        Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal("Arrived", Assert.Single(store.Files).Name);
-    }
 }

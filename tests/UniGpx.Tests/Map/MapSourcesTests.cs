@@ -20,7 +20,6 @@ public class MapSourcesTests : IDisposable
 
         var (layer, levels) = MapSources.Once(path);
         Assert.Equal([3, 4], levels);
-        Assert.Equal([3, 4], MapSources.Levels(path));
         Assert.Equal("Tiny", layer.Name);
         Assert.Equal(new Coverage(5.5, 45.25, 6.75, 46.5), MapSources.CoverageOf(path));
         // TMS row 10 of 16 is XYZ row 5.

@@ -9,15 +9,6 @@ public class SlopeTests
     private static readonly double[] Breakpoints = [2, 6, 10, 15, 25];
 
     [Fact]
-    public void ABandIsHowManyBreakpointsTheGradientHasReached()
-    {
-        Assert.Equal(0, SlopeTileSource.Band(1.9, Breakpoints));
-        Assert.Equal(1, SlopeTileSource.Band(2, Breakpoints));
-        Assert.Equal(3, SlopeTileSource.Band(12, Breakpoints));
-        Assert.Equal(5, SlopeTileSource.Band(80, Breakpoints));
-    }
-
-    [Fact]
     public void PercentIsTakenOnTheGridThenLaidOnTheTilesPixels()
     {
         // A plane rising 10 m a cell eastwards on 100 m cells, with a void in its middle.
@@ -59,5 +50,7 @@ public class SlopeTests
         Assert.Equal(256, image.Width);
         Assert.Equal(0, image.GetPixel(5, 0).Alpha);
         Assert.Equal(SlopeTileSource.Colours[3], image.GetPixel(5, 1));
+        // A band begins at its breakpoint.
+        Assert.Equal(1, SlopeTileSource.Band(2, Breakpoints));
     }
 }

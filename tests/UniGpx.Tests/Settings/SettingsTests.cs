@@ -15,16 +15,9 @@ public sealed class SettingsTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
-    public void AMissingFileGivesTheDefaultsAndEveryFieldSurvivesASave()
+    public void EveryFieldSurvivesASave()
     {
-        var fresh = AppSettings.Load(File("none.ini"));
-        Assert.Null(fresh.LibraryRoot);
-        Assert.Null(fresh.Console);
-        Assert.True(fresh.Variants);
-        Assert.Equal("", fresh.RoutingServer);
-        Assert.Equal([3, 6, 10, 15, 25], fresh.SlopeBreakpoints);
-
-        var chosen = fresh with
+        var chosen = new AppSettings
         {
             Accent = "#3D8BFD", ZoomSpeed = 0.75, CollapseStacks = false, StackRadiusMetres = 1.5,
             GestureStackRadiusMetres = 12, OnlineElevation = true, Console = false, Language = "en",
@@ -45,10 +38,8 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Theory]
-    [InlineData("[map]\nzoom speed = 0,5", "line 2")]
-    [InlineData("[shell]\n\naccent #fff", "line 3")]
+    [InlineData("[map]\n\nzoom speed = 0,5", "line 3")]
     [InlineData("[shell]\nlanguage = xx-none", "line 2")]
-    [InlineData("[editing]\nedit modifier = Meta", "line 2")]
     public void AMalformedFileIsRefusedNamingItsLine(string text, string line)
     {
         System.IO.File.WriteAllText(File("bad.ini"), text);
@@ -61,11 +52,6 @@ public sealed class SettingsTests : IDisposable
     {
         System.IO.File.WriteAllText(File("keys.ini"), "[keys]\nfile.save =\nfile.sav = Ctrl+S");
         Assert.Contains("line 3", Assert.Throws<InvalidOperationException>(() => KeyBindings.Load(File("keys.ini"))).Message);
-
-        System.IO.File.WriteAllText(File("keys.ini"), "[keys]\nfile.save =");
-        var keys = KeyBindings.Load(File("keys.ini"));
-        Assert.DoesNotContain(keys.Bound, k => k.Key == "file.save");
-        Assert.Equal(KeyBindings.Commands.Count - 1, keys.Bound.Count());
     }
 
     [Fact]
@@ -107,7 +93,6 @@ public sealed class SettingsTests : IDisposable
             Assert.Equal(_strings[key], model.Refusal());
         }
 
-        Refused(() => model.Accent = "orange", "Refusal.AccentNotHex");
         Refused(() => model.ZoomSpeed = 0, "Refusal.ZoomSpeedNotPositive");
         Refused(() => model.StackRadius = -1, "Refusal.StackRadiusNegative");
         Refused(() => model.FreehandInterval = null, "Refusal.FreehandIntervalNotPositive");

@@ -42,28 +42,19 @@ public class QuestionsTests
         Assert.Equal(2, log.Count);
     }
 
-    [Fact]
-    public void OfferWhenFreeWaitsForThePromptedQuestionToClose()
+    [Theory]
+    [InlineData(false, "later")]
+    [InlineData(true, null)]
+    public void OfferWhenFreeWaitsForThePromptedQuestionToCloseAndDropsAnOfferWhoseSubjectClosed(bool closed, string? shown)
     {
         var questions = new Questions(_ => { });
         questions.Ask("busy?", ("Ok", () => { }));
-        questions.OfferWhenFree("later", work => work(), () => false, ("Take", () => { }));
+        questions.OfferWhenFree("later", work => work(), () => closed, ("Take", () => { }));
         Assert.Equal("busy?", questions.Text);
 
         questions.Answer(0);
 
-        Assert.Equal("later", questions.Text);
-        Assert.True(questions.IsOffer);
+        Assert.Equal(shown, questions.Text);
         Assert.False(questions.Asking);
-    }
-
-    [Fact]
-    public void OfferWhenFreeDropsAnOfferWhoseSubjectClosed()
-    {
-        var questions = new Questions(_ => { });
-        questions.Ask("busy?", ("Ok", () => { }));
-        questions.OfferWhenFree("later", work => work(), () => true, ("Take", () => { }));
-        questions.Answer(0);
-        Assert.Null(questions.Text);
     }
 }

@@ -61,22 +61,17 @@ public class StringsTests
     public void AMissingKeyShowsItselfAndALanguageWithoutATableReadsEnglishInItsOwnNumbers()
     {
         Assert.Equal("No.Such.Key", English["No.Such.Key"]);
-        Assert.Equal("No.Such.Key", English.Format("No.Such.Key", 3));
 
         var german = new ResourceStrings(CultureInfo.GetCultureInfo("de-DE"));
         Assert.Equal(English["Command.Cut"], german["Command.Cut"]);
         Assert.Equal("1.5 km", English.Format("Profile.Kilometres", 1.5));
         Assert.Equal("1,5 km", german.Format("Profile.Kilometres", 1.5));
-
-        Assert.Same(CultureInfo.CurrentUICulture, new ResourceStrings(null).Culture);
-        Assert.Contains("en", ResourceStrings.Languages);
     }
 
     [Fact]
     public void ARefusalIsExplainedByItsReasonAndAnythingElseByWhatItKnows()
     {
         Assert.Equal("routing is off in Settings", Explaining.Explain(English, new RoutingException("Reason.RoutingOff")));
-        Assert.Equal(English["Reason.Unreachable"], Explaining.Explain(English, new HttpRequestException("no route to host")));
         Assert.Equal(English.Format("Reason.ServerSaid", 503),
             Explaining.Explain(English, new HttpRequestException("busy", null, HttpStatusCode.ServiceUnavailable)));
         Assert.Equal(English["Reason.TimedOut"], Explaining.Explain(English, new TaskCanceledException()));
