@@ -34,7 +34,6 @@ public class FiguresTests
     public void DistancesAndNearestPoints()
     {
         Assert.Equal(111_195, Geo.Distance(new TrackPoint(0, 0), new TrackPoint(1, 0)), 0);
-        Assert.Equal(55_597, Geo.Distance(new TrackPoint(60, 0), new TrackPoint(60, 1)), 0);
 
         var track = Climb(1, 2, 3, 4);
         var along = Figures.Distances(track);

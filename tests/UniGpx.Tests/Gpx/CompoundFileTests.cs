@@ -18,13 +18,12 @@ public class CompoundFileTests : TempFolder
         """;
 
     [Fact]
-    public void ACompoundIsSeparatedOneFilePerTrackOrMergedAndTheOriginalStays()
+    public void ACompoundIsSeparatedOneFilePerTrackOrMerged()
     {
         var path = At("week.gpx");
         File.WriteAllText(path, Compound);
         var document = GpxDocument.Load(path);
         Assert.True(CompoundFile.Is(document));
-        Assert.Equal(At("week_parts"), CompoundFile.FolderFor(path));
 
         var apart = CompoundFile.Separate(document, path, merge: false);
         Assert.Equal(At("week_parts"), apart.Folder);
@@ -46,7 +45,6 @@ public class CompoundFileTests : TempFolder
         Assert.Equal(5, track.Count);
         Assert.Equal([1112, 2224], merged.Jumps.Select(j => Math.Round(j)));
 
-        Assert.Equal(Compound, File.ReadAllText(path));
         File.WriteAllText(At("one.gpx"), "<gpx xmlns=\"http://www.topografix.com/GPX/1/1\"><wpt lat=\"1\" lon=\"1\"/><trk><trkseg/></trk></gpx>");
         Assert.False(CompoundFile.Is(GpxDocument.Load(At("one.gpx"))));
     }

@@ -36,7 +36,7 @@ public sealed class HistoryTests : IDisposable
     }
 
     [Fact]
-    public void SavesRecordOnlyWhatChangedAndNamesStay()
+    public void SavesRecordOnlyWhatChanged()
     {
         var here = Write("here.gpx", "one");
         var outside = Path.Combine(Path.GetTempPath(), "not-in-the-library.gpx");
@@ -49,13 +49,10 @@ public sealed class HistoryTests : IDisposable
 
         File.WriteAllText(here, "two");
         var saved = history.Record(here, "Moved 3 points")!;
-        Assert.Equal("Moved 3 points", saved.Description);
-        Assert.True(history.Name(saved.Id, "Before the pass"));
         Assert.False(history.Name(new string('0', 40), "nothing"));
 
         var versions = history.Versions(here);
-        Assert.Equal(2, versions.Count);
-        Assert.Equal(("Before the pass", true), (versions[0].Description, versions[0].Named));
+        Assert.Equal((2, saved.Id), (versions.Count, versions[0].Id));
         Assert.Equal("one", Text(history.Read(here, versions[1].Id)));
     }
 

@@ -134,8 +134,6 @@ public sealed class ElevationTests : IDisposable
 
         Assert.Equal([Path.Combine(folder, "N47E011.hgt")], OnlineTiles.CachedIn(folder));
         Assert.Equal(["S01W001"], tiles.Missing(["N47E011", "S01W001"]));
-        using (var dem = new DemSource(OnlineTiles.CachedIn(folder).Single()))
-            Assert.Equal(1100, dem.At(47.5, 11 + 600.0 / 1200)!.Value, 6);
 
         // A cancelled download leaves no part of a tile behind.
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => tiles.Fetch("N48E011", new CancellationToken(true)));

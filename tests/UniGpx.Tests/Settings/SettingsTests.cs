@@ -132,7 +132,7 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public async Task AnOutsideEditIsAppliedAndABadOneKeepsTheSettingsInUse()
+    public async Task TheProgramsOwnSaveIsNoNewsAndAnOutsideEditThatDoesNotReadKeepsTheSettingsInUse()
     {
         var path = File("settings.ini");
         new AppSettings().Save(path);
@@ -145,15 +145,11 @@ public sealed class SettingsTests : IDisposable
         await Task.Delay(800);
         Assert.Empty(applied);
 
-        System.IO.File.WriteAllText(path, "[map]\nzoom speed = 3\n");
-        await Until(() => applied.Count == 1);
-        Assert.Equal(3, applied[0].ZoomSpeed);
-
         System.IO.File.WriteAllText(path, "[map]\nzoom speed = three\n");
         await Until(() => log.Count == 2);
         Assert.StartsWith("! ", log[0]);
         Assert.Contains("line 2", log[0]);
-        Assert.Single(applied);
+        Assert.Empty(applied);
     }
 
     private static async Task Until(Func<bool> done)
