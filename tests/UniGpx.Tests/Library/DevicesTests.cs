@@ -2,17 +2,13 @@ using GpxTool.Providers.Library;
 
 namespace GpxTool.Tests.Library;
 
-public sealed class DevicesTests : IDisposable
+public sealed class DevicesTests : TempFolder
 {
-    private readonly string _drives = Directory.CreateTempSubdirectory("unigpx-drives-").FullName;
-
-    public void Dispose() => Directory.Delete(_drives, recursive: true);
-
     [Fact]
     public void ADriveThatDescribesItsGpsIsReadByItsDescriptionAndAPlainOneIsNoDevice()
     {
-        var plain = Directory.CreateDirectory(Path.Combine(_drives, "STICK", "Garmin")).Parent!.FullName;
-        var described = Directory.CreateDirectory(Path.Combine(_drives, "ETREX", "Garmin")).Parent!.FullName;
+        var plain = Directory.CreateDirectory(Path.Combine(Folder, "STICK", "Garmin")).Parent!.FullName;
+        var described = Directory.CreateDirectory(Path.Combine(Folder, "ETREX", "Garmin")).Parent!.FullName;
         File.WriteAllText(Path.Combine(described, "Garmin", "GarminDevice.xml"), """
             <Device xmlns="http://www.garmin.com/xmlschemas/GarminDevice/v2">
               <Model><Description>eTrex 30</Description></Model>

@@ -5,20 +5,8 @@ using GpxTool.Providers.Library;
 namespace GpxTool.Tests.Library;
 
 /// <summary>The library's history on a temporary library: what is recorded, what is not, and what comes back.</summary>
-public sealed class HistoryTests : IDisposable
+public sealed class HistoryTests : TempFolder
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("unigpx-history-").FullName;
-
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
-    private string Write(string relative, string text)
-    {
-        var path = Path.Combine(_root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     private static string Text(byte[]? bytes) => Encoding.UTF8.GetString(bytes!);
 
     /// <summary>The folder's other states are job 3's questions.</summary>
@@ -26,13 +14,13 @@ public sealed class HistoryTests : IDisposable
     public void StartingFreshKeepsTheRepositoryThatWasThereAside()
     {
         Write("Alps/b.GPX", "b");
-        Directory.CreateDirectory(Path.Combine(_root, ".git"));
-        Assert.Equal(LibraryState.Foreign, LibraryMarker.Inspect(_root).State);
+        Directory.CreateDirectory(Path.Combine(Folder, ".git"));
+        Assert.Equal(LibraryState.Foreign, LibraryMarker.Inspect(Folder).State);
 
-        var (history, kept) = TrackHistory.StartFresh(_root);
+        var (history, kept) = TrackHistory.StartFresh(Folder);
         history.Dispose();
         Assert.True(Directory.Exists(kept));
-        Assert.Equal(new LibraryStatus(LibraryState.Ours, 1, 1, ""), LibraryMarker.Inspect(_root));
+        Assert.Equal(new LibraryStatus(LibraryState.Ours, 1, 1, ""), LibraryMarker.Inspect(Folder));
     }
 
     [Fact]
@@ -40,7 +28,7 @@ public sealed class HistoryTests : IDisposable
     {
         var here = Write("here.gpx", "one");
         var outside = Path.Combine(Path.GetTempPath(), "not-in-the-library.gpx");
-        using var history = TrackHistory.OpenOrCreate(_root);
+        using var history = TrackHistory.OpenOrCreate(Folder);
 
         Assert.Equal([here], history.RecordArrivals());
         Assert.Empty(history.RecordArrivals());
@@ -61,13 +49,13 @@ public sealed class HistoryTests : IDisposable
     {
         var path = Write("edit.gpx", "saved");
         // A run that records while editing, and crashes: it is never disposed.
-        var first = TrackHistory.OpenOrCreate(_root);
+        var first = TrackHistory.OpenOrCreate(Folder);
         first.RecordArrivals();
         Assert.Null(first.RecordUnsaved(path, Encoding.UTF8.GetBytes("saved"), "Nothing"));
         Assert.NotNull(first.RecordUnsaved(path, Encoding.UTF8.GetBytes("edited"), "Deleted 2 points"));
         Assert.Empty(first.Unsaved()); // its own work is not offered back to it
 
-        var crashed = TrackHistory.OpenOrCreate(_root);
+        var crashed = TrackHistory.OpenOrCreate(Folder);
         var left = Assert.Single(crashed.Unsaved());
         Assert.Equal((path, "Deleted 2 points", true), (left.Path, left.Version.Description, left.Version.Unsaved));
         Assert.Equal("edited", Text(crashed.Read(path, left.Version.Id)));
@@ -82,7 +70,7 @@ public sealed class HistoryTests : IDisposable
         // A run that ends sets its own unsaved work aside.
         crashed.RecordUnsaved(path, Encoding.UTF8.GetBytes("again"), "Trimmed");
         crashed.Dispose();
-        using var next = TrackHistory.OpenOrCreate(_root);
+        using var next = TrackHistory.OpenOrCreate(Folder);
         Assert.Empty(next.Unsaved());
     }
 
@@ -90,16 +78,16 @@ public sealed class HistoryTests : IDisposable
     public void ATimelineFollowsItsFileThroughRenames()
     {
         var first = Write("Alps/first.gpx", "v1");
-        using var history = TrackHistory.OpenOrCreate(_root);
+        using var history = TrackHistory.OpenOrCreate(Folder);
         history.RecordArrivals();
         File.WriteAllText(first, "v2");
         history.Record(first, "Edited");
 
-        var moved = Path.Combine(_root, "Pyrenees", "second.gpx");
+        var moved = Path.Combine(Folder, "Pyrenees", "second.gpx");
         Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
         File.Move(first, moved);
         Assert.NotNull(history.RecordRename(first, moved));
-        Assert.Null(history.RecordRename(Path.Combine(_root, "never.gpx"), moved));
+        Assert.Null(history.RecordRename(Path.Combine(Folder, "never.gpx"), moved));
 
         // A new file under the old name starts a timeline of its own.
         Write("Alps/first.gpx", "other");

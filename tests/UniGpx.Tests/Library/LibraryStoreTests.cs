@@ -3,25 +3,13 @@ using GpxTool.Providers.Library;
 namespace GpxTool.Tests.Library;
 
 /// <summary>What a library folder the test lays out reads as: kinds, folders, families.</summary>
-public sealed class LibraryStoreTests : IDisposable
+public sealed class LibraryStoreTests : TempFolder
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("unigpx-library-").FullName;
-
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
     private static string Gpx(string body) =>
         $"""<gpx xmlns="http://www.topografix.com/GPX/1/1" xmlns:ug="urn:unigpx:gpx:1" version="1.1" creator="test">{body}</gpx>""";
 
     private static string Track(string name, bool variant = false) =>
         $"""<trk><name>{name}</name>{(variant ? "<extensions><ug:variantOf/></extensions>" : "")}<trkseg><trkpt lat="45" lon="6"><ele>1000</ele></trkpt><trkpt lat="45.01" lon="6"><ele>1100</ele></trkpt></trkseg></trk>""";
-
-    private string Write(string relative, string text)
-    {
-        var path = Path.Combine(_root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
 
     [Fact]
     public void AFolderReadsAsKindsFoldersAndFamilies()
@@ -37,9 +25,9 @@ public sealed class LibraryStoreTests : IDisposable
         Write("notes.txt", "not the library's");
         Write(".git/kept.gpx", Gpx(Track("hidden")));
         Write("Device/Maps/map.gpx", Gpx(Track("left out")));
-        Directory.CreateDirectory(Path.Combine(_root, "Empty"));
+        Directory.CreateDirectory(Path.Combine(Folder, "Empty"));
 
-        using var store = new LibraryStore(_root, watch: false, leaveOut: [Path.Combine("Device", "Maps")]);
+        using var store = new LibraryStore(Folder, watch: false, leaveOut: [Path.Combine("Device", "Maps")]);
 
         Assert.Equal(["Alps", "Device", "Empty"], store.Folders);
         Assert.Equal(
@@ -60,6 +48,6 @@ public sealed class LibraryStoreTests : IDisposable
         Assert.Equal([spine, variant], store.FamilyOf(variant).Select(f => f.Path));
         Assert.Equal([beside], store.FamilyOf(beside).Select(f => f.Path));
         Assert.Equal([plain], store.FamilyOf(plain).Select(f => f.Path));
-        Assert.Empty(store.FamilyOf(Path.Combine(_root, "notes.txt")));
+        Assert.Empty(store.FamilyOf(Path.Combine(Folder, "notes.txt")));
     }
 }

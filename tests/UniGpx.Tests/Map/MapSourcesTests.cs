@@ -3,16 +3,12 @@ using Microsoft.Data.Sqlite;
 
 namespace GpxTool.Tests.Map;
 
-public class MapSourcesTests : IDisposable
+public class MapSourcesTests : TempFolder
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("unigpx-map-").FullName;
-
-    public void Dispose() => Directory.Delete(_folder, true);
-
     [Fact]
     public void AnAtlasGivesItsLevelsCoverageAndTilesWithTheRowFlipped()
     {
-        var path = Path.Combine(_folder, "tiny.mbtiles");
+        var path = Path.Combine(Folder, "tiny.mbtiles");
         Sql(path, "CREATE TABLE metadata (name TEXT, value TEXT)",
             "CREATE TABLE tiles (zoom_level INTEGER, tile_column INTEGER, tile_row INTEGER, tile_data BLOB)",
             "INSERT INTO metadata VALUES ('name', 'Tiny'), ('bounds', '5.5,45.25,6.75,46.5')",
@@ -35,7 +31,7 @@ public class MapSourcesTests : IDisposable
         Assert.Equal(55.78, covered.North, 2);
 
         // A path that is no atlas is refused, and not made into an empty one.
-        var missing = Path.Combine(_folder, "missing.mbtiles");
+        var missing = Path.Combine(Folder, "missing.mbtiles");
         Assert.ThrowsAny<Exception>(() => MapSources.Levels(missing));
         Assert.False(File.Exists(missing));
     }
@@ -43,11 +39,11 @@ public class MapSourcesTests : IDisposable
     [Fact]
     public void OnlineTilesAlreadyCachedAreServedFromTheCache()
     {
-        var cached = Path.Combine(_folder, "OpenStreetMap", "3", "4", "2.png");
+        var cached = Path.Combine(Folder, "OpenStreetMap", "3", "4", "2.png");
         Directory.CreateDirectory(Path.GetDirectoryName(cached)!);
         File.WriteAllBytes(cached, [7, 8, 9]);
 
-        var layer = MapSources.OpenStreetMap("UniGpx tests", _folder);
+        var layer = MapSources.OpenStreetMap("UniGpx tests", Folder);
 
         Assert.Equal([7, 8, 9], layer.Source.Tile(3, 4, 2));
     }

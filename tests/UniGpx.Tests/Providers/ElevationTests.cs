@@ -5,13 +5,9 @@ using GpxTool.Providers.Elevation;
 
 namespace GpxTool.Tests.Providers;
 
-public sealed class ElevationTests : IDisposable
+public sealed class ElevationTests : TempFolder
 {
     private const int Size = 1201;
-
-    private readonly string _folder = Directory.CreateTempSubdirectory("unigpx-dem-").FullName;
-
-    public void Dispose() => Directory.Delete(_folder, true);
 
     /// <summary>A 3" SRTM tile rising a metre a sample eastwards from <paramref name="floor"/>,
     /// void at its north-west corner.</summary>
@@ -25,7 +21,7 @@ public sealed class ElevationTests : IDisposable
 
     private string Write(string name, byte[] bytes)
     {
-        var path = Path.Combine(_folder, name);
+        var path = Path.Combine(Folder, name);
         File.WriteAllBytes(path, bytes);
         return path;
     }
@@ -36,7 +32,7 @@ public sealed class ElevationTests : IDisposable
     {
         var hgt = Write("N47E011.hgt", Tile(1000));
         Write("N47E012.hgt", Tile(1000 + Size - 1));
-        var vrt = Path.Combine(_folder, "both.vrt");
+        var vrt = Path.Combine(Folder, "both.vrt");
         File.WriteAllText(vrt, $"""
             <VRTDataset rasterXSize="{2 * Size - 1}" rasterYSize="{Size}">
               <VRTRasterBand dataType="Int16" band="1">
@@ -116,7 +112,7 @@ public sealed class ElevationTests : IDisposable
         Assert.Equal(["N47E011", "S01W001", "S34E151"],
             OnlineTiles.Under([(47.5, 11.2), (47.9, 11.8), (-0.5, -0.5), (-33.9, 151.2)]));
 
-        var folder = Path.Combine(_folder, "skadi");
+        var folder = Path.Combine(Folder, "skadi");
         var asked = new List<string>();
         var tiles = new OnlineTiles(folder, (name, cancel) =>
         {

@@ -5,14 +5,9 @@ using GpxTool.Shell.ViewModels;
 
 namespace GpxTool.Tests.Settings;
 
-public sealed class SettingsTests : IDisposable
+public sealed class SettingsTests : TempFolder
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("unigpx-settings-").FullName;
     private readonly IStrings _strings = new ResourceStrings(CultureInfo.InvariantCulture);
-
-    private string File(string name) => Path.Combine(_folder, name);
-
-    public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
     public void EveryFieldSurvivesASave()
@@ -28,8 +23,8 @@ public sealed class SettingsTests : IDisposable
             TileCacheFolder = "/cache", SlopeBreakpoints = [5, 12.5], ClimbThresholdMetres = 8,
             Variants = false, EditModifier = EditModifier.Alt,
         };
-        chosen.Save(File("settings.ini"));
-        var read = AppSettings.Load(File("settings.ini"));
+        chosen.Save(At("settings.ini"));
+        var read = AppSettings.Load(At("settings.ini"));
 
         Assert.Equal(chosen, read with { MapSources = chosen.MapSources, DemSources = chosen.DemSources, SlopeBreakpoints = chosen.SlopeBreakpoints });
         Assert.Equal(chosen.MapSources, read.MapSources);
@@ -42,22 +37,22 @@ public sealed class SettingsTests : IDisposable
     [InlineData("[shell]\nlanguage = xx-none", "line 2")]
     public void AMalformedFileIsRefusedNamingItsLine(string text, string line)
     {
-        System.IO.File.WriteAllText(File("bad.ini"), text);
-        var refusal = Assert.Throws<InvalidOperationException>(() => AppSettings.Load(File("bad.ini")));
+        System.IO.File.WriteAllText(At("bad.ini"), text);
+        var refusal = Assert.Throws<InvalidOperationException>(() => AppSettings.Load(At("bad.ini")));
         Assert.Contains(line, refusal.Message);
     }
 
     [Fact]
     public void TheKeyboardMapRefusesACommandItDoesNotHave()
     {
-        System.IO.File.WriteAllText(File("keys.ini"), "[keys]\nfile.save =\nfile.sav = Ctrl+S");
-        Assert.Contains("line 3", Assert.Throws<InvalidOperationException>(() => KeyBindings.Load(File("keys.ini"))).Message);
+        System.IO.File.WriteAllText(At("keys.ini"), "[keys]\nfile.save =\nfile.sav = Ctrl+S");
+        Assert.Contains("line 3", Assert.Throws<InvalidOperationException>(() => KeyBindings.Load(At("keys.ini"))).Message);
     }
 
     [Fact]
     public void TheWindowsStateSurvivesASave()
     {
-        var first = ShellState.Load(File("none.state.ini"));
+        var first = ShellState.Load(At("none.state.ini"));
         Assert.Empty(first.Tracks);
         Assert.Null(first.MapX);
 
@@ -70,8 +65,8 @@ public sealed class SettingsTests : IDisposable
             WaypointFiles = [new("/lib/huts.gpx", true, true)],
             DefaultWaypointFile = "/lib/huts.gpx",
         };
-        left.Save(File("settings.state.ini"));
-        var read = ShellState.Load(File("settings.state.ini"));
+        left.Save(At("settings.state.ini"));
+        var read = ShellState.Load(At("settings.state.ini"));
 
         Assert.Equal(left, read with { Tracks = left.Tracks, Layers = left.Layers, WaypointFiles = left.WaypointFiles });
         Assert.Equal(left.Tracks, read.Tracks);
@@ -100,14 +95,14 @@ public sealed class SettingsTests : IDisposable
         Refused(() => model.RoutingServer = "nas:17777/brouter", "Refusal.RoutingServerNotAnAddress");
         Refused(() => model.RoutingProfile = " ", "Refusal.RoutingProfileEmpty");
         Refused(() => model.SnapDistance = 0, "Refusal.SnapDistanceNotPositive");
-        Assert.Throws<InvalidOperationException>(() => model.Write(File("settings.ini")));
-        Assert.False(System.IO.File.Exists(File("settings.ini")));
+        Assert.Throws<InvalidOperationException>(() => model.Write(At("settings.ini")));
+        Assert.False(System.IO.File.Exists(At("settings.ini")));
     }
 
     [Fact]
     public void WritingThePanelKeepsWhatItHasNoControlFor()
     {
-        var path = File("settings.ini");
+        var path = At("settings.ini");
         var before = new AppSettings
         {
             LibraryRoot = "/home/me/tracks", TileCacheFolder = "/cache", Variants = false,
@@ -134,7 +129,7 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public async Task TheProgramsOwnSaveIsNoNewsAndAnOutsideEditThatDoesNotReadKeepsTheSettingsInUse()
     {
-        var path = File("settings.ini");
+        var path = At("settings.ini");
         new AppSettings().Save(path);
         var applied = new List<AppSettings>();
         var log = new List<string>();
