@@ -42,11 +42,7 @@ public class DevicesTests
         var send = Assert.Single(desk.Parts.Commands.SendRows);
         Assert.Null(send.Refusal);
         send.Command.Execute(null);
-        for (var waited = 0; !desk.Log.Any(l => l.Contains("sent 1 file to ETREX")) && waited < 100; waited++)
-        {
-            await Task.Delay(50);
-            Desk.Settle();
-        }
+        await Desk.Until(() => desk.Log.Any(l => l.Contains("sent 1 file to ETREX")));
         Assert.True(File.Exists(Path.Combine(gpx, "Trips", "Day.gpx")));
         Assert.Contains("Trips", Child(desk.Shell.Devices[0], "GPX").Children.Select(n => n.Name));
 

@@ -84,11 +84,7 @@ public class ElevationTests
     private static async Task Resolve(Desk desk)
     {
         Click(desk, "ToolResolveElevation");
-        for (var i = 0; i < 200 && desk.Shell.Resolving is null && desk.Shell.FetchingElevation?.Cancel is not null; i++)
-        {
-            await Task.Delay(10);
-            Desk.Settle();
-        }
+        await Desk.Until(() => desk.Shell.Resolving is not null || desk.Shell.FetchingElevation?.Cancel is null);
     }
 
     private static void Click(Desk desk, string name)

@@ -14,11 +14,7 @@ public class HistoryTests
     /// <summary>The tab's rows once at least <paramref name="count"/> of them have been read off the history.</summary>
     private static async Task<IReadOnlyList<VersionRow>> Versions(Desk desk, int count)
     {
-        for (var wait = 0; desk.Shell.Versions.Count < count && wait < 200; wait++)
-        {
-            await Task.Delay(20);
-            Desk.Settle();
-        }
+        await Desk.Until(() => desk.Shell.Versions.Count >= count);
         return desk.Shell.Versions;
     }
 

@@ -63,11 +63,7 @@ public class SettingsTests
 
         // An edit made outside, once the file has settled.
         File.WriteAllText(desk.SettingsPath, written.Replace("accent = #3D8BFD", "accent = #2EA043"));
-        for (var waited = 0; waited < 10_000 && desk.Shell.Settings.Accent != "#2EA043"; waited += 50)
-        {
-            await Task.Delay(50);
-            Desk.Settle();
-        }
+        await Desk.Until(() => desk.Shell.Settings.Accent == "#2EA043");
         Assert.Equal("#2EA043", desk.Shell.Settings.Accent);
         Assert.Equal(desk.Library, desk.Shell.Settings.LibraryRoot);
     }
