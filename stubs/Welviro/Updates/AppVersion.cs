@@ -29,12 +29,11 @@ public static class AppVersion
         DateOnly.TryParseExact(Metadata(assembly, "Built"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) ? day : null;
 
     /// <summary>
-    /// Orders versions: the numbers first, part by part; at equal numbers a release comes after
-    /// its pre-releases, which are ordered by their own parts. No version is older than any.
+    /// Orders versions, for the feed's builds: the numbers first, part by part; at equal numbers a
+    /// release comes after its pre-releases, which are ordered by their own parts.
     /// </summary>
-    public static int Compare(string? a, string? b)
+    internal static int Compare(string a, string b)
     {
-        if (a is null || b is null) return (a is null ? 0 : 1) - (b is null ? 0 : 1);
         var (coreA, preA) = Split(a);
         var (coreB, preB) = Split(b);
         var order = Parts(coreA, coreB);
