@@ -63,7 +63,7 @@ public sealed class CrashOfferTests : IDisposable
         await Answer(questions, shell, _strings["Answer.Send"]);
 
         Assert.Equal(_strings["Status.ReportSent"], shell.Status);
-        var sent = Assert.Single(_relay.Asked).Body;
+        var sent = Assert.Single(_relay.Posted);
         Assert.Contains("the map fell over", sent);
         var lines = sent.Split(Environment.NewLine);
         Assert.Equal(["line 51", "line 150"], [lines.First(l => l.StartsWith("line ")), lines.Last(l => l.StartsWith("line "))]);

@@ -20,8 +20,8 @@ internal sealed class LoopbackServer : IDisposable
 
     public Uri Address { get; }
 
-    /// <summary>What it was asked, in order: the method, the path and the body.</summary>
-    public List<(string Method, string Path, string Body)> Asked { get; } = [];
+    /// <summary>The body of each request it was asked, in order.</summary>
+    public List<string> Posted { get; } = [];
 
     /// <summary>A port nothing listens on now, for an address that refuses.</summary>
     public static int FreePort()
@@ -42,7 +42,7 @@ internal sealed class LoopbackServer : IDisposable
             catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { return; }
             var path = context.Request.Url!.AbsolutePath;
             var posted = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-            lock (Asked) Asked.Add((context.Request.HttpMethod, path, posted));
+            lock (Posted) Posted.Add(posted);
             var (status, body) = _answers.GetValueOrDefault(path, (404, []));
             context.Response.StatusCode = status;
             await context.Response.OutputStream.WriteAsync(body);
