@@ -72,10 +72,10 @@ public sealed class TrackHistory : IDisposable
 
     /// <summary>
     /// Records the file as it is on disk - nothing when the latest version already holds it.
-    /// Its unsaved versions, saved now or overtaken, are set aside first. A file outside the
-    /// library is not the history's.
+    /// Its unsaved versions, saved now or overtaken, are set aside first. An important version
+    /// is named with its description. A file outside the library is not the history's.
     /// </summary>
-    public TrackVersion? Record(string path, string description)
+    public TrackVersion? Record(string path, string description, bool important)
     {
         lock (_gate)
         {
@@ -89,12 +89,13 @@ public sealed class TrackHistory : IDisposable
             Advance(commit);
             _repository.Index.Add(blob, name, Mode.NonExecutableFile);
             _repository.Index.Write();
+            if (important) Note(commit.Id, description);
             return Version(commit, moved: false, unsaved: false);
         }
     }
 
     /// <summary>Records a file just laid out, so the edit after it shows only what was edited.</summary>
-    public TrackVersion? RecordFormatted(string path) => Record(path, "Laid out");
+    public TrackVersion? RecordFormatted(string path) => Record(path, "Laid out", important: false);
 
     /// <summary>
     /// Records what a file holds while it is being edited, without it being written: a version

@@ -350,7 +350,7 @@ public sealed class EditingSession
         var description = strings.Format("Version.Separated", name);
         foreach (var piece in separated.Tracks.Append(separated.Waypoints).OfType<string>())
         {
-            try { History?.Record(piece, description); }
+            try { History?.Record(piece, description, important: false); }
             catch (Exception ex) { log($"! recording {System.IO.Path.GetFileName(piece)}: {ex.Message}"); }
         }
 
@@ -397,7 +397,7 @@ public sealed class EditingSession
         file.Document.Save(path);
         file.Path = path;
         file.LaidOut = true;
-        var entry = History?.Record(path, strings.Format("Version.Converted", name));
+        var entry = History?.Record(path, strings.Format("Version.Converted", name), important: false);
 
         log($"converted {name} to {System.IO.Path.GetFileName(path)}" +
             (entry is null ? " (not recorded - this library keeps no history)." : ", and recorded it."));
@@ -639,7 +639,8 @@ public sealed class EditingSession
                 // The version is named for the edits made to this file since its last save.
                 //
                 var description = Describe(file);
-                var entry = History?.Record(file.Path, description.Length > 0 ? description : "Saved");
+                var entry = History?.Record(file.Path, description.Length > 0 ? description : "Saved",
+                                           important: false);
                 log($"saved {System.IO.Path.GetFileName(file.Path)}" +
                     (entry is not null ? $", as: {entry.Description}"
                      : History is null ? " (not recorded - this library keeps no history)."

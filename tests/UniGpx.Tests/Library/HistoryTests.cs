@@ -32,11 +32,11 @@ public sealed class HistoryTests : TempFolder
 
         Assert.Equal([here], history.RecordArrivals());
         Assert.Empty(history.RecordArrivals());
-        Assert.Null(history.Record(here, "Saved"));
-        Assert.Null(history.Record(outside, "Saved"));
+        Assert.Null(history.Record(here, "Saved", important: false));
+        Assert.Null(history.Record(outside, "Saved", important: false));
 
         File.WriteAllText(here, "two");
-        var saved = history.Record(here, "Moved 3 points")!;
+        var saved = history.Record(here, "Moved 3 points", important: false)!;
         Assert.False(history.Name(new string('0', 40), "nothing"));
 
         var versions = history.Versions(here);
@@ -81,7 +81,7 @@ public sealed class HistoryTests : TempFolder
         using var history = TrackHistory.OpenOrCreate(Folder);
         history.RecordArrivals();
         File.WriteAllText(first, "v2");
-        history.Record(first, "Edited");
+        history.Record(first, "Edited", important: false);
 
         var moved = Path.Combine(Folder, "Pyrenees", "second.gpx");
         Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
