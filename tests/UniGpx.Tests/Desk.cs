@@ -77,8 +77,13 @@ public sealed class Desk : IDisposable
         return Window;
     }
 
-    /// <summary>Runs what the window queued on its thread.</summary>
-    public static void Settle() => Dispatcher.UIThread.RunJobs();
+    /// <summary>Runs what the window queued on its thread, and renders it: the pointer's hit tests read the rendered scene.</summary>
+    public static void Settle()
+    {
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+    }
 
     /// <summary>Runs the window's queue until <paramref name="done"/> holds - what a watcher's thread posts comes late - and says whether it did within ten seconds.</summary>
     public static async Task<bool> Until(Func<bool> done)
