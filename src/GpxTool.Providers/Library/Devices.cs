@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using GpxTool.Shell;
 
 namespace GpxTool.Providers.Library;
 
@@ -60,7 +61,7 @@ public static class Devices
         var leaveOut = files.Where(f => f.Way == "InputToUnit")
             .Select(f => Path.GetRelativePath(data, Path.GetFullPath(Path.Combine(drive, f.Where!))))
             .Where(l => !l.StartsWith("..") && !Path.IsPathRooted(l)
-                && !Path.GetFullPath(Path.Combine(data, l)).Equals(send, StringComparison.OrdinalIgnoreCase))
+                && !Paths.Same(Path.Combine(data, l), send))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var model = Child(root, "Model", "Description");
         return new(drive, string.IsNullOrEmpty(model) ? name : model, data, send,
