@@ -119,12 +119,16 @@ public sealed class EditingSession
         Moving?.Invoke();
     }
 
-    public void Reset()
+    /// <param name="historyOnly">Keep what the next save still owes the open files: the emptied files and the edits' words.</param>
+    public void Reset(bool historyOnly = false)
     {
         Bump();
         _touched.Clear();
-        Emptied.Clear();
-        _sinceSave.Clear();
+        if (!historyOnly)
+        {
+            Emptied.Clear();
+            _sinceSave.Clear();
+        }
         _edits = new EditHistory();
     }
 

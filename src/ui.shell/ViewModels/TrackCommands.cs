@@ -185,7 +185,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         foreach (var compound in closing.Where(o => o.IsCompound))
             if (Waypoints.Already(compound.Path) is { } beside)
                 Waypoints.Close(beside);
-        Editing.Reset();
+        Editing.Reset(historyOnly: true);
         Log("closed " + string.Join(", ", closing.Select(o => o.Name).Distinct()) + " - the undo history is cleared.");
     }
 

@@ -84,6 +84,30 @@ public class TrackCommandsTests
     }
 
     [AvaloniaFact]
+    public async Task AJoinSavedAfterAnotherRowIsClosedStillEmptiesTheJoinedFile()
+    {
+        using var desk = new Desk();
+        var (morning, evening, col) = (desk.Track("Morning.gpx", Desk.Line(4)), desk.Track("Evening.gpx", Desk.Line(3, 47.1)),
+                                       desk.Track("Col.gpx", Desk.Line(2, 46)));
+        foreach (var path in new[] { morning, evening, col }) GpxDocument.Load(path).Save(path);
+        await desk.Start(morning);
+        desk.Parts.Workspace.OpenFile(evening, false);
+        desk.Parts.Workspace.OpenFile(col, false);
+        desk.Shell.Picked = [.. desk.Shell.Open.Where(o => o.Name != "Col")];
+        desk.Parts.Commands.Workspace.Single(c => c.Id == "track.join").Run();
+        desk.Parts.Questions.Answer(0); // Evening after Morning
+        desk.Answer("Answer.KeepVersions");
+
+        desk.Shell.Picked = [desk.Shell.Open.Single(o => o.Name == "Col")];
+        desk.Parts.Commands.Workspace.Single(c => c.Id == "file.close").Run();
+        desk.Window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+
+        Assert.Equal(7, new GpxTrackMapper().Read(GpxDocument.Load(morning), null)[0].Track.Count);
+        Assert.DoesNotContain("<trkpt", File.ReadAllText(evening));
+        Assert.Contains(desk.Log, line => line.EndsWith("saved Morning.gpx, as: Joined Evening onto Morning"));
+    }
+
+    [AvaloniaFact]
     public async Task ReversingAnOutAndBackSpineAloneKeepsItsVariantTiedToTheSamePasses()
     {
         using var desk = new Desk();
