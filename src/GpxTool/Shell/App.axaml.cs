@@ -25,6 +25,7 @@ public class App : Application
                 Drives = Devices.LocalDrives,
                 TileAgent = Product.TileAgent,
                 DemTiles = Product.DemTile,
+                Crashes = Product.Flavour is null ? null : Options.Crashes
             });
         }
 
