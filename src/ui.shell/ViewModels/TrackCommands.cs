@@ -185,7 +185,8 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         foreach (var compound in closing.Where(o => o.IsCompound))
             if (Waypoints.Already(compound.Path) is { } beside)
                 Waypoints.Close(beside);
-        Editing.Reset(historyOnly: true);
+        // What a join emptied is still owed to the next save, unless an unsaved edit was just closed without it.
+        Editing.Reset(historyOnly: !closing.Any(o => o.File.Dirty));
         Log("closed " + string.Join(", ", closing.Select(o => o.Name).Distinct()) + " - the undo history is cleared.");
     }
 

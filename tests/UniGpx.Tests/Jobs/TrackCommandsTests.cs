@@ -83,10 +83,9 @@ public class TrackCommandsTests
         Assert.Contains(desk.Shell.Open, o => o.Name == "Walk");
     }
 
-    [AvaloniaFact]
-    public async Task AJoinSavedAfterAnotherRowIsClosedStillEmptiesTheJoinedFile()
+    /// <summary>Morning, Evening and Col laid out and open, and Evening joined onto Morning, not yet saved.</summary>
+    static async Task<(string Morning, string Evening)> JoinEveningOntoMorning(Desk desk)
     {
-        using var desk = new Desk();
         var (morning, evening, col) = (desk.Track("Morning.gpx", Desk.Line(4)), desk.Track("Evening.gpx", Desk.Line(3, 47.1)),
                                        desk.Track("Col.gpx", Desk.Line(2, 46)));
         foreach (var path in new[] { morning, evening, col }) GpxDocument.Load(path).Save(path);
@@ -97,6 +96,14 @@ public class TrackCommandsTests
         desk.Parts.Commands.Workspace.Single(c => c.Id == "track.join").Run();
         desk.Parts.Questions.Answer(0); // Evening after Morning
         desk.Answer("Answer.KeepVersions");
+        return (morning, evening);
+    }
+
+    [AvaloniaFact]
+    public async Task AJoinSavedAfterAnotherRowIsClosedStillEmptiesTheJoinedFile()
+    {
+        using var desk = new Desk();
+        var (morning, evening) = await JoinEveningOntoMorning(desk);
 
         desk.Shell.Picked = [desk.Shell.Open.Single(o => o.Name == "Col")];
         desk.Parts.Commands.Workspace.Single(c => c.Id == "file.close").Run();
@@ -105,6 +112,20 @@ public class TrackCommandsTests
         Assert.Equal(7, new GpxTrackMapper().Read(GpxDocument.Load(morning), null)[0].Track.Count);
         Assert.DoesNotContain("<trkpt", File.ReadAllText(evening));
         Assert.Contains(desk.Log, line => line.EndsWith("saved Morning.gpx, as: Joined Evening onto Morning"));
+    }
+
+    [AvaloniaFact]
+    public async Task AJoinsHeadClosedWithoutSavingLeavesTheJoinedFileWhole()
+    {
+        using var desk = new Desk();
+        var (_, evening) = await JoinEveningOntoMorning(desk);
+
+        desk.Shell.Picked = [desk.Shell.Open.Single(o => o.Name == "Morning")];
+        desk.Parts.Commands.Workspace.Single(c => c.Id == "file.close").Run();
+        desk.Answer("Answer.CloseWithoutSaving");
+        desk.Window.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+
+        Assert.Contains("<trkpt", File.ReadAllText(evening));
     }
 
     [AvaloniaFact]
