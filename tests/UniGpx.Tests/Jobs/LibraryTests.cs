@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -69,10 +70,14 @@ public class LibraryTests
         desk.Answer("Answer.LookAgain");
         Assert.Equal(["Walk"], desk.Shell.Tree.Select(n => n.Name));
 
+        // The marker is a named pipe: the reading waits on it until the pipe is written, after the click.
         var other = Directory.CreateDirectory(Path.Combine(desk.Folder, "other")).FullName;
+        var marker = Path.Combine(other, ".unigpx");
+        Process.Start("mkfifo", marker).WaitForExit();
         var reading = desk.Parts.Library.OpenLibraryAsync(other);
         Assert.True(desk.Window.LibraryLoadingOverlay.IsVisible);
         desk.Window.LibraryLoadingCancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        File.WriteAllText(marker, "format=1\n");
         await reading;
         Assert.False(desk.Window.LibraryLoadingOverlay.IsVisible);
         Assert.Equal(desk.Library, desk.Shell.Store!.Root);
