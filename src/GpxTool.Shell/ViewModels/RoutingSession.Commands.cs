@@ -41,7 +41,7 @@ public sealed partial class RoutingSession
         int ticket = ++_queued;
         Enqueue(stroke[^1], async () =>
         {
-            if (shell.Solo != track || ticket == _dropped)
+            if (shell.Solo != track || ticket <= _dropped)
             {
                 return;
             }
@@ -74,7 +74,7 @@ public sealed partial class RoutingSession
             {
                 IReadOnlyList<(double, double)> answered = await Router().Route(
                     [At(trace[caret]), .. samples.Select(i => stroke[i])]);
-                if (ticket == _dropped || Stale(track, version))
+                if (ticket <= _dropped || Stale(track, version))
                 {
                     return;
                 }
@@ -112,7 +112,7 @@ public sealed partial class RoutingSession
                 if (next >= 0)
                 {
                     tail = await Router().Route([from.At, At(trace[next])]);
-                    if (ticket == _dropped || Stale(track, version))
+                    if (ticket <= _dropped || Stale(track, version))
                     {
                         return;
                     }
@@ -131,7 +131,7 @@ public sealed partial class RoutingSession
             }
             catch (Exception e) when (e is RoutingException or HttpRequestException or TaskCanceledException)
             {
-                if (ticket == _dropped || Stale(track, version))
+                if (ticket <= _dropped || Stale(track, version))
                 {
                     return;
                 }

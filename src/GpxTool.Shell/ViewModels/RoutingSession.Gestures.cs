@@ -73,7 +73,7 @@ public sealed partial class RoutingSession
         int ticket = ++this._queued;
         Enqueue((latitude, longitude), async () =>
         {
-            if (ticket == _dropped || Stale(track, version))
+            if (ticket <= _dropped || Stale(track, version))
             {
                 return;
             }
@@ -106,7 +106,7 @@ public sealed partial class RoutingSession
                     }
                 }
 
-                if (ticket == _dropped || Stale(track, version))
+                if (ticket <= _dropped || Stale(track, version))
                 {
                     return;
                 }
@@ -127,7 +127,7 @@ public sealed partial class RoutingSession
             }
             catch (Exception e) when (e is RoutingException or HttpRequestException or TaskCanceledException)
             {
-                if (ticket == _dropped || Stale(track, version))
+                if (ticket <= _dropped || Stale(track, version))
                 {
                     return;
                 }
@@ -173,7 +173,7 @@ public sealed partial class RoutingSession
         int ticket = ++this._queued;
         Enqueue(null, async () =>
         {
-            if (ticket == _dropped || Stale(track, version))
+            if (ticket <= _dropped || Stale(track, version))
             {
                 return;
             }
@@ -191,7 +191,7 @@ public sealed partial class RoutingSession
                 NoRoute(e);
             }
 
-            if (ticket == _dropped || Stale(track, version))
+            if (ticket <= _dropped || Stale(track, version))
             {
                 return;
             }
@@ -226,7 +226,7 @@ public sealed partial class RoutingSession
         int ticket = ++this._queued;
         Enqueue(null, () =>
         {
-            if (ticket != _dropped && shell.Solo == track && track.Track.Count > 0)
+            if (ticket > _dropped && shell.Solo == track && track.Track.Count > 0)
             {
                 int caret = Math.Clamp(shell.Caret, 0, track.Track.Count - 1);
                 if (!HandleRemoved(track, caret))

@@ -95,7 +95,7 @@ public static BRouter? RouterFor(AppSettings settings)
     /// </remarks>
     private async Task PlaceSettled(OpenTrack track, double latitude, double longitude, int ticket)
     {
-        if (shell.Solo != track || ticket == _dropped)
+        if (shell.Solo != track || ticket <= _dropped)
         {
             return;
         }
@@ -117,7 +117,7 @@ public static BRouter? RouterFor(AppSettings settings)
                 IReadOnlyList<(double, double)> ahead = await brouter.Route(
                     [(latitude, longitude), At(trace[0])]);
 
-                if (ticket == _dropped || Stale(track, version))
+                if (ticket <= _dropped || Stale(track, version))
                 {
                     return;
                 }
@@ -142,7 +142,7 @@ public static BRouter? RouterFor(AppSettings settings)
             IReadOnlyList<(double, double)> answered = await brouter.Route(
                 [At(trace[caret]), (latitude, longitude)]);
 
-            if (ticket == _dropped || Stale(track, version))
+            if (ticket <= _dropped || Stale(track, version))
             {
                 return;
             }
@@ -152,7 +152,7 @@ public static BRouter? RouterFor(AppSettings settings)
             if (next >= 0)
             {
                 onward = await brouter.Route([placed, At(trace[next])]);
-                if (ticket == _dropped || Stale(track, version))
+                if (ticket <= _dropped || Stale(track, version))
                 {
                     return;
                 }
@@ -174,7 +174,7 @@ public static BRouter? RouterFor(AppSettings settings)
         catch (Exception e) when (e is RoutingException or HttpRequestException
                                       or TaskCanceledException)
         {
-            if (ticket == _dropped
+            if (ticket <= _dropped
                 || shell.Solo != track
                 || editing.Version != version)
             {

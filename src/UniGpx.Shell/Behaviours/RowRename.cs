@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 
 namespace GpxTool.Shell.Behaviours;
@@ -37,9 +38,11 @@ public static class RowRename
         // settles twice otherwise. Enter commits, then the focus move it
         // triggers leaves the editor too.
         var settled = false;
-        editor.LostFocus += (_, _) => Settle(true);
+        EventHandler<RoutedEventArgs>? lost = null;
+        EventHandler<KeyEventArgs>? keyDown = null;
+        editor.LostFocus += lost = (_, _) => Settle(true);
 
-        editor.KeyDown += (_, e) =>
+        editor.KeyDown += keyDown = (_, e) =>
         {
             if (e.Key == Key.Enter) { Settle(true); focusBack.Focus(); e.Handled = true; return; }
             if (e.Key == Key.Escape)
@@ -53,6 +56,9 @@ public static class RowRename
         {
             if (settled) return;
             settled = true;
+            // The editor is used again by the next rename: these handlers go with this one.
+            editor.LostFocus -= lost;
+            editor.KeyDown -= keyDown;
             if (accept) keep(editor.Text ?? ""); else cancel();
             editor.IsVisible = false;
             done?.Invoke();

@@ -24,9 +24,9 @@ public static class MapCursors
     private const string Plus = "M23,19 L27,19 L27,23 L31,23 L31,27 L27,27 L27,31 L23,31 L23,27 L19,27 L19,23 L23,23 Z";
     private const string Minus = "M19,23 L31,23 L31,27 L19,27 Z";
 
-    /// <summary>The drawn cursor images.</summary>
-    public static Bitmap PenImage { get; } = Draw(Plus);
-    public static Bitmap RemoveImage { get; } = Draw(Minus);
+    /// <summary>The drawn cursor images, null where drawing them failed.</summary>
+    public static Bitmap? PenImage { get; }
+    public static Bitmap? RemoveImage { get; }
 
     /// <summary>Whether the drawn cursors could be created.</summary>
     public static bool Drawn { get; }
@@ -39,6 +39,8 @@ public static class MapCursors
 
         try
         {
+            PenImage = Draw(Plus);
+            RemoveImage = Draw(Minus);
             Pen = new Cursor(PenImage, new PixelPoint(2, 30));
             Remove = new Cursor(RemoveImage, new PixelPoint(2, 30));
             Drawn = true;

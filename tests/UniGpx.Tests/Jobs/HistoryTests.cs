@@ -23,6 +23,7 @@ public class HistoryTests
     {
         using var desk = new Desk();
         var walk = desk.Track("Walk.gpx", Desk.Line(20));
+        Directory.CreateDirectory(Path.Combine(desk.Library, "Trips"));
         TrackHistory.OpenOrCreate(desk.Library).Dispose();
         await desk.Start(walk);
         var open = desk.Shell.Open.Single();
@@ -48,6 +49,11 @@ public class HistoryTests
         desk.Answer("Answer.LayItOut");
         var rows = await Versions(desk, 3);
         Assert.Contains(rows, r => (r.Description, r.Note) == ("Deleted point 3", "(unsaved)"));
+
+        // A folder picked has no history: the file's rows go.
+        window.LibraryView.Library.SelectedItem = desk.Shell.Tree.Single(n => n.Name == "Trips");
+        Desk.Settle();
+        Assert.Empty(desk.Shell.Versions);
 
         // That run never ends: the next start offers the edit back.
         await desk.Start();

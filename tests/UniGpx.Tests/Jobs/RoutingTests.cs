@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -58,6 +60,20 @@ public class RoutingTests
         Assert.Equal(count + 1, walk.Track.Count);
         Assert.False(walk.Track[desk.Shell.Caret].Routed);
         Assert.Equal(desk.Shell.Strings.Format("Status.NoRoute", desk.Shell.Strings["Reason.Unreachable"]), desk.Shell.Status);
+
+        // Taken back while the road is silent, every click queued is dropped, not only the last.
+        using var silent = new TcpListener(IPAddress.Loopback, port);
+        silent.Start();
+        count = walk.Track.Count;
+        foreach (var at in new[] { desk.OnMap(47.001, 11.0035), desk.OnMap(47.0025, 11.0035) })
+        {
+            desk.Window.MouseDown(at, MouseButton.Left);
+            desk.Window.MouseUp(at, MouseButton.Left);
+        }
+        routing.TakeBack();
+        silent.Stop();
+        await Idle(routing);
+        Assert.Equal(count, walk.Track.Count);
     }
 
     /// <summary>A left click on the map at a place, as the pointer gives it, and the route it starts landed.</summary>

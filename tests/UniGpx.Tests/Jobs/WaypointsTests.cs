@@ -38,6 +38,13 @@ public class WaypointsTests
         Assert.Equal(["Car", "Spring"], cars.Collection.Waypoints.Select(w => w.Name));
         Assert.Equal(new WaypointRow(cars, 1), desk.Shell.SelectedWaypoint);
 
+        // Escape on the next one's name drops it: the editor answers this naming only.
+        MapCommand(desk, "waypoint.new");
+        editor.Text = "Stray";
+        desk.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Desk.Settle();
+        Assert.Equal(["Car", "Spring"], cars.Collection.Waypoints.Select(w => w.Name));
+
         // The inspector renames it, gives it a symbol and a note, and sends it to the other file.
         var inspector = desk.Window.WaypointInspector;
         Assert.True(inspector.IsVisible);

@@ -139,6 +139,11 @@ public sealed class ReadOutViewModel
         if (file is null)
         {
             _shell.Inspector = node?.Name ?? "";
+            // A folder has no history: the last file's rows go, and an answer still on its way
+            // for it is not the answer to this.
+            ShowingHistoryOf = null;
+            _asked++;
+            Say("Inspector.HistoryOne");
             return;
         }
         // The size, and what is in it — what the acceptance test reads off the screen.
