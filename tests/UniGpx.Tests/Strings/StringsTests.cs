@@ -20,7 +20,7 @@ public class StringsTests
     public void TheTableHoldsEveryKeyTheCodeAsksForWithAPlaceForEachArgument()
     {
         var src = Source();
-        var constants = Regex.Matches(File.ReadAllText(Path.Combine(src, "GpxTool.App", "Text.cs")),
+        var constants = Regex.Matches(File.ReadAllText(Path.Combine(src, "GpxTool.Shell", "Text.cs")),
                 "const string (\\w+) = \"([^\"]+)\"")
             .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
         // The families a key belongs to; Reason is what an exception carries for Explaining.
@@ -103,7 +103,7 @@ public class StringsTests
     private static string Source()
     {
         for (var at = new DirectoryInfo(AppContext.BaseDirectory); at is not null; at = at.Parent)
-            if (File.Exists(Path.Combine(at.FullName, "src", "GpxTool.App", "Text.cs")))
+            if (File.Exists(Path.Combine(at.FullName, "src", "GpxTool.Shell", "Text.cs")))
                 return Path.Combine(at.FullName, "src");
         throw new DirectoryNotFoundException("no src/ above " + AppContext.BaseDirectory);
     }
