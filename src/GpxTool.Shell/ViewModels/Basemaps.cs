@@ -6,7 +6,7 @@ namespace GpxTool.Shell.ViewModels;
 
 #region Types
 
-/// <summary>The window's basemaps (issue #109) - the raster map atlases,
+/// <summary>The window's basemaps - the raster map atlases,
 /// the online tiles and the slope raster - held as an ordered stack.</summary>
 public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string> log)
 {
@@ -15,7 +15,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     private readonly Action<string> _log = log;
     private readonly Dictionary<string, Mapsui.Tiling.Layers.TileLayer> _tiles = new();
 
-    /// <summary>The declared maps and what is drawn, top-down (issue #134).</summary>
+    /// <summary>The declared maps and what is drawn, top-down.</summary>
     public LayersViewModel Layers { get; } = new();
 
     private string Agent => this._shell.Options.TileAgent ?? "";
@@ -23,7 +23,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     #endregion
     #region Loading at start-up
 
-    /// <summary>Put every basemap on the map (issue #109). Each one is resolved on
+    /// <summary>Put every basemap on the map. Each one is resolved on
     /// its own and one that cannot be loaded is skipped, named in the log: a
     /// missing map never stops the window opening or the others drawing. What
     /// was remembered of the stack last time is then restored.</summary>
@@ -54,7 +54,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         }
     }
 
-    /// <summary>The layers that should be drawn, bottom-up (issue #134), each
+    /// <summary>The layers that should be drawn, bottom-up, each
     /// with the visibility and opacity its entry in the stack holds.</summary>
     public System.Collections.Generic.IReadOnlyList<Mapsui.Tiling.Layers.TileLayer> Wanted()
     {
@@ -94,9 +94,9 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     }
 
     /// <summary>One declared basemap, fetched once and at most once - opening the
-    /// same atlas twice would mix two connections' cache statements (issue
-    /// #129), and taking it up and putting it back down must not pay for the
-    /// file again - and put in the stack, at the top when asked.</summary>
+    /// same atlas twice would mix two connections' cache statements, and taking
+    /// it up and putting it back down must not pay for the file again - and put
+    /// in the stack, at the top when asked.</summary>
     private void AddDeclared(string atlas, bool top)
     {
         try
@@ -116,7 +116,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         }
     }
 
-    /// <summary>Carry a changed declaration over to the map (issue #123): a map
+    /// <summary>Carry a changed declaration over to the map: a map
     /// taken out of MapSources goes, and one put in is added at the top of the
     /// stack. Anything the stack holds that was not declared - a map added
     /// by hand, the slope, and OpenStreetMap, which is online and never
@@ -179,12 +179,12 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         Layers.Add(SlopeEntry(), true);
     }
 
-    /// <summary>The slope's window-side record (issue #134): off and at 60 %
+    /// <summary>The slope's window-side record: off and at 60 %
     /// opacity until someone turns it on.</summary>
     private MapLayer SlopeEntry()
         => new("slope", this._shell.Strings["Layer.Slope"], this._shell.Strings["Layer.SlopeSource"], false) { Visible = false, Opacity = 60 };
 
-    /// <summary>The slope shading (issue #123): slope tiles, cut out of the
+    /// <summary>The slope shading: slope tiles, cut out of the
     /// first DEM source that covers them. No source means no layer: without a
     /// DEM there is nothing to be shaded by.</summary>
     private Mapsui.Tiling.Layers.TileLayer? SlopeLayer()
@@ -227,9 +227,9 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     }
 
     #endregion
-    #region Online tiles (issue #80)
+    #region Online tiles
 
-    /// <summary>The online tiles (issue #80): put at the bottom of the stack, so
+    /// <summary>The online tiles: put at the bottom of the stack, so
     /// a local map sits over them where they overlap. Without a User-Agent
     /// there are none.</summary>
     public void AddOnline()
@@ -254,9 +254,9 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     }
 
     #endregion
-    #region Layer commands (issue #174)
+    #region Layer commands
 
-    /// <summary>One more basemap added at run time (issue #174): at the top of
+    /// <summary>One more basemap added at run time: at the top of
     /// the stack, marked as added by hand.</summary>
     public void AddLocal(string path)
     {
@@ -282,7 +282,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         }
     }
 
-    /// <summary>What can be brought back (issue #174): the declared maps that
+    /// <summary>What can be brought back: the declared maps that
     /// are not in the stack, the online tiles and the slope when they are out.</summary>
     public System.Collections.Generic.IReadOnlyList<(string Id, string Title)> Available()
     {
@@ -298,7 +298,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         return list;
     }
 
-    /// <summary>One of those brought back (issue #174): a declared map and the
+    /// <summary>One of those brought back: a declared map and the
     /// slope go back at the top of the stack, the online tiles under everything.</summary>
     public void AddBack(string id)
     {
@@ -323,7 +323,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         }
     }
 
-    /// <summary>Why adding a layer has no effect (issue #188): there is nothing
+    /// <summary>Why adding a layer has no effect: there is nothing
     /// left to bring back. Null while there is.</summary>
     public string? AddRefusal()
         => Available().Count > 0 ? null : _shell.Strings["Refusal.LayerAlreadyOn"];

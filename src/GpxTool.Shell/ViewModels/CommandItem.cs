@@ -5,7 +5,7 @@ namespace GpxTool.Shell.ViewModels;
 
 #region Types
 
-/// <summary>One command, in the Library and in the menus (issue #101): its
+/// <summary>One command, in the Library and in the menus: its
 /// command and, when it would refuse, the reason why.</summary>
 public sealed partial class CommandItem : ObservableObject
 {
@@ -14,18 +14,18 @@ public sealed partial class CommandItem : ObservableObject
     /// <summary>The command's key.</summary>
     public required string Id { get; init; }
 
-    /// <summary>What the command does (issue #217): the Library and the menu
+    /// <summary>What the command does: the Library and the menu
     /// build it from the captured kit.</summary>
     public required System.Action Run { get; init; }
 
-    /// <summary>The command the Library and the menu carry (issue #217): fires
+    /// <summary>The command the Library and the menu carry: fires
     /// <see cref="Run"/>, and is disabled while there is a
-    /// <see cref="Refusal"/> (issue #177).</summary>
+    /// <see cref="Refusal"/>.</summary>
     public IRelayCommand Command => this.ado ??= new RelayCommand(
         Run,
         () => Refusal is null);
 
-    /// <summary>What the item's tooltip names (issue #199): the reason when the
+    /// <summary>What the item's tooltip names: the reason when the
     /// command would refuse, otherwise the header of an item drawn as a glyph;
     /// a labelled item needs no tooltip repeating its label.</summary>
     public string? Tip => Refusal
@@ -33,14 +33,14 @@ public sealed partial class CommandItem : ObservableObject
 
     /// <summary>The reason the Library's Apply (and a menu row's item) would
     /// give, or null for one that works: the greyed row carries the tooltip,
-    /// so nobody types a track name only to be refused (issue #136).</summary>
+    /// so nobody types a track name only to be refused.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Tip))]
     public partial string? Refusal { get; set; }
 
     partial void OnRefusalChanged(string? value) => Command.NotifyCanExecuteChanged();
 
-    /// <summary>Whether the item is shown (issue #252).</summary>
+    /// <summary>Whether the item is shown.</summary>
     [ObservableProperty]
     public partial bool Shown { get; set; } = true;
 

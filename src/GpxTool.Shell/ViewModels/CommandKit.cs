@@ -4,11 +4,10 @@ namespace GpxTool.Shell.ViewModels;
 
 #region Types
 /// <summary>
-/// Everything the Library's and the menus' commands need (issue #217), in one
+/// Everything the Library's and the menus' commands need, in one
 /// place, instead of each of them being built as a copy of a few lines that
 /// differ in what they call into. A command's refusal, its status line, its
-/// presence in the map, and writing a track all belong together: that is where
-/// issues #70, #90, #136, #177 and #189 came from.
+/// presence in the map, and writing a track all belong together.
 /// </summary>
 public sealed record CommandKit(
     ShellViewModel Shell,
@@ -21,7 +20,7 @@ public sealed record CommandKit(
     System.Func<IReadOnlyList<LibraryNode>> LibraryPicked,
     Ground Ground)
 {
-    /// <summary>The Shell's half of the Library wiring (issue #217): set once the
+    /// <summary>The Shell's half of the Library wiring: set once the
     /// Library exists, for the resume bookkeeping the Shell owns.</summary>
     public System.Action<OpenTrack>? Written { get; set; }
 }
