@@ -11,7 +11,7 @@ using GpxTool.Settings;
 namespace GpxTool.Shell.ViewModels;
 
 /// <summary>
-/// The library's half of <see cref="ShellViewModel"/> (#65): the pane, the
+/// The library's half of <see cref="ShellViewModel"/>: the pane, the
 /// tree underneath it, choosing a folder, and the history that starts there.
 /// </summary>
 /// <remarks>
@@ -42,7 +42,7 @@ public sealed class LibraryViewModel
     /// <summary>The strings in use.</summary>
     private GpxTool.Providers.Strings.IStrings Strings => _shell.Strings;
 
-    /// <summary>The search over the library this session has (#86).</summary>
+    /// <summary>The search over the library this session has.</summary>
     public LibrarySearch Search { get; }
 
     public async Task ChooseFolder()
@@ -53,7 +53,7 @@ public sealed class LibraryViewModel
         await SwitchLibrary(chosen);
     }
 
-    /// <summary>Gives <paramref name="path"/> to the settings that outlive this session, as the known next library - always, even if the switch it leads to never happens (#88).</summary>
+    /// <summary>Gives <paramref name="path"/> to the settings that outlive this session, as the known next library - always, even if the switch it leads to never happens.</summary>
     private void Remember(string path)
     {
         _shell.Settings = _shell.Settings with { LibraryRoot = path };
@@ -71,7 +71,7 @@ public sealed class LibraryViewModel
 
     /// <summary>
     /// Puts this session's history back where the library says it is: adopts
-    /// what is there, or, asking first, starts one (#99).
+    /// what is there, or, asking first, starts one.
     /// </summary>
     public void SetUpHistory()
     {
@@ -82,7 +82,7 @@ public sealed class LibraryViewModel
     /// <summary>
     /// Switches to <paramref name="root"/>, asking first when open files have
     /// unsaved changes: a voluntary switch is never silent about what it would
-    /// drop (#64, #150).
+    /// drop.
     /// </summary>
     public async Task SwitchLibrary(string root)
     {
@@ -98,7 +98,7 @@ public sealed class LibraryViewModel
                     () =>
                     {
                         _editing.Save([.. _shell.Open], [.. _shell.OpenWaypoints]);
-                        // This check is what says it did not write (#167).
+                        // This check is what says it did not write.
                         var failed = _editing.Dirty([.. _shell.Open], [.. _shell.OpenWaypoints]);
                         if (failed.Count > 0)
                             _log("not every file could be written - library unchanged; save again, or discard.");
@@ -118,17 +118,17 @@ public sealed class LibraryViewModel
         await LoadSwitching(root);
     }
 
-    /// <summary>Which reading is running, so it can be cancelled (#103).</summary>
+    /// <summary>Which reading is running, so it can be cancelled.</summary>
     private TaskCompletionSource? _cancel;
 
-    /// <summary>Stops a reading that is taking too long, and opens nothing (#103).</summary>
+    /// <summary>Stops a reading that is taking too long, and opens nothing.</summary>
     public void CancelLoading() => _cancel?.TrySetResult();
 
     /// <summary>Closes what belongs to the old folder, then switches to <paramref name="root"/>, reading it off the UI thread.</summary>
     private async Task LoadSwitching(string root)
     {
         _ask(null);
-        // What was open belongs to the old folder, and was just asked about (#64).
+        // What was open belongs to the old folder, and was just asked about.
         _shell.Open.Clear();
         _shell.SelectedWaypoint = null;
         _shell.PickedWaypointFile = null;
@@ -139,7 +139,7 @@ public sealed class LibraryViewModel
         _shell.Inspector = "";
         _shell.Versions = [];
         _shell.VersionsMessage = "";
-        _redraw(); // The line laid down on the last open file is gone too - right now, not when the new folder is ready (#101).
+        _redraw(); // The line laid down on the last open file is gone too - right now, not when the new folder is ready.
         _log($"library: reading {root}…");
         await OpenLibraryAsync(root);
     }
@@ -170,7 +170,7 @@ public sealed class LibraryViewModel
         finally { _shell.LibraryLoading = null; _cancel = null; }
     }
 
-    /// <summary>The reading was cancelled: the tree has to end the way it started, and whatever the reading does finish has to be thrown away (#103).</summary>
+    /// <summary>The reading was cancelled: the tree has to end the way it started, and whatever the reading does finish has to be thrown away.</summary>
     private void Cancelled(string root, Task<LibraryRead> reading)
     {
         // Disposing the store stops its watching - nothing was done with the result.
@@ -204,7 +204,7 @@ public sealed class LibraryViewModel
         Install(root, Read(root, _shell.Options.WatchLibrary));
     }
 
-    /// <summary>What reading one folder yields, off the UI thread (#103).</summary>
+    /// <summary>What reading one folder yields, off the UI thread.</summary>
     private sealed record LibraryRead(
         LibraryStatus Status, LibraryStore? Store, TrackHistory? History, Exception? Failed);
 
@@ -219,7 +219,7 @@ public sealed class LibraryViewModel
             store = new LibraryStore(root, watch);
             // What can be decided without more than this reading is decided here;
             // anything alien - missing, foreign, a newer format - waits for the
-            // person. It is not a silent failure (#99).
+            // person. It is not a silent failure.
             var history = status.State is LibraryState.Ours
                 ? TrackHistory.OpenOrCreate(root) : null;
             return new(status, store, history, null);
@@ -278,7 +278,7 @@ public sealed class LibraryViewModel
     {
         _editing.History = history;
         _shell.CanSetUpHistory = history is null;
-        // Says that nothing records - otherwise the bar is blank (#95).
+        // Says that nothing records - otherwise the bar is blank.
         _shell.StatusRight = history is null ? Strings["Status.NoHistory"] : "";
     }
 
@@ -332,7 +332,7 @@ public sealed class LibraryViewModel
             case LibraryState.Lost:
                 // Restarting is throwing away what those files were the last
                 // version of - a person answers this one, it is never brushed
-                // past (#99).
+                // past.
                 _ask(Strings["Question.HistoryLost"],
                     (Strings["Answer.StartNewHistory"],
                         () => { StartFresh(root); andThen?.Invoke(); }),
@@ -351,7 +351,7 @@ public sealed class LibraryViewModel
         }
     }
 
-    /// <summary>A folder that is not there, or not this machine's to read (#99).</summary>
+    /// <summary>A folder that is not there, or not this machine's to read.</summary>
     private void AskAboutTheFolder(string root, LibraryStatus status)
     {
         // `no library` looks the same, and means something else: the choice
@@ -397,13 +397,13 @@ public sealed class LibraryViewModel
         }
         catch (Exception error)
         {
-            // A failure records nothing, and the session works (#65) -
+            // A failure records nothing, and the session works -
             // saying so is what makes missing history knowable afterwards.
             _log($"! recording what is already here: {error.Message}");
         }
     }
 
-    /// <summary>Files stay editable; the session simply records nothing (#64).</summary>
+    /// <summary>Files stay editable; the session simply records nothing.</summary>
     private void NoHistory(string why)
     {
         UseHistory(null);
@@ -428,13 +428,13 @@ public sealed class LibraryViewModel
             _shell.Tree.Add(node);
         foreach (var node in Flat(_shell.Tree))
             node.IsExpanded = node.Path is not null && expanded.Contains(node.Path);
-        Search.Apply(); // A search going on is reapplied to what came back (#86).
+        Search.Apply(); // A search going on is reapplied to what came back.
     }
 
     /// <summary>
-    /// The tree a library's files make up, empty folders kept as well (#72).
+    /// The tree a library's files make up, empty folders kept as well.
     /// `device` marks every node as belonging to a plugged device when it is
-    /// built (#149).
+    /// built.
     /// </summary>
     public static List<LibraryNode> Nodes(LibraryStore store, PluggedDevice? device = null)
     {
@@ -462,8 +462,8 @@ public sealed class LibraryViewModel
                 top.Add(new LibraryNode(file.Name, file.Path, file) { Device = device });
             else
             {
-                // A file coinciding with a folder of the same name shows once
-                // (#92): the folder node stands for them both.
+                // A file coinciding with a folder of the same name shows once:
+                // the folder node stands for them both.
                 var folder = Ensure(file.Folder);
                 if (folder.File?.Path != file.Path)
                     folder.Children.Add(new LibraryNode(file.Name, file.Path, file) { Device = device });
@@ -478,7 +478,7 @@ public sealed class LibraryViewModel
 
     /// <summary>
     /// What a selection means by its files: a checked route counts whole, a
-    /// checked folder every route directly inside it (#69). Each file comes
+    /// checked folder every route directly inside it. Each file comes
     /// once even when both were checked.
     /// </summary>
     public static List<string> PickedFiles(IEnumerable<LibraryNode> picked) =>

@@ -2,9 +2,9 @@ namespace GpxTool.Shell.ViewModels;
 
 /// <summary>
 /// A question the shell holds for the user - "Fill N skipped samples?" - asked by an action (map menu,
-/// fill) and answered on the log's widget, with the log's line verbs (log figures 3.2). At most one is
+/// fill) and answered on the log's widget, with the log's line verbs. At most one is
 /// open: a new ask withdraws the last - because its subject may no longer be as the user saw it when
-/// promptly answering it (figures 3.4): if the action is chosen again, a fresh ask comes into place.
+/// promptly answering it: if the action is chosen again, a fresh ask comes into place.
 /// </summary>
 public sealed class Questions
 {
