@@ -9,7 +9,7 @@ namespace GpxTool.Shell.ViewModels;
 /// command and, when it would refuse, the reason why.</summary>
 public sealed partial class CommandItem : ObservableObject
 {
-    private IRelayCommand? ado;
+    private IRelayCommand? command;
 
     /// <summary>The command's key.</summary>
     public required string Id { get; init; }
@@ -21,7 +21,7 @@ public sealed partial class CommandItem : ObservableObject
     /// <summary>The command the Library and the menu carry: fires
     /// <see cref="Run"/>, and is disabled while there is a
     /// <see cref="Refusal"/>.</summary>
-    public IRelayCommand Command => this.ado ??= new RelayCommand(
+    public IRelayCommand Command => this.command ??= new RelayCommand(
         Run,
         () => Refusal is null);
 

@@ -23,19 +23,19 @@ public static class DeviceCopy
         var other = pairs.Where(p => p.InFolder && !Expected(p.From, ownFormats)).ToList();
         if (other.Count == 0)
         {
-            Office(pairs);
+            AskAboutTaken(pairs);
             return;
         }
 
         ask(strings.Format("Question.NotGpx", other.Count, Kinds(other), Size(other.Sum(p => new FileInfo(p.From).Length))),
             [
-                (strings["Answer.CopyAll"], () => Office(pairs)),
-                (strings["Answer.GpxOnly"], () => { var going = new List<CopyPair>(); going.AddRange(pairs.Except(other)); Office(going); }),
+                (strings["Answer.CopyAll"], () => AskAboutTaken(pairs)),
+                (strings["Answer.GpxOnly"], () => { var going = new List<CopyPair>(); going.AddRange(pairs.Except(other)); AskAboutTaken(going); }),
                 (strings["Answer.Cancel"], () => log($"{verb}: cancelled.")),
             ]);
         return;
 
-        void Office(IReadOnlyList<CopyPair> going)
+        void AskAboutTaken(IReadOnlyList<CopyPair> going)
         {
             var taken = going.Where(p => File.Exists(p.To)).ToList();
             if (taken.Count == 0)
@@ -43,7 +43,7 @@ public static class DeviceCopy
                 write(going, null);
                 return;
             }
-            var both = taken.Count == 1 ? strings.Format("Question.AlreadyThere", Path.GetFileNameWithoutExtension(taken[0].To)) : strings.Format("Question.AlreadyThereMany", taken.Count);
+            var question = taken.Count == 1 ? strings.Format("Question.AlreadyThere", Path.GetFileNameWithoutExtension(taken[0].To)) : strings.Format("Question.AlreadyThereMany", taken.Count);
             var choose = new List<(string, Action)>();
             choose.AddRange(offered.Select<Clash, (string, Action)>(clash => clash switch
             {
@@ -52,7 +52,7 @@ public static class DeviceCopy
                 _ => (strings["Answer.ReplaceThem"], () => write(going, Clash.Replace)),
             }));
             choose.Add((strings["Answer.Cancel"], () => log($"{verb}: cancelled.")));
-            ask(both, choose.ToArray());
+            ask(question, choose.ToArray());
         }
     }
 

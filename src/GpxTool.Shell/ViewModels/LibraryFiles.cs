@@ -83,17 +83,17 @@ public sealed class LibraryFiles
 
         // The copy of the spine takes the new family's name, and a formatted one carries
         // that name in its tracks too.
-        string spine2 = Path.Combine(copy, name + Path.GetExtension(spine.Path));
-        File.Move(Path.Combine(copy, Path.GetFileName(spine.Path)), spine2);
+        string copiedSpine = Path.Combine(copy, name + Path.GetExtension(spine.Path));
+        File.Move(Path.Combine(copy, Path.GetFileName(spine.Path)), copiedSpine);
         if (spine.File!.IsFormatted)
         {
-            GpxDocument document = GpxDocument.Load(spine2);
+            GpxDocument document = GpxDocument.Load(copiedSpine);
             foreach (XElement trk in document.Xml.Root!.Children("trk"))
             {
                 XElement? named = trk.Child("name");
                 if (named != null) named.Value = name;
             }
-            document.Save(spine2);
+            document.Save(copiedSpine);
         }
         log($"duplicated the family {spine.Name} as {name}.");
         refresh();
@@ -306,10 +306,10 @@ public sealed class LibraryFiles
             Directory.Move(family, target);
             moved = true;
             Followed(family, target);
-            string spine2 = Path.Combine(target, Path.GetFileName(spine.Path));
+            string movedSpine = Path.Combine(target, Path.GetFileName(spine.Path));
             string renamed = Path.Combine(target, name + Path.GetExtension(spine.Path));
-            File.Move(spine2, renamed);
-            Followed(spine2, renamed);
+            File.Move(movedSpine, renamed);
+            Followed(movedSpine, renamed);
             history()?.RecordRename(spine.Path, renamed);
             Recorded(family, target);
             log($"renamed the family {spine.Name} to {name}.");

@@ -75,12 +75,12 @@ public sealed class ReadOutViewModel
     {
         var picked = on.Where(o => !o.Selection.IsEmpty).Select(o => o.SelectionFigures).ToList();
         if (picked.Count == 0) { _shell.StatusRight = ""; return; }
-        var invariant = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         // The count is a sum of the figures — how many points the selection stands on.
         _shell.StatusRight = Strings.Format("StatusBar.Selection",
             picked.Sum(f => f.Points),
-            (picked.Sum(f => f.Distance) / 1000).ToString("F2", invariant),
-            picked.Sum(f => f.Ascent).ToString("F0", invariant));
+            (picked.Sum(f => f.Distance) / 1000).ToString("F2", culture),
+            picked.Sum(f => f.Ascent).ToString("F0", culture));
     }
 
     // The inspector ---------------------------------------------------------------
@@ -260,14 +260,14 @@ public sealed class ReadOutViewModel
     {
         if (row.Index >= row.File.Count) return;
         var point = row.Waypoint;
-        var d = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         var lines = new[]
         {
             Strings.Format("Inspector.WaypointAt",
-                point.Latitude.ToString("F6", d), point.Longitude.ToString("F6", d)),
+                point.Latitude.ToString("F6", culture), point.Longitude.ToString("F6", culture)),
         }.ToList();
         if (point.Elevation is { } elevation)
-            lines.Add(Strings.Format("Inspector.WaypointElevation", elevation.ToString("F0", d)));
+            lines.Add(Strings.Format("Inspector.WaypointElevation", elevation.ToString("F0", culture)));
         if (point.Time is { } time)
             lines.Add(Strings.Format("Inspector.WaypointTime", $"{time.LocalDateTime:yyyy-MM-dd HH:mm}"));
         _shell.Inspector = string.Join("\n", lines);
