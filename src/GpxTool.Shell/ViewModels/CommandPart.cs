@@ -71,7 +71,7 @@ public abstract class CommandPart
         .ToList();
 
     /// <summary>What a command acts on, or the reason it cannot act at all.</summary>
-    protected (OpenTrack?, string?) OnOneRun(string verb)
+    protected (OpenTrack? Track, string? Refusal) OnOneRun(string verb)
     {
         if (Shell.SelectedWaypoint != null)
         {
@@ -103,7 +103,7 @@ public abstract class CommandPart
     /// <inheritdoc cref="OnOneRun"/>
     /// <remarks>A span has a start and an end. One point has neither, and is not refused because it
     /// is too short to be a span: it is refused because it is a point.</remarks>
-    protected (OpenTrack?, string?) OnARange(string verb)
+    protected (OpenTrack? Track, string? Refusal) OnARange(string verb)
     {
         var (target, refusal) = OnOneRun(verb);
         if (target == null)
@@ -138,7 +138,7 @@ public abstract class CommandPart
             return;
         }
 
-        var from = string.Join(", ", detached.Select(d => d.Item1.Name).Distinct());
+        var from = string.Join(", ", detached.Select(d => d.Track.Name).Distinct());
         Ask.Invoke(Strings.Format("Question.Detaches", from), (Strings["Answer.Detach"], confirm), (Strings["Answer.Cancel"], cancel));
 
         void confirm()
@@ -150,7 +150,7 @@ public abstract class CommandPart
             }
 
             var tracks = new List<OpenTrack>(acting);
-            tracks.AddRange(detached.Select(d => d.Item1).Where(v => !acting.Contains(v)));
+            tracks.AddRange(detached.Select(d => d.Track).Where(v => !acting.Contains(v)));
             run(tracks, perTracks, () =>
             {
                 edit();

@@ -29,7 +29,7 @@ public sealed class SettingsViewModel
     public bool CollapseStacks { get; set; }
     public bool OnlineElevation { get; set; }
     public bool ShowConsole { get; set; }
-    private (bool?, bool) _console;
+    private (bool? Loaded, bool Shown) _console;
     public string? Language { get; set; }
     public decimal? StackRadius { get; set; }
     public decimal? FreehandInterval { get; set; }
@@ -161,7 +161,7 @@ public sealed class SettingsViewModel
             ZoomSpeed = (double)ZoomSpeed!.Value,
             CollapseStacks = CollapseStacks,
             OnlineElevation = OnlineElevation,
-            Console = ShowConsole == _console.Item2 ? _console.Item1 : ShowConsole,
+            Console = ShowConsole == _console.Shown ? _console.Loaded : ShowConsole,
             Language = Language,
             StackRadiusMetres = (double)StackRadius!.Value,
             FreehandIntervalMetres = (double)FreehandInterval!.Value,
