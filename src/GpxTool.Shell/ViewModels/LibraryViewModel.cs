@@ -342,7 +342,7 @@ public sealed class LibraryViewModel
             case LibraryState.NewerFormat:
                 // Whatever is written would be written over by a version that
                 // knows what it means.
-                _ask(Strings.Format("Question.NewerFormat", status.Format, 1),
+                _ask(Strings.Format("Question.NewerFormat", status.Format, LibraryMarker.Format),
                     (Strings["Answer.LeaveItAlone"],
                         () => { NoHistory("this library needs a newer version"); andThen?.Invoke(); }));
                 return;
