@@ -233,7 +233,7 @@ public sealed class LibraryViewModel
 
     private void Install(string root, LibraryRead read)
     {
-        var (status, storeOrNull, historyOrNull, failed) = read;
+        var (status, storeOrNull, history, failed) = read;
         if (status.State is LibraryState.MissingFolder or LibraryState.CannotRead)
         {
             Use(root, null, status, null);
@@ -245,7 +245,6 @@ public sealed class LibraryViewModel
             _log($"! library {root}: {failed?.Message}");
             return;
         }
-        var history = historyOrNull;
         Use(root, store, status, history);
         var ui = Dispatcher.UIThread;
         store.Changed += () => ui.Post(BuildTree);
@@ -484,6 +483,6 @@ public sealed class LibraryViewModel
     public static List<string> PickedFiles(IEnumerable<LibraryNode> picked) =>
         picked.SelectMany(n => n.IsFolder
                 ? n.Children.Where(c => c.File?.Kind == LibraryFileKind.Track)
-                : (IEnumerable<LibraryNode>)(n.File?.Kind == LibraryFileKind.Track ? [n] : []))
+                : (n.File?.Kind == LibraryFileKind.Track ? [n] : []))
             .Select(n => n.Path!).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 }
