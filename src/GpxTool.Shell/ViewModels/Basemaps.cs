@@ -27,8 +27,8 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     /// its own and one that cannot be loaded is skipped, named in the log: a
     /// missing map never stops the window opening or the others drawing. What
     /// was remembered of the stack last time is then restored.</summary>
-    public void Load(System.Collections.Generic.IReadOnlyList<(string Id, bool Visible, int Opacity)>? remembered = null,
-        System.Collections.Generic.IReadOnlyList<string>? removed = null)
+    public void Load(IReadOnlyList<(string Id, bool Visible, int Opacity)>? remembered = null,
+        IReadOnlyList<string>? removed = null)
     {
         foreach (var atlas in Declared(this._shell.Settings.MapSources))
         {
@@ -56,9 +56,9 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
 
     /// <summary>The layers that should be drawn, bottom-up, each
     /// with the visibility and opacity its entry in the stack holds.</summary>
-    public System.Collections.Generic.IReadOnlyList<Mapsui.Tiling.Layers.TileLayer> Wanted()
+    public IReadOnlyList<Mapsui.Tiling.Layers.TileLayer> Wanted()
     {
-        var wanted = new System.Collections.Generic.List<Mapsui.Tiling.Layers.TileLayer>();
+        var wanted = new List<Mapsui.Tiling.Layers.TileLayer>();
         foreach (var layer in Layers.Stack.Reverse())
         {
             if (this._tiles.TryGetValue(layer.Id, out var tile))
@@ -74,18 +74,18 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     /// <summary>What the declaration holds: a declared folder comes back as its
     /// `*.mbtiles` atlases, sorted by name, and any other entry as it is; one
     /// that cannot be read is logged and skipped.</summary>
-    private System.Collections.Generic.List<string> Declared(System.Collections.Generic.IEnumerable<string> sources)
+    private List<string> Declared(IEnumerable<string> sources)
     {
-        var list = new System.Collections.Generic.List<string>();
+        var list = new List<string>();
         foreach (var source in sources)
         {
             try
             {
-                list.AddRange(!System.IO.Directory.Exists(source)
+                list.AddRange(!Directory.Exists(source)
                     ? [source]
-                    : System.IO.Directory.EnumerateFiles(source, "*.mbtiles").OrderBy(p => p, System.StringComparer.OrdinalIgnoreCase));
+                    : Directory.EnumerateFiles(source, "*.mbtiles").OrderBy(p => p, StringComparer.OrdinalIgnoreCase));
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 this._log("! map source " + source + ": " + ex.Message);
             }
@@ -105,12 +105,12 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
             {
                 var (tiles, zooms) = MapSources.Once(atlas);
                 this._tiles[atlas] = tiles;
-                this._log($"map: {System.IO.Path.GetFileNameWithoutExtension(atlas)} [{string.Join(',', zooms)}]");
+                this._log($"map: {Path.GetFileNameWithoutExtension(atlas)} [{string.Join(',', zooms)}]");
             }
-            Layers.Add(new MapLayer(atlas, this._tiles[atlas].Name ?? System.IO.Path.GetFileNameWithoutExtension(atlas),
-                System.IO.Path.GetDirectoryName(atlas) ?? atlas, false), top);
+            Layers.Add(new MapLayer(atlas, this._tiles[atlas].Name ?? Path.GetFileNameWithoutExtension(atlas),
+                Path.GetDirectoryName(atlas) ?? atlas, false), top);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             this._log("! map source " + atlas + ": " + ex.Message);
         }
@@ -262,7 +262,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
     {
         if (Layers.Holds(path))
         {
-            this._log("map: " + System.IO.Path.GetFileNameWithoutExtension(path) + " is already in the stack.");
+            this._log("map: " + Path.GetFileNameWithoutExtension(path) + " is already in the stack.");
             return;
         }
         try
@@ -271,22 +271,22 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
             {
                 var (tiles, zooms) = MapSources.Once(path);
                 this._tiles[path] = tiles;
-                this._log($"map: {System.IO.Path.GetFileNameWithoutExtension(path)} [{string.Join(',', zooms)}]");
+                this._log($"map: {Path.GetFileNameWithoutExtension(path)} [{string.Join(',', zooms)}]");
             }
-            Layers.Add(new MapLayer(path, this._tiles[path].Name ?? System.IO.Path.GetFileNameWithoutExtension(path),
-                System.IO.Path.GetDirectoryName(path) ?? path, false) { FromLibrary = true }, true);
+            Layers.Add(new MapLayer(path, this._tiles[path].Name ?? Path.GetFileNameWithoutExtension(path),
+                Path.GetDirectoryName(path) ?? path, false) { FromLibrary = true }, true);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            this._log("! " + System.IO.Path.GetFileNameWithoutExtension(path) + ": " + ex.Message);
+            this._log("! " + Path.GetFileNameWithoutExtension(path) + ": " + ex.Message);
         }
     }
 
     /// <summary>What can be brought back: the declared maps that
     /// are not in the stack, the online tiles and the slope when they are out.</summary>
-    public System.Collections.Generic.IReadOnlyList<(string Id, string Title)> Available()
+    public IReadOnlyList<(string Id, string Title)> Available()
     {
-        var list = Declared(this._shell.Settings.MapSources).Where(f => !Layers.Holds(f)).Select(f => (f, this._tiles.GetValueOrDefault(f)?.Name ?? System.IO.Path.GetFileNameWithoutExtension(f))).ToList();
+        var list = Declared(this._shell.Settings.MapSources).Where(f => !Layers.Holds(f)).Select(f => (f, this._tiles.GetValueOrDefault(f)?.Name ?? Path.GetFileNameWithoutExtension(f))).ToList();
         if (Agent.Length > 0 && !Layers.Holds("OpenStreetMap"))
         {
             list.Add(("OpenStreetMap", "OpenStreetMap"));

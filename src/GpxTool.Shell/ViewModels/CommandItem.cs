@@ -16,7 +16,7 @@ public sealed partial class CommandItem : ObservableObject
 
     /// <summary>What the command does: the Library and the menu
     /// build it from the captured kit.</summary>
-    public required System.Action Run { get; init; }
+    public required Action Run { get; init; }
 
     /// <summary>The command the Library and the menu carry: fires
     /// <see cref="Run"/>, and is disabled while there is a

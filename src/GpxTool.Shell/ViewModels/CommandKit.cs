@@ -15,13 +15,13 @@ public sealed record CommandKit(
     EditingSession? Editing,
     WorkspaceViewModel? Workspace,
     WaypointsViewModel? Waypoints,
-    System.Action<string> Log,
+    Action<string> Log,
     AskChannel Ask,
-    System.Func<IReadOnlyList<LibraryNode>> LibraryPicked,
+    Func<IReadOnlyList<LibraryNode>> LibraryPicked,
     Ground Ground)
 {
     /// <summary>The Shell's half of the Library wiring: set once the
     /// Library exists, for the resume bookkeeping the Shell owns.</summary>
-    public System.Action<OpenTrack>? Written { get; set; }
+    public Action<OpenTrack>? Written { get; set; }
 }
 #endregion

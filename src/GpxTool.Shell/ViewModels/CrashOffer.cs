@@ -105,7 +105,7 @@ public sealed class CrashOffer
         bool sent;
         try
         {
-            using var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
+            using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             sent = await crashes.Send(_http, _endpoint, report, cancel.Token);
         }
         catch (OperationCanceledException)

@@ -62,8 +62,8 @@ public sealed class DeviceImport(
             log($"import: {refusal}");
             return;
         }
-        var folder = onto is null ? shell.Store!.Root : onto.IsFolder ? onto.Path! : System.IO.Path.GetDirectoryName(onto.Path)!;
-        Copy(picked, n => System.IO.Path.Combine(folder, System.IO.Path.GetFileName(n.Path)));
+        var folder = onto is null ? shell.Store!.Root : onto.IsFolder ? onto.Path! : Path.GetDirectoryName(onto.Path)!;
+        Copy(picked, n => Path.Combine(folder, Path.GetFileName(n.Path)));
     }
 
     /// <summary>The library's root for the send folder itself, the same place in the library for what is under it, and the inbox for anything else.</summary>
@@ -71,8 +71,8 @@ public sealed class DeviceImport(
     {
         var sendRoot = node.Device!.SendRoot;
         if (Paths.Same(node.Path!, sendRoot)) return root;
-        if (Paths.Under(node.Path!, sendRoot)) return System.IO.Path.Combine(root, System.IO.Path.GetRelativePath(sendRoot, node.Path!));
-        return System.IO.Path.Combine(inbox, System.IO.Path.GetFileName(node.Path));
+        if (Paths.Under(node.Path!, sendRoot)) return Path.Combine(root, Path.GetRelativePath(sendRoot, node.Path!));
+        return Path.Combine(inbox, Path.GetFileName(node.Path));
     }
 
     /// <param name="destination">Where one picked item goes.</param>
@@ -93,14 +93,14 @@ public sealed class DeviceImport(
         {
             try
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(pair.To)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(pair.To)!);
                 var to = clash == Clash.KeepBoth && File.Exists(pair.To) ? LibraryFiles.FreeName(pair.To) : pair.To;
                 File.Copy(pair.From, to);
                 copied++;
             }
             catch (Exception e)
             {
-                log($"! importing {System.IO.Path.GetFileName(pair.From)}: {e.Message}");
+                log($"! importing {Path.GetFileName(pair.From)}: {e.Message}");
             }
         }
 

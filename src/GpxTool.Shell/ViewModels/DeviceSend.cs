@@ -1,7 +1,6 @@
 using System.IO;
 using GpxTool.Providers.Library;
 using GpxTool.Providers.Strings;
-using GpxTool.Shell.ViewModels;
 
 namespace GpxTool.Shell.ViewModels;
 

@@ -38,7 +38,7 @@ public sealed class DevicesViewModel
         if (Interlocked.Exchange(ref _looking, 1) == 1) return null;
         try
         {
-            var drivesNow = GpxTool.Providers.Library.Devices.On(drives());
+            var drivesNow = Devices.On(drives());
             List<string> already;
             using (_gate.EnterScope()) already = _known;
             if (drivesNow.Select(p => p.Drive).ToList().SequenceEqual(already)) return null;

@@ -12,25 +12,25 @@ namespace GpxTool.Shell.ViewModels;
 /// The sources are reopened whenever the settings change or
 /// <see cref="TilesArrived"/> reports new tiles.
 /// </para></remarks>
-public sealed class Ground : System.IDisposable
+public sealed class Ground : IDisposable
 {
     private readonly ShellViewModel shell;
-    private readonly System.Action<string> log;
-    private System.Collections.Generic.IReadOnlyList<string> demsHeld = [];
-    private System.Collections.Generic.List<DemSource> dems = [];
+    private readonly Action<string> log;
+    private IReadOnlyList<string> demsHeld = [];
+    private List<DemSource> dems = [];
     private (bool OnlineElevation, string folder) tilesHeld = (false, "");
     private bool arrived;
-    private System.Collections.Generic.List<DemSource> tiles = [];
+    private List<DemSource> tiles = [];
     private ElevationResolver resolver;
 
-    public Ground(ShellViewModel shell, System.Action<string> log)
+    public Ground(ShellViewModel shell, Action<string> log)
     {
         this.shell = shell;
         this.log = log;
     }
 
     /// <summary>The DEMs opened from the settings.</summary>
-    public System.Collections.Generic.IReadOnlyList<DemSource> Sources
+    public IReadOnlyList<DemSource> Sources
     {
         get { Follow(); return dems; }
     }
@@ -94,18 +94,18 @@ public sealed class Ground : System.IDisposable
         resolver = new ElevationResolver([.. dems, .. tiles]);
     }
 
-    private System.Collections.Generic.List<DemSource> Open(System.Collections.Generic.IEnumerable<string> paths)
+    private List<DemSource> Open(IEnumerable<string> paths)
     {
-        var opened = new System.Collections.Generic.List<DemSource>();
+        var opened = new List<DemSource>();
         foreach (var source in paths)
         {
             try { opened.Add(new DemSource(source)); }
-            catch (System.Exception ex) { log("! DEM " + System.IO.Path.GetFileName(source) + ": " + ex.Message); }
+            catch (Exception ex) { log("! DEM " + Path.GetFileName(source) + ": " + ex.Message); }
         }
         return opened;
     }
 
-    private static void Close(System.Collections.Generic.List<DemSource> sources)
+    private static void Close(List<DemSource> sources)
     {
         foreach (var source in sources) source.Dispose();
     }

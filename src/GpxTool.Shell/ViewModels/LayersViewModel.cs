@@ -23,22 +23,22 @@ public sealed record MapLayer(string Id, string Name, string Source, bool Online
 /// <summary>The stack of layers over the map.</summary>
 public sealed class LayersViewModel
 {
-    private readonly System.Collections.Generic.List<MapLayer> _stack = [];
-    private readonly System.Collections.Generic.List<string> _removed = [];
+    private readonly List<MapLayer> _stack = [];
+    private readonly List<string> _removed = [];
 
     /// <summary>The layers, the top one drawn last.</summary>
-    public System.Collections.Generic.IReadOnlyList<MapLayer> Stack => _stack;
+    public IReadOnlyList<MapLayer> Stack => _stack;
 
     /// <summary>
     /// Every layer taken off that the library did not supply.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<string> Removed => _removed;
+    public IReadOnlyList<string> Removed => _removed;
 
     /// <summary>Raised when a layer is added, dropped, shown, hidden or given another opacity.</summary>
-    public event System.Action Changed;
+    public event Action Changed;
 
     /// <summary>Raised when layers are added, dropped or reordered, with <see cref="Changed"/> along with it.</summary>
-    public event System.Action Rearranged;
+    public event Action Rearranged;
 
     /// <summary>Adds a layer unless its id already holds one.</summary>
     public void Add(MapLayer layer, bool top = false)
@@ -101,7 +101,7 @@ public sealed class LayersViewModel
 
     public void Show(string id, bool visible) => Set(id, l => l with { Visible = visible });
 
-    public void SetOpacity(string id, int percent) => Set(id, l => l with { Opacity = System.Math.Clamp(percent, 0, 100) });
+    public void SetOpacity(string id, int percent) => Set(id, l => l with { Opacity = Math.Clamp(percent, 0, 100) });
 
     /// <summary>Puts back the remembered order and looks, so a layer kept over a restart gets its place back.</summary>
     /// <remarks><para>
@@ -110,7 +110,7 @@ public sealed class LayersViewModel
     /// </para><para>
     /// Layers the stack holds that the memory does not mention keep their place at the front.
     /// </para></remarks>
-    public void Restore(System.Collections.Generic.IReadOnlyList<(string Id, bool Visible, int Opacity)> remembered, System.Collections.Generic.IEnumerable<string> removed = null)
+    public void Restore(IReadOnlyList<(string Id, bool Visible, int Opacity)> remembered, IEnumerable<string> removed = null)
     {
         foreach (var id in removed ?? [])
         {
@@ -130,7 +130,7 @@ public sealed class LayersViewModel
         var order = remembered.Select((r, i) => (r, i)).ToDictionary(x => x.r.Id, x => x.i);
         var sorted = _stack
             .Select(l => order.TryGetValue(l.Id, out var i)
-                ? (Layer: l with { Visible = remembered[i].Visible, Opacity = System.Math.Clamp(remembered[i].Opacity, 0, 100) }, Order: i)
+                ? (Layer: l with { Visible = remembered[i].Visible, Opacity = Math.Clamp(remembered[i].Opacity, 0, 100) }, Order: i)
                 : (Layer: l, Order: -1))
             .OrderBy(x => x.Order)
             .Select(x => x.Layer)
@@ -154,7 +154,7 @@ public sealed class LayersViewModel
         return true;
     }
 
-    private void Set(string id, System.Func<MapLayer, MapLayer> change)
+    private void Set(string id, Func<MapLayer, MapLayer> change)
     {
         var index = IndexOf(id);
         if (index < 0) return;

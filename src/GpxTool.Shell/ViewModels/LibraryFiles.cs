@@ -44,7 +44,7 @@ public sealed class LibraryFiles
         ProcessStartInfo start = new("explorer.exe") { UseShellExecute = true };
         if (node.IsFolder) start.ArgumentList.Add(node.Path);
         else { start.ArgumentList.Add("/select,"); start.ArgumentList.Add(node.Path); }
-        try { System.Diagnostics.Process.Start(start); log($"revealed {node.Name} in Explorer."); }
+        try { Process.Start(start); log($"revealed {node.Name} in Explorer."); }
         catch (Exception ex) { log($"! revealing {node.Name}: {ex.Message}"); }
     }
 
@@ -64,7 +64,7 @@ public sealed class LibraryFiles
                 else
                 {
                     string copy = FreeName(node.Path);
-                    System.IO.File.Copy(node.Path, copy);
+                    File.Copy(node.Path, copy);
                     log($"duplicated {node.Name} as {Path.GetFileNameWithoutExtension(copy)}.");
                     refresh();
                 }

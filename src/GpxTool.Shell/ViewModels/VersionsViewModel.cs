@@ -61,7 +61,7 @@ namespace GpxTool.Shell.ViewModels
 			if (name.Length == 0) return false;
 
 			var history = _editing.History;
-			if (history == null) { _log($"! {System.IO.Path.GetFileName(row.Path)}: this library keeps no history."); return false; }
+			if (history == null) { _log($"! {Path.GetFileName(row.Path)}: this library keeps no history."); return false; }
 
 			if (!history.Name(row.Id, name)) { _log("! that version is not in this library's history any more."); return false; }
 

@@ -32,7 +32,7 @@ namespace GpxTool.Shell.ViewModels
 
 			var unsaved = Shell.Open.Select(o => o.File).Concat(Shell.OpenWaypoints.Select(w => w.File))
 				.Distinct().Where(f => f.Dirty).ToList();
-			var kept = new System.Collections.Generic.HashSet<OpenDocument>();
+			var kept = new HashSet<OpenDocument>();
 
 			void next(int at)
 			{
