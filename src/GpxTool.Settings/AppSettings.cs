@@ -112,32 +112,32 @@ public sealed record AppSettings
     public static AppSettings Load(string? path)
     {
         var ini = IniFile.Read(path ?? DefaultPath);
-        var d = new AppSettings();
+        var defaults = new AppSettings();
         var settings = new AppSettings
         {
-            Accent = ini.Get("shell", "accent") ?? d.Accent,
-            Language = ini.Get("shell", "language") ?? d.Language,
+            Accent = ini.Get("shell", "accent") ?? defaults.Accent,
+            Language = ini.Get("shell", "language") ?? defaults.Language,
             Console = ini.Flag("shell", "console"),
-            Variants = ini.Flag("shell", "variants") ?? d.Variants,
+            Variants = ini.Flag("shell", "variants") ?? defaults.Variants,
             LibraryRoot = ini.Get("shell", "library") is { Length: > 0 } root ? root : null,
-            CollapseStacks = ini.Flag("shell", "collapse stacks") ?? d.CollapseStacks,
-            StackRadiusMetres = ini.Number("shell", "stack radius") ?? d.StackRadiusMetres,
-            GestureStackRadiusMetres = ini.Number("shell", "gesture stack radius") ?? d.GestureStackRadiusMetres,
-            ZoomSpeed = ini.Number("map", "zoom speed") ?? d.ZoomSpeed,
-            TileCacheFolder = ini.Get("map", "tile cache") ?? d.TileCacheFolder,
+            CollapseStacks = ini.Flag("shell", "collapse stacks") ?? defaults.CollapseStacks,
+            StackRadiusMetres = ini.Number("shell", "stack radius") ?? defaults.StackRadiusMetres,
+            GestureStackRadiusMetres = ini.Number("shell", "gesture stack radius") ?? defaults.GestureStackRadiusMetres,
+            ZoomSpeed = ini.Number("map", "zoom speed") ?? defaults.ZoomSpeed,
+            TileCacheFolder = ini.Get("map", "tile cache") ?? defaults.TileCacheFolder,
             MapSources = ini.All("map", "source"),
-            FreehandIntervalMetres = ini.Number("editing", "freehand interval") ?? d.FreehandIntervalMetres,
-            FadeNearMetres = ini.Number("editing", "fade near") ?? d.FadeNearMetres,
-            FadeFarMetres = ini.Number("editing", "fade far") ?? d.FadeFarMetres,
-            EditModifier = ini.Choice<EditModifier>("editing", "edit modifier") ?? d.EditModifier,
-            OnlineElevation = ini.Flag("elevation", "online") ?? d.OnlineElevation,
-            SlopeBreakpoints = ini.Numbers("elevation", "slope") ?? d.SlopeBreakpoints,
-            ClimbThresholdMetres = ini.Number("elevation", "climb threshold") ?? d.ClimbThresholdMetres,
+            FreehandIntervalMetres = ini.Number("editing", "freehand interval") ?? defaults.FreehandIntervalMetres,
+            FadeNearMetres = ini.Number("editing", "fade near") ?? defaults.FadeNearMetres,
+            FadeFarMetres = ini.Number("editing", "fade far") ?? defaults.FadeFarMetres,
+            EditModifier = ini.Choice<EditModifier>("editing", "edit modifier") ?? defaults.EditModifier,
+            OnlineElevation = ini.Flag("elevation", "online") ?? defaults.OnlineElevation,
+            SlopeBreakpoints = ini.Numbers("elevation", "slope") ?? defaults.SlopeBreakpoints,
+            ClimbThresholdMetres = ini.Number("elevation", "climb threshold") ?? defaults.ClimbThresholdMetres,
             DemSources = ini.All("elevation", "source"),
-            RoutingServer = ini.Get("routing", "server") ?? d.RoutingServer,
-            RoutingProfile = ini.Get("routing", "profile") ?? d.RoutingProfile,
-            SnapDistanceMetres = ini.Number("routing", "snap distance") ?? d.SnapDistanceMetres,
-            DeviceInbox = ini.Get("devices", "inbox") ?? d.DeviceInbox,
+            RoutingServer = ini.Get("routing", "server") ?? defaults.RoutingServer,
+            RoutingProfile = ini.Get("routing", "profile") ?? defaults.RoutingProfile,
+            SnapDistanceMetres = ini.Number("routing", "snap distance") ?? defaults.SnapDistanceMetres,
+            DeviceInbox = ini.Get("devices", "inbox") ?? defaults.DeviceInbox,
         };
         // The start takes the language as a culture before anything can catch a bad name.
         if (settings.Language.Length > 0 && !Languages.Contains(settings.Language))
