@@ -20,7 +20,7 @@ public static class MapSources
 
     /// <summary>One atlas as a tile layer, named from its metadata (else its file), with the levels
     /// it has. The atlas is opened here once and held open for the layer's reads.</summary>
-    public static (TileLayer Layer, IReadOnlyList<int> Levels) Once(string path)
+    public static (TileLayer Layer, IReadOnlyList<int> Levels) OpenAtlas(string path)
     {
         var levels = Levels(path);
         var atlas = new Atlas(path);

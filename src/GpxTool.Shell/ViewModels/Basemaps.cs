@@ -103,7 +103,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         {
             if (!this._tiles.ContainsKey(atlas))
             {
-                var (tiles, zooms) = MapSources.Once(atlas);
+                var (tiles, zooms) = MapSources.OpenAtlas(atlas);
                 this._tiles[atlas] = tiles;
                 this._log($"map: {System.IO.Path.GetFileNameWithoutExtension(atlas)} [{string.Join(',', zooms)}]");
             }
@@ -269,7 +269,7 @@ public sealed class Basemaps(ShellViewModel shell, Ground ground, Action<string>
         {
             if (!this._tiles.ContainsKey(path))
             {
-                var (tiles, zooms) = MapSources.Once(path);
+                var (tiles, zooms) = MapSources.OpenAtlas(path);
                 this._tiles[path] = tiles;
                 this._log($"map: {System.IO.Path.GetFileNameWithoutExtension(path)} [{string.Join(',', zooms)}]");
             }

@@ -14,7 +14,7 @@ public class MapSourcesTests : TempFolder
             "INSERT INTO metadata VALUES ('name', 'Tiny'), ('bounds', '5.5,45.25,6.75,46.5')",
             "INSERT INTO tiles VALUES (4, 8, 10, x'010203'), (3, 4, 5, x'09')");
 
-        var (layer, levels) = MapSources.Once(path);
+        var (layer, levels) = MapSources.OpenAtlas(path);
         Assert.Equal([3, 4], levels);
         Assert.Equal("Tiny", layer.Name);
         Assert.Equal(new Coverage(5.5, 45.25, 6.75, 46.5), MapSources.CoverageOf(path));
