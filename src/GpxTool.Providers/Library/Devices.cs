@@ -17,7 +17,7 @@ public sealed record DeviceProfile(IReadOnlyList<string> LeaveOut, IReadOnlyList
 /// A GPS plugged in as a drive: its data folder, which its tree shows, and the folder under
 /// it where the library's tracks are sent and which the device reads them from.
 /// </summary>
-public sealed record PluggedDevice(string Drive, string Name, string DataRoot, string SendRoot, DeviceProfile Device);
+public sealed record PluggedDevice(string Drive, string Name, string DataRoot, string SendRoot, DeviceProfile Profile);
 
 /// <summary>
 /// The GPS devices among the drives: a Garmin-style mass-storage drive holds a <c>Garmin</c>

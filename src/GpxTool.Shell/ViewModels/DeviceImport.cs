@@ -79,10 +79,10 @@ public sealed class DeviceImport(
     private void Copy(IReadOnlyList<LibraryNode> picked, Func<LibraryNode, string> destination)
     {
         var device = picked[0].Device!;
-        var leaveOut = device.Device.LeaveOut.Select(l => Path.GetFullPath(Path.Combine(device.DataRoot, l))).ToList();
+        var leaveOut = device.Profile.LeaveOut.Select(l => Path.GetFullPath(Path.Combine(device.DataRoot, l))).ToList();
         DeviceCopy.Ask(shell.Strings, ask, log, "import",
             [.. picked.SelectMany(n => DeviceCopy.Pairs(n.Path!, n.IsFolder, destination(n), leaveOut))],
-            [.. device.Device.OwnFormats], [Clash.Skip, Clash.KeepBoth], Write);
+            [.. device.Profile.OwnFormats], [Clash.Skip, Clash.KeepBoth], Write);
     }
 
     /// <summary>Copies what the asking settled on into the library, under a free name when both are to be kept.</summary>

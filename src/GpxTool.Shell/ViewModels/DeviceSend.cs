@@ -82,7 +82,7 @@ public sealed class DeviceSend
         var library = shell.Store!;
         DeviceCopy.Ask(Strings, ask, log, "send",
             [.. picked.SelectMany(n => PairsFor(n, library.Root, device, Folder(n)))],
-            [.. device.Device.OwnFormats],
+            [.. device.Profile.OwnFormats],
             [Clash.Replace, Clash.Skip],
             (pairs, clash) => Write(pairs, clash, device));
     }

@@ -77,7 +77,7 @@ public sealed class DevicesViewModel
     /// </summary>
     public static LibraryNode Row(PluggedDevice device)
     {
-        using var library = new LibraryStore(device.DataRoot, false, device.Device.LeaveOut);
+        using var library = new LibraryStore(device.DataRoot, false, device.Profile.LeaveOut);
         var row = new LibraryNode(device.Name, device.DataRoot, null) { Device = device };
         foreach (var node in LibraryViewModel.Nodes(library, device)) row.Children.Add(node);
         return row;

@@ -32,7 +32,7 @@ public sealed class DevicesTests : TempFolder
         var etrex = Assert.Single(Devices.On([plain, described]));
 
         Assert.Equal(("eTrex 30", Path.Combine(described, "Garmin", "GPX")), (etrex.Name, etrex.SendRoot));
-        Assert.Equal(["CustomMaps"], etrex.Device.LeaveOut);
-        Assert.Equal(["gpx", "fit", "kmz"], etrex.Device.OwnFormats);
+        Assert.Equal(["CustomMaps"], etrex.Profile.LeaveOut);
+        Assert.Equal(["gpx", "fit", "kmz"], etrex.Profile.OwnFormats);
     }
 }
