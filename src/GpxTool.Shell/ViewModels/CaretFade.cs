@@ -2,12 +2,12 @@ namespace GpxTool.Shell.ViewModels;
 
 #region Types
 
-/// <summary>Issue #126's fade, as numbers: the distance along the track as
+/// <summary>The caret's fade, as numbers: the distance along the track as
 /// drawn, and when it stops being the place to look.</summary>
 public static class CaretFade
 {
     /// <summary>Every point: its distance from the caret, through the window -
-    /// dark up to near, clear from far on (issue #135: the Edit option tab
+    /// dark up to near, clear from far on (the Edit option tab
     /// carries the two bounds).</summary>
     public static float[] Of(double[] distances, int caret, double near, double far)
     {

@@ -5,7 +5,7 @@ using GpxTool.Providers.Strings;
 
 namespace GpxTool.Shell.ViewModels;
 
-/// <summary>Tracks as distance vs elevation (elevation figures 8); follows the tracks concerned.</summary>
+/// <summary>Tracks as distance vs elevation; follows the tracks concerned.</summary>
 public sealed partial class ProfileViewModel : ObservableObject
 {
     private readonly ShellViewModel _shell;
@@ -119,7 +119,7 @@ public sealed partial class ProfileViewModel : ObservableObject
 
     /// <summary>
     /// What a plain click on a profile natively does - one vertex, per track. With the map's solo, the
-    /// native verb of the map's selections is to step its navigation caret (selections 3.3)!
+    /// native verb of the map's selections is to step its navigation caret!
     /// </summary>
     public void Click(double metres)
     {
@@ -149,7 +149,7 @@ public sealed partial class ProfileViewModel : ObservableObject
             }
     }
 
-    /// <summary>The map's hover, mapped into each track's figures - reach points on the shared cursor (selections 3.3.4).</summary>
+    /// <summary>The map's hover, mapped into each track's figures - reach points on the shared cursor.</summary>
     public void Hover(double? metres)
     {
         _shell.ProfileHover = metres is { } m
@@ -157,7 +157,7 @@ public sealed partial class ProfileViewModel : ObservableObject
             : [];
     }
 
-    /// <summary>The reach <em>on</em> the map's hover - moving the track through the plot (selections 3.3.4).</summary>
+    /// <summary>The reach <em>on</em> the map's hover - moving the track through the plot.</summary>
     public double? MapHoverMetres
     {
         get
