@@ -268,13 +268,13 @@ public sealed class EditingSession
         // A file not in the library's layout is standardised to it before anything
         // is changed in it.
         //
-        string hasNo = strings[History is null ? "Question.LayOutNoHistory" : "Question.LayOutRecorded"];
+        string aboutOriginal = strings[History is null ? "Question.LayOutNoHistory" : "Question.LayOutRecorded"];
 
         if (unlaid.Count() > 1)
         {
             var names = string.Join(", ", unlaid.Select(f => System.IO.Path.GetFileName(f.Path)));
             ask.Invoke(
-                strings.Format("Question.LayOutMany", names, hasNo),
+                strings.Format("Question.LayOutMany", names, aboutOriginal),
                 (strings["Answer.LayItOut"], () =>
                 {
                     foreach (var f in unlaid) Standardise(f);
@@ -286,7 +286,7 @@ public sealed class EditingSession
         {
             var next = unlaid[0];
             ask.Invoke(
-                strings.Format("Question.LayOut", System.IO.Path.GetFileName(next.Path), hasNo),
+                strings.Format("Question.LayOut", System.IO.Path.GetFileName(next.Path), aboutOriginal),
                 (strings["Answer.LayItOut"], () =>
                 {
                     Standardise(next);

@@ -171,17 +171,17 @@ public sealed partial class ProfileViewModel : ObservableObject
     /// <summary>The elevation of the (first) shown track at the given along-track distance.</summary>
     public double? ElevationAt(double metres)
     {
-        foreach (var (track, d) in Series)
+        foreach (var (track, distances) in Series)
         {
-            if (d.Length == 0 || metres > d[^1]) continue;
-            var i = Math.Max(1, Array.FindIndex(d, v => v >= metres));
-            if (d.Length == 1) return track.Track[0].Elevation;
-            var late = track.Track[i - 1].Elevation;
+            if (distances.Length == 0 || metres > distances[^1]) continue;
+            var i = Math.Max(1, Array.FindIndex(distances, v => v >= metres));
+            if (distances.Length == 1) return track.Track[0].Elevation;
+            var previous = track.Track[i - 1].Elevation;
             var next = track.Track[i].Elevation;
-            if (late is null || next is null) return null;
-            var span = d[i] - d[i - 1];
+            if (previous is null || next is null) return null;
+            var span = distances[i] - distances[i - 1];
             return span <= 0 ? next.Value
-                : late.Value + (next.Value - late.Value) * Math.Clamp((metres - d[i - 1]) / span, 0, 1);
+                : previous.Value + (next.Value - previous.Value) * Math.Clamp((metres - distances[i - 1]) / span, 0, 1);
         }
         return null;
     }

@@ -118,9 +118,9 @@ public sealed class SelectionCommands(CommandKit kit, SoloCommands solo, Action 
             { Log($"insert: {why}."); 
                 return; 
             }
-        TrackPoint first0 = open.Track[first];
+        TrackPoint firstPoint = open.Track[first];
         TrackPoint second = open.Track[first + 1];
-        _solo.InsertBetween(open, first, (first0.Latitude + second.Latitude) / 2, (first0.Longitude + second.Longitude) / 2, askAboutHistory: true);
+        _solo.InsertBetween(open, first, (firstPoint.Latitude + second.Latitude) / 2, (firstPoint.Longitude + second.Longitude) / 2, askAboutHistory: true);
     }
 
     /// <summary>Turn the active selection about, end for end.</summary>

@@ -7,9 +7,9 @@ namespace GpxTool.Shell.ViewModels;
 
 public sealed class SoloCommands : CommandPart
 {
-	private ElevationCommands elevationIn;
+	private ElevationCommands elevationCommands;
 
-	public SoloCommands(CommandKit kit, ElevationCommands elevation) : base(kit) => elevationIn = elevation;
+	public SoloCommands(CommandKit kit, ElevationCommands elevation) : base(kit) => elevationCommands = elevation;
 
 	// The visit, while one is open
 	// ---------------------------------
@@ -167,7 +167,7 @@ public sealed class SoloCommands : CommandPart
 
 		// Laid in the order drawn; before the start the stroke is laid back to
 		// front, so it runs away from the point the caret stands on
-		var laid = points.Select(p => new TrackPoint(p.Latitude, p.Longitude, elevationIn.HeightAt(p.Latitude, p.Longitude))).ToArray();
+		var laid = points.Select(p => new TrackPoint(p.Latitude, p.Longitude, elevationCommands.HeightAt(p.Latitude, p.Longitude))).ToArray();
 		if (before) Array.Reverse(laid);
 		var step = laid.Length == 1 ? "Drew a point" : $"Drew {laid.Length} points";
 		Editing.Edit([track], $"{step} on {track.Name}", new Dictionary<OpenTrack, string> { [track] = step },
@@ -216,7 +216,7 @@ public sealed class SoloCommands : CommandPart
 			: $"Inserted a point after {after}";
 		var tracks = new List<OpenTrack> { track };
 		var steps = new Dictionary<OpenTrack, string> { [track] = step };
-		var placed = new TrackPoint(latitude, longitude, elevationIn.HeightAt(latitude, longitude));
+		var placed = new TrackPoint(latitude, longitude, elevationCommands.HeightAt(latitude, longitude));
 		if (askAboutHistory)
 		{
 			Edit(tracks, $"{step} of {track.Name}", steps, () => track.Track.Insert(after + 1, placed));
@@ -246,14 +246,14 @@ public sealed class SoloCommands : CommandPart
 			foreach (var (index, latitude, longitude) in moves)
 			{
 				track.Track.Move(index, latitude, longitude);
-				elevationIn.Reground(track.Track, index);
+				elevationCommands.Reground(track.Track, index);
 			}
 			foreach (var (other, mark, follows) in carried)
 			{
 				foreach (var (index, latitude, longitude) in follows)
 				{
 					other.Track.Move(index, latitude, longitude);
-					elevationIn.Reground(other.Track, index);
+					elevationCommands.Reground(other.Track, index);
 				}
 				other.Track.Variant = mark;
 			}

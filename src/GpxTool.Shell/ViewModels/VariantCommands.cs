@@ -498,7 +498,7 @@ public sealed class VariantCommands : CommandPart
   internal void Declare(OpenTrack spine,
     List<(string Path, OpenTrack?, JunctionEnd[] Ends)> found)
   {
-    var declared = new List<(OpenTrack File, VariantMark)>();
+    var declared = new List<(OpenTrack Row, VariantMark)>();
     foreach (var (path, _, ends) in found)
     {
       if (Open(path) is not { } row)
@@ -519,15 +519,15 @@ public sealed class VariantCommands : CommandPart
       return;
     }
 
-    Edit([.. declared.Select(d => d.File)],
-      "Declared " + string.Join(", ", declared.Select(d => d.File.Name))
+    Edit([.. declared.Select(d => d.Row)],
+      "Declared " + string.Join(", ", declared.Select(d => d.Row.Name))
       + " a variant of " + spine.Name,
-      declared.ToDictionary(d => d.File, _ => "Declared a variant of " + spine.Name),
+      declared.ToDictionary(d => d.Row, _ => "Declared a variant of " + spine.Name),
       () =>
       {
-        foreach (var (file, mark) in declared)
+        foreach (var (row, mark) in declared)
         {
-          file.Track.Variant = mark;
+          row.Track.Variant = mark;
         }
       });
   }
@@ -594,10 +594,10 @@ public sealed class VariantCommands : CommandPart
       }
 
       var mine = variant.Track;
-      var points = new List<JunctionMark>();
-      points.AddRange(variant.Track.Variant!.Junctions.Select(j =>
+      var marks = new List<JunctionMark>();
+      marks.AddRange(variant.Track.Variant!.Junctions.Select(j =>
         j == mark ? Outing.MarkAt(track, at, mark.End) : j));
-      mine.Variant = new VariantMark(points);
+      mine.Variant = new VariantMark(marks);
     });
   }
 
