@@ -85,7 +85,7 @@ public sealed partial class ProfileViewModel : ObservableObject
     /// <summary>(re)gather the shown tracks' figures - following the tracks concerned.</summary>
     public void Rebuild()
     {
-        var shown = _shell.Solo is { } solo ? (IReadOnlyList<OpenTrack>)[solo] : _shell.Concerns;
+        var shown = _shell.Solo is { } solo ? [solo] : _shell.Concerns;
         var built = new List<ProfileSeries>(shown.Count);
         var max = 0.0;
         double? lo = null, hi = null;

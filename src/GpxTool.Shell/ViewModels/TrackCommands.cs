@@ -77,7 +77,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
             Rescanned();
             var onto = Open(made);
             if (onto != null)
-                soloCommands.EnterSolo(onto, at == null ? (int?)null : 0);
+                soloCommands.EnterSolo(onto, at == null ? null : 0);
         }
         catch (Exception ex)
         {
@@ -137,7 +137,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
     {
         var families = Shell.Picked
             .SelectMany(o => Shell.Store?.FamilyOf(o.Path) is { Count: > 0 } family
-                ? (IEnumerable<string>)family.Select(f => f.Path)
+                ? family.Select(f => f.Path)
                 : [o.Path])
             .Select(Path.GetFullPath)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -197,7 +197,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
     internal void Separate(bool fromWorkspace)
     {
         string? path = fromWorkspace
-            ? Shell.Picked.Count == 1 ? Shell.Picked[0].Path : (string?)null
+            ? Shell.Picked.Count == 1 ? Shell.Picked[0].Path : null
             : LibraryPicked() is { Count: 1 } picked && picked[0]?.File is { IsCompound: true } compound
                 ? compound.Path
                 : null;
