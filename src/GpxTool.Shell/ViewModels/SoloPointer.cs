@@ -24,10 +24,9 @@ namespace GpxTool.Shell.ViewModels
             if (clicks % 2 == 0)
             {
                 _acting = true;
-                var done = _pressed.Kind != SoloHitKind.Empty
+                return _pressed.Kind != SoloHitKind.Empty
                     ? new SoloDecision(SoloAct.None, -1, owed)
                     : default;
-                return done;
             }
             _pressed = hit;
             _acting = modifier;

@@ -348,17 +348,13 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         // that file - with the folder when the split made one for the variants.
         string? written = null;
         OpenTrack? row = null;
-        VariantMark? tailMark = null, headMark = null;
-        tailMark = TailMark(JunctionEnd.End);
-        headMark = TailMark(JunctionEnd.Start);
+        VariantMark? tailMark = TailMark(JunctionEnd.End), headMark = TailMark(JunctionEnd.Start);
         // The variants the split decides one way or the other have the half that stays marked over again.
         var rebased = moving.Concat(straddling).Distinct()
             .Select(v => (v, mark: Rebased(v, at, tail, moving.Contains(v)))).ToList();
         var describes = new Dictionary<OpenTrack, string> { [track] = label };
         foreach (var (v, _) in rebased)
             describes[v] = moving.Contains(v) ? "Follows the split of " + track.Name : "Detached from the split of " + track.Name;
-        written = null;
-        row = null;
         List<OpenTrack> touched = [track, .. rebased.Select(r => r.Item1)];
         Edit(touched, label + " of " + track.Name, describes, Apply, Undo);
         return;

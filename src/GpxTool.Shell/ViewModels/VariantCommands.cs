@@ -586,18 +586,16 @@ public sealed class VariantCommands : CommandPart
       track.Insert(at, new TrackPoint(mark.Latitude, mark.Longitude, elevation));
       foreach (var (v, old, index) in attached)
       {
-        var wanted = v.Track;
         var junctions = new List<JunctionMark>();
         junctions.AddRange(v.Track.Variant!.Junctions.Select(j =>
           j == old ? Outing.MarkAt(track, index, old.End) : j));
-        wanted.Variant = new VariantMark(junctions);
+        v.Track.Variant = new VariantMark(junctions);
       }
 
-      var mine = variant.Track;
       var marks = new List<JunctionMark>();
       marks.AddRange(variant.Track.Variant!.Junctions.Select(j =>
         j == mark ? Outing.MarkAt(track, at, mark.End) : j));
-      mine.Variant = new VariantMark(marks);
+      variant.Track.Variant = new VariantMark(marks);
     });
   }
 
