@@ -348,7 +348,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         // that file - with the folder when the split made one for the variants.
         string? written = null;
         OpenTrack? row = null;
-        VariantMark? tailMark = TailMark(JunctionEnd.End), headMark = TailMark(JunctionEnd.Start);
+        VariantMark? tailMark = MarkKeeping(JunctionEnd.End), headMark = MarkKeeping(JunctionEnd.Start);
         // The variants the split decides one way or the other have the half that stays marked over again.
         var rebased = moving.Concat(straddling).Distinct()
             .Select(v => (v, mark: Rebased(v, at, tail, moving.Contains(v)))).ToList();
@@ -410,7 +410,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
             Rescanned();
         }
 
-        VariantMark? TailMark(JunctionEnd end)
+        VariantMark? MarkKeeping(JunctionEnd end)
         {
             var mark = track.Track.Variant;
             if (mark == null)
