@@ -15,8 +15,8 @@ public static class CaretFade
         {
             return [];
         }
-        var from = distances[System.Math.Clamp(caret, 0, distances.Length - 1)];
-        return distances.Select(d => (float)System.Math.Clamp((System.Math.Abs(d - from) - near) / (far - near), 0, 1))
+        var from = distances[Math.Clamp(caret, 0, distances.Length - 1)];
+        return distances.Select(d => (float)Math.Clamp((Math.Abs(d - from) - near) / (far - near), 0, 1))
             .ToArray();
     }
 }

@@ -16,18 +16,18 @@ namespace GpxTool.Shell.ViewModels;
 public sealed class EditingSession
 {
     readonly IStrings strings;
-    readonly System.Action<string> log;
+    readonly Action<string> log;
     readonly AskChannel ask;
-    readonly System.Action afterEdit;
-    readonly System.Func<IReadOnlyList<OpenTrack>> openTracks;
+    readonly Action afterEdit;
+    readonly Func<IReadOnlyList<OpenTrack>> openTracks;
     readonly GpxTrackMapper mapper;
-    readonly System.Func<string, IEnumerable<string>>? familyOf;
+    readonly Func<string, IEnumerable<string>>? familyOf;
     TrackHistory? _history;
     EditHistory _edits = new();
 
-    public EditingSession(IStrings strings, System.Action<string> log, AskChannel ask, System.Action afterEdit,
-                          System.Func<IReadOnlyList<OpenTrack>> openTracks,
-                          GpxTrackMapper mapper, System.Func<string, IEnumerable<string>>? familyOf = null)
+    public EditingSession(IStrings strings, Action<string> log, AskChannel ask, Action afterEdit,
+                          Func<IReadOnlyList<OpenTrack>> openTracks,
+                          GpxTrackMapper mapper, Func<string, IEnumerable<string>>? familyOf = null)
     {
         this.strings = strings;
         this.log = log;
@@ -132,7 +132,7 @@ public sealed class EditingSession
         _edits = new EditHistory();
     }
 
-    public void Edit(List<OpenTrack> acting, string action, IReadOnlyDictionary<OpenTrack, string> perTrack, System.Action edit) =>
+    public void Edit(List<OpenTrack> acting, string action, IReadOnlyDictionary<OpenTrack, string> perTrack, Action edit) =>
         LayOutFirst([.. acting.Select(o => o.File)], () =>
             Apply(acting, action, perTrack, () =>
                 _edits.Do(action, [.. acting.Select(o => o.Track)], edit, FilesOf(acting))));
@@ -142,7 +142,7 @@ public sealed class EditingSession
     /// the tracks' points and variant are restored as they were before the edit.
     /// </summary>
     public void Edit(List<OpenTrack> acting, string action, IReadOnlyDictionary<OpenTrack, string> perTrack,
-                     System.Action edit, System.Action undoFiles) =>
+                     Action edit, Action undoFiles) =>
         LayOutFirst([.. acting.Select(o => o.File)], () =>
         {
             var before = acting.Select(o => o.Track).Distinct()
@@ -160,14 +160,14 @@ public sealed class EditingSession
                 }, edit, FilesOf(acting)));
         });
 
-    public void LaidOutThen(OpenTrack track, System.Action then) => LayOutFirst([track.File], then);
+    public void LaidOutThen(OpenTrack track, Action then) => LayOutFirst([track.File], then);
 
-    public void LaidOutThen(OpenDocument file, System.Action then) => LayOutFirst([file], then);
+    public void LaidOutThen(OpenDocument file, Action then) => LayOutFirst([file], then);
 
-    public void EditWaypoints(OpenWaypoints file, string action, System.Action undo, System.Action redo) =>
+    public void EditWaypoints(OpenWaypoints file, string action, Action undo, Action redo) =>
         EditWaypoints([file], action, undo, redo);
 
-    public void EditWaypoints(IReadOnlyList<OpenWaypoints> files, string action, System.Action undo, System.Action redo)
+    public void EditWaypoints(IReadOnlyList<OpenWaypoints> files, string action, Action undo, Action redo)
     {
         LayOutFirst([.. files.Select(f => f.File)], () =>
         {
@@ -200,7 +200,7 @@ public sealed class EditingSession
     /// <summary>
     /// A step in the history that changes no file: nothing is recorded or saved for it.
     /// </summary>
-    public void Mark(object token, string action, System.Action undo, System.Action redo)
+    public void Mark(object token, string action, Action undo, Action redo)
     {
         Bump();
         _edits.Mark(token, action, undo, redo);
@@ -222,10 +222,10 @@ public sealed class EditingSession
         {
             var family = files
                 .SelectMany(f => familyOf(f.Path))
-                .Select(System.IO.Path.GetFullPath)
+                .Select(Path.GetFullPath)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             files = files.Concat(openTracks().Select(o => o.File)
-                                             .Where(d => family.Contains(System.IO.Path.GetFullPath(d.Path))))
+                                             .Where(d => family.Contains(Path.GetFullPath(d.Path))))
                          .Distinct().ToList();
         }
         //
@@ -245,9 +245,9 @@ public sealed class EditingSession
         if (files.Select(f => (File: f, Format: ForeignFormats.Of(f.Path))).FirstOrDefault(f => f.Format is not null)
                   is { File: { } foreign, Format: { } format })
         {
-            var name = System.IO.Path.GetFileName(foreign.Path);
+            var name = Path.GetFileName(foreign.Path);
             ask.Invoke(
-                strings.Format("Question.Convert", name, System.IO.Path.GetFileName(ConvertedPath(foreign)), format.Name),
+                strings.Format("Question.Convert", name, Path.GetFileName(ConvertedPath(foreign)), format.Name),
                 (strings["Answer.ConvertIt"], () =>
                 {
                     Convert(foreign);
@@ -272,7 +272,7 @@ public sealed class EditingSession
 
         if (unlaid.Count() > 1)
         {
-            var names = string.Join(", ", unlaid.Select(f => System.IO.Path.GetFileName(f.Path)));
+            var names = string.Join(", ", unlaid.Select(f => Path.GetFileName(f.Path)));
             ask.Invoke(
                 strings.Format("Question.LayOutMany", names, aboutOriginal),
                 (strings["Answer.LayItOut"], () =>
@@ -286,13 +286,13 @@ public sealed class EditingSession
         {
             var next = unlaid[0];
             ask.Invoke(
-                strings.Format("Question.LayOut", System.IO.Path.GetFileName(next.Path), aboutOriginal),
+                strings.Format("Question.LayOut", Path.GetFileName(next.Path), aboutOriginal),
                 (strings["Answer.LayItOut"], () =>
                 {
                     Standardise(next);
                     LayOutFirst(files, andThen);
                 }),
-                (strings["Answer.CancelTheEdit"], () => log($"nothing changed - {System.IO.Path.GetFileName(next.Path)} is still as it arrived.")));
+                (strings["Answer.CancelTheEdit"], () => log($"nothing changed - {Path.GetFileName(next.Path)} is still as it arrived.")));
         }
     }
 
@@ -308,13 +308,13 @@ public sealed class EditingSession
     /// </summary>
     public void AskToSeparate(OpenDocument file, bool editing = false)
     {
-        var name = System.IO.Path.GetFileName(file.Path);
+        var name = Path.GetFileName(file.Path);
         var segments = file.Document.Xml.Descendants().Count(e => e.Name.LocalName == "trkseg");
         var waypoints = file.Document.Xml.Root!.Elements().Count(e => e.Name.LocalName == "wpt");
 
         ask.Invoke(
             strings.Format("Question.Separate", name, Holding(strings, segments, waypoints),
-                           System.IO.Path.GetFileName(CompoundFile.FolderFor(file.Path)))
+                           Path.GetFileName(CompoundFile.FolderFor(file.Path)))
           + (editing ? strings["Question.SeparateEdit"] : ""),
             (strings["Answer.MergeTracks"], () => Separate(file, merge: true, editing: editing)),
             (strings["Answer.OneFilePerTrack"], () => Separate(file, merge: false, editing: editing)),
@@ -336,7 +336,7 @@ public sealed class EditingSession
 
     void Separate(OpenDocument file, bool merge, bool editing)
     {
-        var name = System.IO.Path.GetFileName(file.Path);
+        var name = Path.GetFileName(file.Path);
         CompoundFile.Separated separated;
         try
         {
@@ -355,14 +355,14 @@ public sealed class EditingSession
         foreach (var piece in separated.Tracks.Append(separated.Waypoints).OfType<string>())
         {
             try { History?.Record(piece, description, important: false); }
-            catch (Exception ex) { log($"! recording {System.IO.Path.GetFileName(piece)}: {ex.Message}"); }
+            catch (Exception ex) { log($"! recording {Path.GetFileName(piece)}: {ex.Message}"); }
         }
 
         //
         // An edit in progress is cut off here rather than followed into the folder:
         // its track lives in another file now.
         //
-        var folder = System.IO.Path.GetFileName(separated.Folder);
+        var folder = Path.GetFileName(separated.Folder);
         log($"separated {name} into {folder}/: " +
             (merge ? $"one track of {separated.Jumps.Count + 1} joined" : $"{separated.Tracks.Count} tracks") +
             (separated.Waypoints is null ? "" : " and a waypoint file") +
@@ -385,13 +385,13 @@ public sealed class EditingSession
     /// </summary>
     static string ConvertedPath(OpenDocument file)
     {
-        var folder = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(file.Path))!;
-        return System.IO.Path.Combine(folder, TrackFile.Free(folder, System.IO.Path.GetFileNameWithoutExtension(file.Path)) + ".gpx");
+        var folder = Path.GetDirectoryName(Path.GetFullPath(file.Path))!;
+        return Path.Combine(folder, TrackFile.Free(folder, Path.GetFileNameWithoutExtension(file.Path)) + ".gpx");
     }
 
     void Convert(OpenDocument file)
     {
-        var name = System.IO.Path.GetFileName(file.Path);
+        var name = Path.GetFileName(file.Path);
         var path = ConvertedPath(file);
 
         //
@@ -403,7 +403,7 @@ public sealed class EditingSession
         file.LaidOut = true;
         var entry = History?.Record(path, strings.Format("Version.Converted", name), important: false);
 
-        log($"converted {name} to {System.IO.Path.GetFileName(path)}" +
+        log($"converted {name} to {Path.GetFileName(path)}" +
             (entry is null ? " (not recorded - this library keeps no history)." : ", and recorded it."));
     }
 
@@ -419,12 +419,12 @@ public sealed class EditingSession
         file.LaidOut = true;
         var entry = History?.RecordFormatted(file.Path);
 
-        log($"laid out {System.IO.Path.GetFileName(file.Path)}" +
+        log($"laid out {Path.GetFileName(file.Path)}" +
             (entry is null ? " (not recorded - this library keeps no history)." : ", and recorded it."));
     }
 
     void Apply(List<OpenTrack> acting, string action, IReadOnlyDictionary<OpenTrack, string> perTrack,
-               System.Action record)
+               Action record)
     {
         //
         // Whether each file was dirty is noted before anything could change it, so that
@@ -645,14 +645,14 @@ public sealed class EditingSession
                 var description = Describe(file);
                 var entry = History?.Record(file.Path, description.Length > 0 ? description : "Saved",
                                            important: false);
-                log($"saved {System.IO.Path.GetFileName(file.Path)}" +
+                log($"saved {Path.GetFileName(file.Path)}" +
                     (entry is not null ? $", as: {entry.Description}"
                      : History is null ? " (not recorded - this library keeps no history)."
                      : ", which its latest version already holds."));
             }
             catch (Exception ex)
             {
-                log($"! saving {System.IO.Path.GetFileName(file.Path)}: {ex.Message}");
+                log($"! saving {Path.GetFileName(file.Path)}: {ex.Message}");
             }
         }
 
@@ -740,11 +740,11 @@ public sealed class EditingSession
                 if (entry is null) continue;
 
                 recorded.Add(file.Path);
-                log($"recorded {System.IO.Path.GetFileName(file.Path)} while editing: {entry.Description} - not written yet.");
+                log($"recorded {Path.GetFileName(file.Path)} while editing: {entry.Description} - not written yet.");
             }
             catch (Exception ex)
             {
-                log($"! recording {System.IO.Path.GetFileName(file.Path)} while editing: {ex.Message}");
+                log($"! recording {Path.GetFileName(file.Path)} while editing: {ex.Message}");
             }
         }
 
@@ -766,12 +766,12 @@ public sealed class EditingSession
             {
                 if (history.SetAside(file.Path) is not null)
                 {
-                    log($"set aside the unsaved edits to {System.IO.Path.GetFileName(file.Path)} - they stay in its history.");
+                    log($"set aside the unsaved edits to {Path.GetFileName(file.Path)} - they stay in its history.");
                 }
             }
             catch (Exception ex)
             {
-                log($"! setting aside the unsaved edits to {System.IO.Path.GetFileName(file.Path)}: {ex.Message}");
+                log($"! setting aside the unsaved edits to {Path.GetFileName(file.Path)}: {ex.Message}");
             }
         }
     }
@@ -790,7 +790,7 @@ public sealed class EditingSession
             return;
         }
 
-        var names = string.Join(", ", unsaved.Select(u => System.IO.Path.GetFileName(u.Path)));
+        var names = string.Join(", ", unsaved.Select(u => Path.GetFileName(u.Path)));
         var when = unsaved.Max(u => u.Version.When).LocalDateTime.ToString("HH:mm", System.Globalization.CultureInfo.CurrentCulture);
         ask.Invoke(
             strings.Format("Question.RestoreUnsaved", names, when),
@@ -803,13 +803,13 @@ public sealed class EditingSession
                         var data = History?.Read(path, entry.Id);
                         if (data is null) continue;
 
-                        System.IO.File.WriteAllBytes(path + ".new", data);
-                        System.IO.File.Move(path + ".new", path, overwrite: true);
-                        log($"put back the unsaved edits to {System.IO.Path.GetFileName(path)}: {entry.Description}.");
+                        File.WriteAllBytes(path + ".new", data);
+                        File.Move(path + ".new", path, overwrite: true);
+                        log($"put back the unsaved edits to {Path.GetFileName(path)}: {entry.Description}.");
                     }
                     catch (Exception ex)
                     {
-                        log($"! putting back {System.IO.Path.GetFileName(path)}: {ex.Message}");
+                        log($"! putting back {Path.GetFileName(path)}: {ex.Message}");
                     }
                 }
                 then();

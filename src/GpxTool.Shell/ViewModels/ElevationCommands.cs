@@ -267,4 +267,4 @@ public sealed record ElevationPreview(
 /// run - one object, so no transition can leave the line without its X or the X for a run that has
 /// gone.
 /// </summary>
-public sealed record ElevationFetch(string Line, System.Action? Cancel);
+public sealed record ElevationFetch(string Line, Action? Cancel);

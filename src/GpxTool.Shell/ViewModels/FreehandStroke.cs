@@ -33,7 +33,7 @@ public sealed class FreehandStroke
     {
         var at = new TrackPoint(settled.Latitude, settled.Longitude, null, null, 0, false);
         int start = Enumerable.Range(0, _trail.Count)
-            .MinBy(i => GpxTool.Core.Geo.Distance(new TrackPoint(_trail[i].Latitude, _trail[i].Longitude, null, null, 0, false), at));
+            .MinBy(i => Geo.Distance(new TrackPoint(_trail[i].Latitude, _trail[i].Longitude, null, null, 0, false), at));
         return _trail.Skip(start);
     }
 
@@ -49,7 +49,7 @@ public sealed class FreehandStroke
         while (true)
         {
             var (lastLat, lastLon) = _points[^1];
-            double gap = GpxTool.Core.Geo.Distance(new TrackPoint(lastLat, lastLon, null, null, 0, false), at);
+            double gap = Geo.Distance(new TrackPoint(lastLat, lastLon, null, null, 0, false), at);
             if (interval <= 0 || gap < interval) break;
 
             double fraction = interval / gap;

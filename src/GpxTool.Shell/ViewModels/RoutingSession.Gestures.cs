@@ -70,7 +70,7 @@ public sealed partial class RoutingSession
         }
 
         int version = editing.Version;
-        int ticket = ++this._queued;
+        int ticket = ++_queued;
         Enqueue((latitude, longitude), async () =>
         {
             if (ticket <= _dropped || Stale(track, version))
@@ -170,7 +170,7 @@ public sealed partial class RoutingSession
 
         // Both neighbours stay: the leg between them is rerouted once the queue reaches it.
         int version = editing.Version;
-        int ticket = ++this._queued;
+        int ticket = ++_queued;
         Enqueue(null, async () =>
         {
             if (ticket <= _dropped || Stale(track, version))
@@ -223,7 +223,7 @@ public sealed partial class RoutingSession
 
         // The caret only moves once the queued routes land, so the removal joins the queue and
         // reads the caret then.
-        int ticket = ++this._queued;
+        int ticket = ++_queued;
         Enqueue(null, () =>
         {
             if (ticket > _dropped && shell.Solo == track && track.Track.Count > 0)

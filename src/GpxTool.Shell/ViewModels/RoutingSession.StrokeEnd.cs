@@ -46,7 +46,7 @@ public sealed partial class RoutingSession
                 return;
             }
 
-            GpxTool.Core.Track trace = track.Track;
+            Track trace = track.Track;
             int caret = trace.Count == 0 ? 0 : Math.Clamp(shell.Caret, 0, trace.Count - 1);
             if (trace.Count == 0 || SoloCommands.InsertsBefore(track, caret))
             {

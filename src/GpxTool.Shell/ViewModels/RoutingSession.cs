@@ -100,7 +100,7 @@ public static BRouter? RouterFor(AppSettings settings)
             return;
         }
 
-        GpxTool.Core.Track trace = track.Track;
+        Track trace = track.Track;
         if (trace.Count == 0)
         {
             soloCommands.InsertAtCaret(latitude, longitude);
@@ -250,7 +250,7 @@ public static BRouter? RouterFor(AppSettings settings)
     /// Which of a point's neighbours are handles, and so what its removal stops. Either side may
     /// be <c>-1</c>: the first and the last of the line have no neighbour on their outer side.
     /// </summary>
-    public static (int Before, int After) Sides(GpxTool.Core.Track track, int index)
+    public static (int Before, int After) Sides(Track track, int index)
     {
         // Which tier the point sits in decides what counts as a neighbour at all: a handle's
         // neighbours are the handles either side, and a routed point only has one on a side where

@@ -23,7 +23,7 @@ public sealed class SoloCommands : CommandPart
 
 	// The visit
 
-	public void EnterSolo(OpenTrack track, int? caret = null, System.Action entered = null)
+	public void EnterSolo(OpenTrack track, int? caret = null, Action entered = null)
 	{
 		if (track == null || track == Shell.Solo) return;
 		LibraryModel.EnsureHistory(() => Editing.LaidOutThen(track, () =>

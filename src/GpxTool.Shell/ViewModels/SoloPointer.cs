@@ -5,7 +5,7 @@ namespace GpxTool.Shell.ViewModels
     public sealed class SoloPointer
     {
         // How long a press must be held, without moving, to count as held.
-        public static readonly System.TimeSpan Hold = System.TimeSpan.FromMilliseconds(400);
+        public static readonly TimeSpan Hold = TimeSpan.FromMilliseconds(400);
 
         private bool _acting;
         private int _caret;
@@ -83,7 +83,7 @@ namespace GpxTool.Shell.ViewModels
 
         // Splits the near points into runs of consecutive indices and gives, for each run, the index
         // of its nearest point.
-        public static int[] Passes(System.Collections.Generic.IEnumerable<(int index, double distance)> near)
+        public static int[] Passes(IEnumerable<(int index, double distance)> near)
         {
             var points = near.OrderBy(n => n.index).ToList();
             return points.GroupBy(n => n.index - points.IndexOf(n))
@@ -103,7 +103,7 @@ namespace GpxTool.Shell.ViewModels
         {
             var here = _pressed.Here;
             if (here is not { Length: > 1 } || !here.Contains(_caret)) return _pressed.Index;
-            var next = System.Array.FindIndex(here, i => i > _caret);
+            var next = Array.FindIndex(here, i => i > _caret);
             return here[next < 0 ? 0 : next];
         }
 
