@@ -258,7 +258,7 @@ public sealed class EditingSession
         }
 
         var unlaid = files.Distinct().Where(f => !f.LaidOut).ToList();
-        if (unlaid.Count() == 0)
+        if (unlaid.Count == 0)
         {
             andThen();
             return;
@@ -270,7 +270,7 @@ public sealed class EditingSession
         //
         string aboutOriginal = strings[History is null ? "Question.LayOutNoHistory" : "Question.LayOutRecorded"];
 
-        if (unlaid.Count() > 1)
+        if (unlaid.Count > 1)
         {
             var names = string.Join(", ", unlaid.Select(f => Path.GetFileName(f.Path)));
             ask.Invoke(
@@ -748,7 +748,8 @@ public sealed class EditingSession
             }
         }
 
-        StartWordsAgain(done);        if (recorded.Count > 0) Recorded?.Invoke(recorded);
+        StartWordsAgain(done);
+        if (recorded.Count > 0) Recorded?.Invoke(recorded);
         return recorded;
     }
 
