@@ -5,7 +5,7 @@ using GpxTool.Providers.Strings;
 
 namespace GpxTool.Shell.ViewModels;
 
-/// <summary>Tracks as distance vs elevation (elevation figures 8); follows the tracks concerned.</summary>
+/// <summary>Tracks as distance vs elevation; follows the tracks concerned.</summary>
 public sealed partial class ProfileViewModel : ObservableObject
 {
     private readonly ShellViewModel _shell;
@@ -85,7 +85,7 @@ public sealed partial class ProfileViewModel : ObservableObject
     /// <summary>(re)gather the shown tracks' figures - following the tracks concerned.</summary>
     public void Rebuild()
     {
-        var shown = _shell.Solo is { } solo ? (IReadOnlyList<OpenTrack>)[solo] : _shell.Concerns;
+        var shown = _shell.Solo is { } solo ? [solo] : _shell.Concerns;
         var built = new List<ProfileSeries>(shown.Count);
         var max = 0.0;
         double? lo = null, hi = null;
@@ -119,7 +119,7 @@ public sealed partial class ProfileViewModel : ObservableObject
 
     /// <summary>
     /// What a plain click on a profile natively does - one vertex, per track. With the map's solo, the
-    /// native verb of the map's selections is to step its navigation caret (selections 3.3)!
+    /// native verb of the map's selections is to step its navigation caret!
     /// </summary>
     public void Click(double metres)
     {
@@ -149,7 +149,7 @@ public sealed partial class ProfileViewModel : ObservableObject
             }
     }
 
-    /// <summary>The map's hover, mapped into each track's figures - reach points on the shared cursor (selections 3.3.4).</summary>
+    /// <summary>The map's hover, mapped into each track's figures - reach points on the shared cursor.</summary>
     public void Hover(double? metres)
     {
         _shell.ProfileHover = metres is { } m
@@ -157,7 +157,7 @@ public sealed partial class ProfileViewModel : ObservableObject
             : [];
     }
 
-    /// <summary>The reach <em>on</em> the map's hover - moving the track through the plot (selections 3.3.4).</summary>
+    /// <summary>The reach <em>on</em> the map's hover - moving the track through the plot.</summary>
     public double? MapHoverMetres
     {
         get
@@ -171,17 +171,17 @@ public sealed partial class ProfileViewModel : ObservableObject
     /// <summary>The elevation of the (first) shown track at the given along-track distance.</summary>
     public double? ElevationAt(double metres)
     {
-        foreach (var (track, d) in Series)
+        foreach (var (track, distances) in Series)
         {
-            if (d.Length == 0 || metres > d[^1]) continue;
-            var i = Math.Max(1, Array.FindIndex(d, v => v >= metres));
-            if (d.Length == 1) return track.Track[0].Elevation;
-            var late = track.Track[i - 1].Elevation;
+            if (distances.Length == 0 || metres > distances[^1]) continue;
+            var i = Math.Max(1, Array.FindIndex(distances, v => v >= metres));
+            if (distances.Length == 1) return track.Track[0].Elevation;
+            var previous = track.Track[i - 1].Elevation;
             var next = track.Track[i].Elevation;
-            if (late is null || next is null) return null;
-            var span = d[i] - d[i - 1];
+            if (previous is null || next is null) return null;
+            var span = distances[i] - distances[i - 1];
             return span <= 0 ? next.Value
-                : late.Value + (next.Value - late.Value) * Math.Clamp((metres - d[i - 1]) / span, 0, 1);
+                : previous.Value + (next.Value - previous.Value) * Math.Clamp((metres - distances[i - 1]) / span, 0, 1);
         }
         return null;
     }

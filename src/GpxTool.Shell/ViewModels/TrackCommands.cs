@@ -77,7 +77,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
             Rescanned();
             var onto = Open(made);
             if (onto != null)
-                soloCommands.EnterSolo(onto, at == null ? (int?)null : 0);
+                soloCommands.EnterSolo(onto, at == null ? null : 0);
         }
         catch (Exception ex)
         {
@@ -137,7 +137,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
     {
         var families = Shell.Picked
             .SelectMany(o => Shell.Store?.FamilyOf(o.Path) is { Count: > 0 } family
-                ? (IEnumerable<string>)family.Select(f => f.Path)
+                ? family.Select(f => f.Path)
                 : [o.Path])
             .Select(Path.GetFullPath)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -197,7 +197,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
     internal void Separate(bool fromWorkspace)
     {
         string? path = fromWorkspace
-            ? Shell.Picked.Count == 1 ? Shell.Picked[0].Path : (string?)null
+            ? Shell.Picked.Count == 1 ? Shell.Picked[0].Path : null
             : LibraryPicked() is { Count: 1 } picked && picked[0]?.File is { IsCompound: true } compound
                 ? compound.Path
                 : null;
@@ -348,17 +348,13 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
         // that file - with the folder when the split made one for the variants.
         string? written = null;
         OpenTrack? row = null;
-        VariantMark? tailMark = null, headMark = null;
-        tailMark = TailMark(JunctionEnd.End);
-        headMark = TailMark(JunctionEnd.Start);
+        VariantMark? tailMark = MarkKeeping(JunctionEnd.End), headMark = MarkKeeping(JunctionEnd.Start);
         // The variants the split decides one way or the other have the half that stays marked over again.
         var rebased = moving.Concat(straddling).Distinct()
             .Select(v => (v, mark: Rebased(v, at, tail, moving.Contains(v)))).ToList();
         var describes = new Dictionary<OpenTrack, string> { [track] = label };
         foreach (var (v, _) in rebased)
             describes[v] = moving.Contains(v) ? "Follows the split of " + track.Name : "Detached from the split of " + track.Name;
-        written = null;
-        row = null;
         List<OpenTrack> touched = [track, .. rebased.Select(r => r.Item1)];
         Edit(touched, label + " of " + track.Name, describes, Apply, Undo);
         return;
@@ -414,7 +410,7 @@ public sealed class TrackCommands(CommandKit kit, SoloCommands solo, ElevationCo
             Rescanned();
         }
 
-        VariantMark? TailMark(JunctionEnd end)
+        VariantMark? MarkKeeping(JunctionEnd end)
         {
             var mark = track.Track.Variant;
             if (mark == null)
