@@ -9,5 +9,5 @@ namespace GpxTool.Shell;
 /// </summary>
 public sealed class CompiledTheme : Styles
 {
-    public CompiledTheme() => CompiledAvaloniaXaml.mf.clp(null!, this);
+    public CompiledTheme() => ShellTheme.Populate(null!, this);
 }

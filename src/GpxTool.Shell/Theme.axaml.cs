@@ -10,12 +10,12 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-namespace CompiledAvaloniaXaml
+namespace GpxTool.Shell
 {
     [EditorBrowsable(EditorBrowsableState.Never)]
-    public partial class mf
+    public partial class ShellTheme
     {
-        public static void clp(IServiceProvider serviceProvider, Styles styles)
+        public static void Populate(IServiceProvider serviceProvider, Styles styles)
         {
             var baseUri = new Uri("avares://UniGpx/Theme.axaml");
             const string iconFontName = "Segoe Fluent Icons,Segoe MDL2 Assets";
@@ -45,40 +45,40 @@ namespace CompiledAvaloniaXaml
 
             var dark = new ResourceDictionary();
             ((IThemeVariantProvider)dark).Key = ThemeVariant.Dark;
-            Deferred(dark, "ShellWindow", XamlClosure_2.Build_1);
-            Deferred(dark, "ShellPanel", XamlClosure_2.Build_2);
-            Deferred(dark, "ShellHeader", XamlClosure_2.Build_3);
-            Deferred(dark, "ShellRowAlternate", XamlClosure_2.Build_4);
-            Deferred(dark, "ShellBorder", XamlClosure_2.Build_5);
-            Deferred(dark, "ShellEdge", XamlClosure_2.Build_6);
-            Deferred(dark, "ShellControl", XamlClosure_2.Build_7);
-            Deferred(dark, "ShellText", XamlClosure_2.Build_8);
-            Deferred(dark, "ShellTextDim", XamlClosure_2.Build_9);
-            Deferred(dark, "ShellEcho", XamlClosure_2.Build_10);
-            Deferred(dark, "ShellHover", XamlClosure_2.Build_11);
-            Deferred(dark, "ShellWarning", XamlClosure_2.Build_12);
-            Deferred(dark, "ShellProblem", XamlClosure_2.Build_13);
+            Deferred(dark, "ShellWindow", DeferredResources.DarkWindow);
+            Deferred(dark, "ShellPanel", DeferredResources.DarkPanel);
+            Deferred(dark, "ShellHeader", DeferredResources.DarkHeader);
+            Deferred(dark, "ShellRowAlternate", DeferredResources.DarkRowAlternate);
+            Deferred(dark, "ShellBorder", DeferredResources.DarkBorder);
+            Deferred(dark, "ShellEdge", DeferredResources.DarkEdge);
+            Deferred(dark, "ShellControl", DeferredResources.DarkControl);
+            Deferred(dark, "ShellText", DeferredResources.DarkText);
+            Deferred(dark, "ShellTextDim", DeferredResources.DarkTextDim);
+            Deferred(dark, "ShellEcho", DeferredResources.DarkEcho);
+            Deferred(dark, "ShellHover", DeferredResources.DarkHover);
+            Deferred(dark, "ShellWarning", DeferredResources.DarkWarning);
+            Deferred(dark, "ShellProblem", DeferredResources.DarkProblem);
             resources.ThemeDictionaries.Add(ThemeVariant.Dark, dark);
 
             var light = new ResourceDictionary();
             ((IThemeVariantProvider)light).Key = ThemeVariant.Light;
-            Deferred(light, "ShellWindow", XamlClosure_2.Build_14);
-            Deferred(light, "ShellPanel", XamlClosure_2.Build_15);
-            Deferred(light, "ShellHeader", XamlClosure_2.Build_16);
-            Deferred(light, "ShellRowAlternate", XamlClosure_2.Build_17);
-            Deferred(light, "ShellBorder", XamlClosure_2.Build_18);
-            Deferred(light, "ShellEdge", XamlClosure_2.Build_19);
-            Deferred(light, "ShellControl", XamlClosure_2.Build_20);
-            Deferred(light, "ShellText", XamlClosure_2.Build_21);
-            Deferred(light, "ShellTextDim", XamlClosure_2.Build_22);
-            Deferred(light, "ShellEcho", XamlClosure_2.Build_23);
-            Deferred(light, "ShellHover", XamlClosure_2.Build_24);
-            Deferred(light, "ShellWarning", XamlClosure_2.Build_25);
-            Deferred(light, "ShellProblem", XamlClosure_2.Build_26);
+            Deferred(light, "ShellWindow", DeferredResources.LightWindow);
+            Deferred(light, "ShellPanel", DeferredResources.LightPanel);
+            Deferred(light, "ShellHeader", DeferredResources.LightHeader);
+            Deferred(light, "ShellRowAlternate", DeferredResources.LightRowAlternate);
+            Deferred(light, "ShellBorder", DeferredResources.LightBorder);
+            Deferred(light, "ShellEdge", DeferredResources.LightEdge);
+            Deferred(light, "ShellControl", DeferredResources.LightControl);
+            Deferred(light, "ShellText", DeferredResources.LightText);
+            Deferred(light, "ShellTextDim", DeferredResources.LightTextDim);
+            Deferred(light, "ShellEcho", DeferredResources.LightEcho);
+            Deferred(light, "ShellHover", DeferredResources.LightHover);
+            Deferred(light, "ShellWarning", DeferredResources.LightWarning);
+            Deferred(light, "ShellProblem", DeferredResources.LightProblem);
             resources.ThemeDictionaries.Add(ThemeVariant.Light, light);
 
-            Deferred(resources, "TargetIcon", XamlClosure_2.Build_27);
-            Deferred(resources, "CommandEntry", XamlClosure_2.Build_28);
+            Deferred(resources, "TargetIcon", DeferredResources.TargetIcon);
+            Deferred(resources, "CommandEntry", DeferredResources.CommandEntry);
             resources.Add("MenuFlyoutScrollerMargin", new Thickness(0d, 0d, 0d, 0d));
             resources.Add("MenuFlyoutThemePadding", new Thickness(0d, 0d, 0d, 0d));
             resources.Add("MenuFlyoutPresenterThemePadding", new Thickness(0d, 0d, 0d, 0d));
