@@ -74,7 +74,7 @@ public static class CommandMenu
         // MenuItem's default theme.
         var entry = (owner.TryFindResource(EntryTheme, out var resource) ? resource : null) as ControlTheme
             ?? throw new InvalidOperationException(
-                "no ControlTheme 'CommandEntry' - Theme.axaml defines it, "
+                "no ControlTheme 'CommandEntry' - ShellTheme defines it, "
                 + "and a menu cannot be built without it.");
         var bare = (owner.TryFindResource(typeof(MenuItem), out var defaults) ? defaults : null) as ControlTheme
             ?? throw new InvalidOperationException(
