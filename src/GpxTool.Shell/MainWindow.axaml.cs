@@ -71,10 +71,10 @@ public partial class MainWindow : Window
     private RoutingSession _routing;
     private LibraryFiles _files;
 
-    private Avalonia.Controls.ListBox Workspace => WorkspaceView.Workspace;
-    private Avalonia.Controls.TreeView Library => LibraryView.Library;
-    private Avalonia.Controls.TreeView WaypointFiles => WorkspaceView.WaypointFiles;
-    private Avalonia.Controls.TreeView DeviceTree => LibraryView.DeviceTree;
+    private ListBox Workspace => WorkspaceView.Workspace;
+    private TreeView Library => LibraryView.Library;
+    private TreeView WaypointFiles => WorkspaceView.WaypointFiles;
+    private TreeView DeviceTree => LibraryView.DeviceTree;
 
     private static Action<Action> CapturedPost(Avalonia.Threading.Dispatcher ui) => work => ui.Post(work);
     private Mapsui.UI.Avalonia.MapControl Map => MapView.Map;
@@ -443,11 +443,11 @@ public partial class MainWindow : Window
         var onAccent = luminance > 0.55 ? Avalonia.Media.Colors.Black : Avalonia.Media.Colors.White;
         foreach (var variant in new[] { Avalonia.Styling.ThemeVariant.Dark, Avalonia.Styling.ThemeVariant.Light })
         {
-            Avalonia.Controls.ResourceDictionary themed;
+            ResourceDictionary themed;
             if (Resources.ThemeDictionaries.TryGetValue(variant, out var provider))
-                themed = (Avalonia.Controls.ResourceDictionary)provider;
+                themed = (ResourceDictionary)provider;
             else
-                Resources.ThemeDictionaries[variant] = themed = new Avalonia.Controls.ResourceDictionary();
+                Resources.ThemeDictionaries[variant] = themed = new ResourceDictionary();
             themed["ShellSelection"] = new Avalonia.Media.SolidColorBrush(color);
             themed["ShellOnAccent"] = new Avalonia.Media.SolidColorBrush(onAccent);
             themed["ShellOnAccentDim"] = new Avalonia.Media.SolidColorBrush(onAccent) { Opacity = .75 };
@@ -545,7 +545,7 @@ public partial class MainWindow : Window
     }
 
     public RoutingSession Routing => _routing;
-    public GpxTool.Shell.ViewModels.LibraryViewModel LibraryModel => _library;
+    public LibraryViewModel LibraryModel => _library;
 
     private void CloseSettings()
     {

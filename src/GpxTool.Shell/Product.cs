@@ -22,16 +22,16 @@ public static class Product
     public static bool ConsoleByDefault => Flavour is null || (Version?.Contains('-') ?? true);
 
     /// <summary>The build's version, <c>null</c> for one built from source.</summary>
-    public static string? Version { get; } = Welviro.Updates.AppVersion.Of(typeof(Product).Assembly);
+    public static string? Version { get; } = AppVersion.Of(typeof(Product).Assembly);
 
     /// <summary>Which of several installed heads this is; <c>null</c> for one that was never named.</summary>
     public static string? Flavour { get; } = Updater.FlavourOf(typeof(Product).Assembly);
 
     /// <summary>Which channel the version tag says this build is.</summary>
-    public static string Channel { get; } = Welviro.Updates.AppVersion.ChannelOf(Version);
+    public static string Channel { get; } = AppVersion.ChannelOf(Version);
 
     /// <summary>The build's UTC date, so a dated build is recognisable without its metadata.</summary>
-    public static DateOnly? Built { get; } = Welviro.Updates.AppVersion.BuiltOn(typeof(Product).Assembly);
+    public static DateOnly? Built { get; } = AppVersion.BuiltOn(typeof(Product).Assembly);
 
     /// <summary>Where to look for a newer build and its per-file checksums.</summary>
     public static readonly Uri UpdateFeed = new("https://gpx-home.example/updates/");

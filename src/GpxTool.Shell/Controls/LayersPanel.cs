@@ -43,8 +43,8 @@ public static class LayersPanel
     /// <summary>The layers panel: one row per layer, the slope legend and the
     /// Add Layer menu.</summary>
     public static Control Build(LayersViewModel layers, IStrings strings,
-        System.Action<MapLayer> centre, System.Func<IReadOnlyList<(string Id, string Name)>> available,
-        System.Action<string> addBack, System.Func<string?> addRefusal, ShellViewModel? shell = null)
+        Action<MapLayer> centre, Func<IReadOnlyList<(string Id, string Name)>> available,
+        Action<string> addBack, Func<string?> addRefusal, ShellViewModel? shell = null)
     {
         // The rows and the Add Layer menu are rebuilt whenever the set is rearranged.
         var rows = new StackPanel { Orientation = Orientation.Vertical, Spacing = 2 };
@@ -111,7 +111,7 @@ public static class LayersPanel
     /// <summary>One row: the name with the source underneath, the eye, opacity,
     /// up, down, centre and remove.</summary>
     private static Control Row(LayersViewModel layers, IStrings strings, MapLayer entry,
-        System.Action<MapLayer> centre)
+        Action<MapLayer> centre)
     {
         // The name with its source under it.
         var info = new StackPanel
@@ -120,8 +120,8 @@ public static class LayersPanel
             MaxWidth = 150,
             Children =
             {
-                new TextBlock { Text = entry.Name, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
-                new TextBlock { Classes = { "dim" }, Text = entry.Source, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
+                new TextBlock { Text = entry.Name, TextTrimming = TextTrimming.CharacterEllipsis },
+                new TextBlock { Classes = { "dim" }, Text = entry.Source, TextTrimming = TextTrimming.CharacterEllipsis },
             },
         };
 
@@ -130,7 +130,7 @@ public static class LayersPanel
         opacity.PropertyChanged += (_, e) =>
         {
             if (e.Property != RangeBase.ValueProperty) return;
-            var value = (int)System.Math.Round(opacity.Value);
+            var value = (int)Math.Round(opacity.Value);
             figure.Text = string.Format(strings["Layer.Opacity"], value);
             layers.SetOpacity(entry.Id, value);
         };
@@ -172,8 +172,8 @@ public static class LayersPanel
         };
         for (var band = 1; band <= breakpoints.Count; band++)
         {
-            var colour = SlopeTileSource.Colours[System.Math.Min(band, SlopeTileSource.Colours.Count - 1)];
-            var word = strings[Text.SlopeBands[System.Math.Min(band, Text.SlopeBands.Length - 1)]];
+            var colour = SlopeTileSource.Colours[Math.Min(band, SlopeTileSource.Colours.Count - 1)];
+            var word = strings[Text.SlopeBands[Math.Min(band, Text.SlopeBands.Length - 1)]];
             row.Children.Add(new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -195,7 +195,7 @@ public static class LayersPanel
         return row;
     }
 
-    private static Button Icon(string glyph, string tip, System.Action run)
+    private static Button Icon(string glyph, string tip, Action run)
     {
         var button = new Button { Classes = { "icon" }, Content = glyph, Margin = new Avalonia.Thickness(1, 0) };
         ToolTip.SetTip(button, tip);

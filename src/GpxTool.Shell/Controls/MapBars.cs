@@ -30,11 +30,11 @@ public static class MapBars
         DataContext = item,
         IsVisible = false,
         // A magnet: the horseshoe and its two squared ends.
-        Content = new Avalonia.Controls.PathIcon
+        Content = new PathIcon
         {
             Width = 16,
             Height = 16,
-            Data = Avalonia.Media.Geometry.Parse("M3,1 H7 V4 H3 Z M13,1 H17 V4 H13 Z M3,5.5 H7 V9 A3,3 0 0 0 13,9 V5.5 H17 V9 A7,7 0 0 1 3,9 Z"),
+            Data = Geometry.Parse("M3,1 H7 V4 H3 Z M13,1 H17 V4 H13 Z M3,5.5 H7 V9 A3,3 0 0 0 13,9 V5.5 H17 V9 A7,7 0 0 1 3,9 Z"),
         },
         [!ToggleButton.IsCheckedProperty] = new Binding(nameof(ShellViewModel.Magnet)) { Source = shell, Mode = BindingMode.TwoWay },
         [!ToolTip.TipProperty] = new Binding(nameof(CommandItem.Tip)),

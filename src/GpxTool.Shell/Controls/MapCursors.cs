@@ -45,7 +45,7 @@ public static class MapCursors
             Remove = new Cursor(RemoveImage, new PixelPoint(2, 30));
             Drawn = true;
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // Where the drawn cursors cannot be created, standard cursors stand in.
             Pen = new Cursor(StandardCursorType.Cross);
@@ -54,14 +54,14 @@ public static class MapCursors
     }
 
     /// <summary>The cursor for a kind of map interaction.</summary>
-    public static Avalonia.Input.Cursor For(MapCursorKind kind) => kind switch
+    public static Cursor For(MapCursorKind kind) => kind switch
     {
         MapCursorKind.Pen => Pen,
         MapCursorKind.Move => Move,
         MapCursorKind.Remove => Remove,
         MapCursorKind.Hand => Hand,
         MapCursorKind.Pinned => Pinned,
-        _ => Avalonia.Input.Cursor.Default,
+        _ => Cursor.Default,
     };
 
     private static Bitmap Draw(string sign)

@@ -55,7 +55,7 @@ public partial class ConsoleView: UserControl
     // one that is selected moves the selection back to the first tab.
     private void Shown(bool shown)
     {
-        if (Parent is Avalonia.Controls.TabItem tab && tab.Parent is Avalonia.Controls.TabControl tabs)
+        if (Parent is TabItem tab && tab.Parent is TabControl tabs)
         {
             tab.IsVisible = shown;
             if (!shown && tabs.SelectedItem == tab)
@@ -67,7 +67,7 @@ public partial class ConsoleView: UserControl
     // (SPEC: Copy the log text to the clipboard.)
     public void Copy(string text)
     {
-        Avalonia.Controls.TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text);
+        TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text);
     }
 
     // Log

@@ -30,7 +30,7 @@ public sealed class SettingsView : UserControl
         Classes = { "dim" },
         VerticalAlignment = VerticalAlignment.Center,
         TextTrimming = TextTrimming.CharacterEllipsis,
-        Margin = new Avalonia.Thickness(8, 0),
+        Margin = new Thickness(8, 0),
     };
     private TextBlock _updateResult = new();
     private Button _updateAction = new();
@@ -55,9 +55,9 @@ public sealed class SettingsView : UserControl
         _model = model; _strings = strings; _path = path;
 
         _validate = new Button { Name = "SettingsValidate", Content = strings["Settings.Validate"],
-            Margin = new Avalonia.Thickness(4, 0) };
+            Margin = new Thickness(4, 0) };
         var cancel = new Button { Name = "SettingsCancel", Content = strings["Settings.Cancel"],
-            Margin = new Avalonia.Thickness(4, 0) };
+            Margin = new Thickness(4, 0) };
         _validate.Click += (_, _) => Validate();
         cancel.Click += (_, _) => Cancelled?.Invoke();
         // Escape cancels, as the Cancel button does.
@@ -130,7 +130,7 @@ public sealed class SettingsView : UserControl
         var accent = new TextBox { Name = "SettingsAccent", Text = _model.Accent, Width = 100 };
         // The swatch shows the typed value rather than the one in effect.
         var swatch = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(2),
-            BorderThickness = new Avalonia.Thickness(1),
+            BorderThickness = new Thickness(1),
             BorderBrush = new SolidColorBrush(Color.FromArgb(96, 128, 128, 128), 1),
             VerticalAlignment = VerticalAlignment.Center };
         accent.PropertyChanged += (_, e) =>
@@ -154,7 +154,7 @@ public sealed class SettingsView : UserControl
             Orientation = Orientation.Horizontal, Spacing = 4 };
         foreach (string hex in AccentPresets)
         {
-            var button = new Button { Width = 18, Height = 18, Padding = new Avalonia.Thickness(0),
+            var button = new Button { Width = 18, Height = 18, Padding = new Thickness(0),
                 CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(Color.Parse(hex), 1),
                 Tag = hex };
             ToolTip.SetTip(button, hex);
@@ -188,7 +188,7 @@ public sealed class SettingsView : UserControl
 
         return new StackPanel
         {
-            Margin = new Avalonia.Thickness(16, 12), Spacing = 16, MaxWidth = 560,
+            Margin = new Thickness(16, 12), Spacing = 16, MaxWidth = 560,
             HorizontalAlignment = HorizontalAlignment.Left,
             Children =
             {
@@ -232,7 +232,7 @@ public sealed class SettingsView : UserControl
 
         return new StackPanel
         {
-            Margin = new Avalonia.Thickness(16, 12), Spacing = 16, MaxWidth = 560,
+            Margin = new Thickness(16, 12), Spacing = 16, MaxWidth = 560,
             HorizontalAlignment = HorizontalAlignment.Left,
             Children =
             {
@@ -292,7 +292,7 @@ public sealed class SettingsView : UserControl
 
         return new StackPanel
         {
-            Margin = new Avalonia.Thickness(16, 12), Spacing = 16, MaxWidth = 560,
+            Margin = new Thickness(16, 12), Spacing = 16, MaxWidth = 560,
             HorizontalAlignment = HorizontalAlignment.Left,
             Children =
             {
@@ -321,7 +321,7 @@ public sealed class SettingsView : UserControl
 
         return new StackPanel
         {
-            Margin = new Avalonia.Thickness(16, 12), Spacing = 16, MaxWidth = 560,
+            Margin = new Thickness(16, 12), Spacing = 16, MaxWidth = 560,
             HorizontalAlignment = HorizontalAlignment.Left,
             Children =
             {
@@ -359,7 +359,7 @@ public sealed class SettingsView : UserControl
 
         return new StackPanel
         {
-            Margin = new Avalonia.Thickness(16, 12), Spacing = 16, MaxWidth = 560,
+            Margin = new Thickness(16, 12), Spacing = 16, MaxWidth = 560,
             HorizontalAlignment = HorizontalAlignment.Left,
             Children =
             {
@@ -391,7 +391,7 @@ public sealed class SettingsView : UserControl
     private Button Icon(string glyph, string tip)
     {
         var button = new Button { Classes = { "icon" }, Content = glyph, Tag = tip,
-            Margin = new Avalonia.Thickness(1, 0) };
+            Margin = new Thickness(1, 0) };
         ToolTip.SetTip(button, _strings[tip]);
         return button;
     }
@@ -433,7 +433,7 @@ public sealed class SettingsView : UserControl
 
         var top = new StackPanel
         {
-            Margin = new Avalonia.Thickness(16, 12, 16, 0), Spacing = 16, MaxWidth = 560,
+            Margin = new Thickness(16, 12, 16, 0), Spacing = 16, MaxWidth = 560,
             HorizontalAlignment = HorizontalAlignment.Left,
             Children = { Field("Settings.ZoomSpeed", zoomSpeed, "Settings.ZoomSpeedHint") },
         };
@@ -459,7 +459,7 @@ public sealed class SettingsView : UserControl
         // Its own checkbox rather than a DEM entry.
         var online = new CheckBox { Name = "SettingsOnlineElevation", IsChecked = _model.OnlineElevation,
             Content = _strings["Settings.OnlineElevation"],
-            Margin = new Avalonia.Thickness(16, 0, 16, 12) };
+            Margin = new Thickness(16, 0, 16, 12) };
         online.IsCheckedChanged += (_, _) => _model.OnlineElevation = online.IsChecked ?? false;
         ToolTip.SetTip(online, _strings["Settings.OnlineElevationHint"]);
         DockPanel.SetDock(online, Dock.Bottom);
@@ -479,7 +479,7 @@ public sealed class SettingsView : UserControl
 
     /// <summary>A source list's controls, shared by the Maps and Elevation tabs.</summary>
     private Control Sources(System.Collections.ObjectModel.ObservableCollection<string> list,
-        string hint, string name, bool folders, System.Collections.Generic.IReadOnlyList<FilePickerFileType> types,
+        string hint, string name, bool folders, IReadOnlyList<FilePickerFileType> types,
         string? title = null)
     {
         var tree = new TreeView { Name = name, ItemTemplate = new FuncTreeDataTemplate<SourceRow>(
@@ -489,7 +489,7 @@ public sealed class SettingsView : UserControl
         tree.ContainerPrepared += static (_, e) =>
         { if (e.Container is TreeViewItem item) item.IsExpanded = true; };
         var empty = new TextBlock { Classes = { "dim" }, Text = _strings["Settings.NoneDeclared"],
-            Margin = new Avalonia.Thickness(8, 4) };
+            Margin = new Thickness(8, 4) };
 
         // A symbol each, so the buttons do not each cost a share of the panel's width.
         var add = Icon("\uE710", "Settings.AddFiles");
@@ -562,19 +562,19 @@ public sealed class SettingsView : UserControl
         adding.Children.Add(down);
 
         // The description above the list rather than in a column beside it.
-        var body = new StackPanel { Spacing = 6, Margin = new Avalonia.Thickness(0, 0, 0, 6),
+        var body = new StackPanel { Spacing = 6, Margin = new Thickness(0, 0, 0, 6),
             Children = { Hint(_strings[hint]), adding } };
         // The title, where there is one, heads the description.
         if (title != null) body.Children.Insert(0,
             new TextBlock { Name = name + "Title", Text = _strings[title] });
         DockPanel.SetDock(body, Dock.Top);
 
-        var frame = new Border { BorderThickness = new Avalonia.Thickness(1),
+        var frame = new Border { BorderThickness = new Thickness(1),
             BorderBrush = new SolidColorBrush(Color.FromArgb(96, 128, 128, 128), 1), Child = new Panel { Children = { tree, empty } } };
 
         return new DockPanel
         {
-            Margin = new Avalonia.Thickness(16, 12),
+            Margin = new Thickness(16, 12),
             Children = { body, frame },
         };
     }
