@@ -20,8 +20,7 @@ public static class CommandMenu
     /// <summary>The menu's head: an inert row that is never pressed.</summary>
     public static MenuItem Head()
     {
-        var head = new MenuItem { Classes = { "head" }, IsHitTestVisible = false };
-        return head;
+        return new MenuItem { Classes = { "head" }, IsHitTestVisible = false };
     }
 
     /// <summary>Lists the named commands with a separator before each one
@@ -56,12 +55,11 @@ public static class CommandMenu
             var button = AsButton(item);
             button.Click += (_, _) =>
             {
-                ((button as ILogical).FindLogicalAncestorOfType<ContextMenu>())?.Close();
+                button.FindLogicalAncestorOfType<ContextMenu>()?.Close();
             };
             strip.Children.Add(button);
         }
-        var row = new MenuItem { Classes = { "icons" }, Header = strip, Theme = bare};
-        return row;
+        return new MenuItem { Classes = { "icons" }, Header = strip, Theme = bare};
     }
 
     public static ContextMenu For(

@@ -52,7 +52,6 @@ public static class MapBars
         foreach (var item in items)
             left.Children.Add(CommandMenu.AsButton(item, "icon"));
 
-        var bar = new Border { Classes = { "floating", "top" }, Child = left };
-        return bar;
+        return new Border { Classes = { "floating", "top" }, Child = left };
     }
 }
