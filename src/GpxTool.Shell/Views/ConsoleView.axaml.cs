@@ -10,8 +10,8 @@ using GpxTool.Shell.ViewModels;
 namespace GpxTool.Shell.Views;
 
 // In-app Console
-// (SPEC: Log view listing the logged lines, with a context menu of commands; it can
-// be shown or hidden. Logged lines can be selected and are then handed on as picked.)
+// Log view listing the logged lines, with a context menu of commands; it can
+// be shown or hidden. Logged lines can be selected and are then handed on as picked.
 public partial class ConsoleView: UserControl
 {
     public IReadOnlyList<string> Lines => Record?.Lines ?? new ObservableCollection<string>();
@@ -63,15 +63,13 @@ public partial class ConsoleView: UserControl
         }
     }
 
-    // Copy
-    // (SPEC: Copy the log text to the clipboard.)
+    // Copy the log text to the clipboard.
     public void Copy(string text)
     {
         TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text);
     }
 
-    // Log
-    // (SPEC: Append a line to the log and scroll it into view.)
+    // Append a line to the log and scroll it into view.
     public void Log(string line)
     {
         if (Record is var record and not null)
