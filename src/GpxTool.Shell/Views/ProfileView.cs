@@ -156,7 +156,7 @@ public sealed class ProfileView : Control
         if (plot.Width <= 0 || plot.Height <= 0)
             return;
 
-        double span = highValue - lowValue < 1 ? PadRight : highValue - lowValue;
+        double span = highValue - lowValue < 1 ? 10 : highValue - lowValue;
         double floor = highValue - lowValue < 1 ? lowValue - (span / 2) : lowValue;
         double Y(double elevation) => plot.Bottom - Air - ((elevation - floor) / span * (plot.Height - (Air * 2)));
 
@@ -226,7 +226,7 @@ public sealed class ProfileView : Control
     private void Line(DrawingContext context, ProfileSeries series, Func<double, double> y)
     {
         var points = series.Track.Track.Points;
-        context.DrawGeometry(null, new Pen(TrackBrushes.Of(series.Track.Colour), 1.2, lineJoin: PenLineJoin.Miter, miterLimit: PadRight),
+        context.DrawGeometry(null, new Pen(TrackBrushes.Of(series.Track.Colour), 1.2, lineJoin: PenLineJoin.Miter, miterLimit: 10),
             Figure(series.Distances, points.Count, i => points[i].Elevation, y));
     }
 
@@ -234,7 +234,7 @@ public sealed class ProfileView : Control
     {
         if (series.Resolved is not { } resolved)
             return;
-        var stroke = new Pen(TrackBrushes.Of(series.Track.Colour), 1.6, lineJoin: PenLineJoin.Miter, miterLimit: PadRight)
+        var stroke = new Pen(TrackBrushes.Of(series.Track.Colour), 1.6, lineJoin: PenLineJoin.Miter, miterLimit: 10)
         {
             DashStyle = new DashStyle([3, 2], 0),
         };
@@ -297,7 +297,7 @@ public sealed class ProfileView : Control
         if ((_hover ?? _model?.MapHoverMetres) is not { } hover)
             return;
         double x = XOf(hover);
-        context.DrawLine(new Pen(dim, 1, lineJoin: PenLineJoin.Miter, miterLimit: PadRight), new Point(x, plot.Y), new Point(x, plot.Bottom));
+        context.DrawLine(new Pen(dim, 1, lineJoin: PenLineJoin.Miter, miterLimit: 10), new Point(x, plot.Y), new Point(x, plot.Bottom));
         string km = Round(hover / 1000, 2);
         string line = _model!.ElevationAt(hover) is { } elevation
             ? _model.Strings.Format("Profile.At", km, Math.Round(elevation))
