@@ -31,12 +31,12 @@ public partial class WorkspaceView : UserControl
         }
 
         // A press inside a header is left to the header's own controls.
-        if (AncestorsOfType<Border>(source, b => b.Classes.Contains("header")))
+        if (Within<Border>(source, b => b.Classes.Contains("header")))
         {
             return;
         }
 
-        if (AncestorsOfType<ListBoxItem>(source, _ => true))
+        if (Within<ListBoxItem>(source, _ => true))
         {
             return;
         }
@@ -179,6 +179,6 @@ public partial class WorkspaceView : UserControl
     /// <summary>
     /// Whether any visual from <paramref name="from"/> up satisfies <paramref name="ok"/>.
     /// </summary>
-    internal static bool AncestorsOfType<T>(Visual? from, Func<T, bool> ok) where T : Visual
+    internal static bool Within<T>(Visual? from, Func<T, bool> ok) where T : Visual
         => from is not null && from.GetSelfAndVisualAncestors().OfType<T>().Any(ok);
 }
