@@ -303,7 +303,7 @@ public sealed class ProfileView : Control
             ? _model.Strings.Format("Profile.At", km, Math.Round(elevation))
             : _model.Strings.Format("Profile.Kilometres", km);
         var caption = Lay(line, dim);
-        double left = Math.Clamp(x - (caption.Width / 2), plot.X, plot.Right - caption.Width);
+        double left = Math.Max(plot.X, Math.Min(x - (caption.Width / 2), plot.Right - caption.Width));
         context.DrawText(caption, new Point(left, plot.Y - caption.Height - 2));
     }
 

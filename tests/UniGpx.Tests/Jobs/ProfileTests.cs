@@ -55,5 +55,10 @@ public class ProfileTests
         Assert.Equal((open, 29), (desk.Shell.Solo, desk.Shell.Caret));
         Click(7);
         Assert.Equal(7, desk.Shell.Caret);
+
+        // Squeezed narrower than the hover's caption, the pane still draws it.
+        view.Width = 70;
+        Desk.Settle();
+        Assert.Equal(7, desk.Shell.Caret);
     }
 }
