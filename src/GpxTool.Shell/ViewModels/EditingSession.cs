@@ -669,7 +669,8 @@ public sealed class EditingSession
         _sinceSave.Where(entry => entry.ContainsKey(file)).Select(entry => entry[file]));
 
     /// <summary>
-    /// The words of the given edits are forgotten for the files just written.
+    /// The words of the given edits are forgotten for the files just written; an edit left
+    /// with no words for any file is no longer since the save.
     /// </summary>
     void StartWordsAgain(IReadOnlyCollection<OpenDocument> done)
     {
@@ -677,6 +678,7 @@ public sealed class EditingSession
         {
             foreach (var file in done) entry.Remove(file);
         }
+        _sinceSave.RemoveAll(entry => entry.Count == 0);
     }
 
     /// <summary>

@@ -80,6 +80,11 @@ public class EditPointsTests
         Assert.Equal(10, GpxDocument.Load(path).Xml.Descendants().Count(e => e.Name.LocalName == "trkpt"));
         Assert.StartsWith("Deleted points 5-9, Cut 3 points at 2-4, Pasted", desk.Parts.Editing.History!.Versions(path)[0].Description);
 
+        // the saved edit undone is what the next version says
+        Key(desk, Avalonia.Input.Key.Z);
+        Key(desk, Avalonia.Input.Key.S);
+        Assert.StartsWith("Undid trimmed to 3-12", desk.Parts.Editing.History!.Versions(path)[0].Description);
+
         // a foreign file is converted beside itself, a compound separated, before either is edited
         var kml = Path.Combine(desk.Library, "Ride.kml");
         File.WriteAllText(kml, "<kml xmlns=\"http://www.opengis.net/kml/2.2\"><Placemark><LineString>" +
