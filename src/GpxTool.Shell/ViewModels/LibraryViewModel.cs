@@ -75,7 +75,7 @@ public sealed class LibraryViewModel
     /// </summary>
     public void SetUpHistory()
     {
-        if (_shell.Settings.LibraryRoot is { } root)
+        if (_shell.LibraryFolder is { Length: > 0 } root)
             AskAboutHistory(root, _shell.LibraryState);
     }
 
@@ -243,6 +243,7 @@ public sealed class LibraryViewModel
         if (storeOrNull is not { } store)
         {
             _log($"! library {root}: {failed?.Message}");
+            _shell.Status = _shell.Store is { } current ? Strings.Format("Status.Files", current.Files.Count) : Strings["Status.NoLibrary"];
             return;
         }
         Use(root, store, status, history);
@@ -293,7 +294,7 @@ public sealed class LibraryViewModel
     /// <summary>Runs <paramref name="change"/>, first asking what to make of this folder's history when the session has none.</summary>
     public void EnsureHistory(Action change)
     {
-        if (_editing.History is not null || _shell.Settings.LibraryRoot is not { } root)
+        if (_editing.History is not null || _shell.LibraryFolder is not { Length: > 0 } root)
         {
             change();
             return;

@@ -1,7 +1,10 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using GpxTool.Core;
 using GpxTool.Providers.Library;
+using GpxTool.Shell.ViewModels;
 using LibGit2Sharp;
 
 namespace GpxTool.Tests.Jobs;
@@ -71,6 +74,24 @@ public class HistorySetUpTests
             desk.Answer("Answer.StartNewHistory");
             Assert.True(ran);
             Assert.Equal(LibraryState.Ours, LibraryMarker.Inspect(desk.Library).State);
+        }
+
+        // Another folder chosen and stayed away from for an unsaved edit: the next change asks about the library still open.
+        using (var desk = new Desk())
+        {
+            var walk = desk.Track("Walk.gpx", Desk.Line(5));
+            await desk.Start(walk);
+            desk.Shell.Open[0].Selection = Selection.At(3);
+            desk.Parts.Commands.Points.Delete();
+            desk.Answer("Answer.NotNow");
+            desk.Answer("Answer.LayItOut");
+            var other = Directory.CreateDirectory(Path.Combine(desk.Folder, "other")).FullName;
+            typeof(LibraryViewModel).GetField("_pickFolder", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .SetValue(desk.Parts.Library, () => Task.FromResult<string?>(other));
+            await desk.Parts.Library.ChooseFolder();
+            desk.Answer("Answer.StayHere");
+            desk.Parts.Library.EnsureHistory(() => { });
+            Assert.StartsWith(desk.Shell.Strings.Format("Question.KeepHistory", desk.Library), desk.Parts.Questions.Text);
         }
 
         // Made by a later version: left alone is the only answer, and nothing is written.

@@ -82,5 +82,12 @@ public class LibraryTests
         Assert.False(desk.Window.LibraryLoadingOverlay.IsVisible);
         Assert.Equal(desk.Library, desk.Shell.Store!.Root);
         Assert.Equal(["Walk"], desk.Shell.Tree.Select(n => n.Name));
+
+        // A reading that fails - its history cannot be made - keeps the library in use, and the status bar says so.
+        var broken = Directory.CreateDirectory(Path.Combine(desk.Folder, "broken", ".git", "HEAD")).Parent!.Parent!.FullName;
+        File.WriteAllText(Path.Combine(broken, ".unigpx"), "format=1\n");
+        await desk.Parts.Library.OpenLibraryAsync(broken);
+        Assert.Equal(desk.Library, desk.Shell.Store!.Root);
+        Assert.Equal(desk.Shell.Strings.Format("Status.Files", 1), desk.Shell.Status);
     }
 }
