@@ -17,5 +17,5 @@ public static class Paths
 
     /// <summary>Whether <paramref name="path"/> is, or is inside, <paramref name="folder"/>, never a sibling that shares its spelling.</summary>
     public static bool Under(string path, string folder) =>
-        Path.GetFullPath(path).StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        Path.GetFullPath(path).StartsWith(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 }
