@@ -76,7 +76,15 @@ public static class Product
             return null;
         }
 
-        response.EnsureSuccessStatusCode();
-        return await response.Content.ReadAsStreamAsync(cancel);
+        try
+        {
+            response.EnsureSuccessStatusCode();
+            return await response.Content.ReadAsStreamAsync(cancel);
+        }
+        catch
+        {
+            response.Dispose();
+            throw;
+        }
     }
 }
