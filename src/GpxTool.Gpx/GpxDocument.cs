@@ -330,6 +330,10 @@ public sealed class GpxDocument
             if (extensions is null) element.Add(extensions = new XElement(Gpx11 + "extensions"));
             extensions.Add(homeless);
         }
+        if (root.Descendants().Any(e => e.Name.Namespace == Gpx10))
+        {
+            root.Add(new XAttribute(XNamespace.Xmlns + "gpx10", Gpx10.NamespaceName));
+        }
     }
 
     static void Link(XElement element)

@@ -134,7 +134,8 @@ public class GpxDocumentTests : TempFolder
         Assert.Contains("<metadata>\n    <name>Old</name>\n    <link href=\"http://example.org\">\n      <text>Site</text>\n    </link>\n    <time>", text);
         Assert.Contains("version=\"1.1\"", text);
         Assert.DoesNotContain("GPX/1/0\" version", text);
-        Assert.Contains("<speed xmlns=\"http://www.topografix.com/GPX/1/0\">1.5</speed>", text);
+        Assert.Contains(" xmlns:gpx10=\"http://www.topografix.com/GPX/1/0\">", text);
+        Assert.Contains("<gpx10:speed>1.5</gpx10:speed>", text);
         Assert.Equal(3, new GpxTrackMapper().Read(document, null)[0].Track[0].Elevation);
 
         var waypoints = new GpxWaypointMapper().Read(document);
