@@ -281,7 +281,7 @@ public sealed class LibraryFiles
             node.IsFolder ? name : name + Path.GetExtension(node.Path));
         try
         {
-            if (!string.Equals(target, node.Path, StringComparison.OrdinalIgnoreCase) && (File.Exists(target) || Directory.Exists(target)))
+            if (!Paths.Same(target, node.Path) && (File.Exists(target) || Directory.Exists(target)))
             { log($"! renaming {node.Name}: {name} is taken."); return false; }
             if (node.IsFolder) Directory.Move(node.Path, target);
             else File.Move(node.Path, target);
@@ -298,7 +298,7 @@ public sealed class LibraryFiles
     private bool RenameFamily(LibraryNode spine, string family, string name)
     {
         string target = Path.Combine(Path.GetDirectoryName(family)!, name);
-        if ((!string.Equals(target, family, StringComparison.OrdinalIgnoreCase) && Directory.Exists(target)) || File.Exists(target) || File.Exists(target + ".gpx"))
+        if ((!Paths.Same(target, family) && Directory.Exists(target)) || File.Exists(target) || File.Exists(target + ".gpx"))
         { log($"! renaming the family {spine.Name}: {name} is taken."); return false; }
         bool moved = false;
         try
